@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.BikeCadence.BikeCadence;
 
 namespace MelmeTec.Profiles.BikeCadence
 {

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Types;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.BikeCadence.BikeCadence;
 
 namespace MelmeTec.Profiles.BikeCadence
 {
@@ -216,6 +217,7 @@ namespace MelmeTec.Profiles.BikeCadence
         {
             // Calculations are cleared before the channel opens so a new sensor's rollovers are
             // not added onto the previous sensor's totals.
+            pageSender.CancelPendingSends();
             ResetCalculations();
             slaveChannel.Open();
         }
@@ -294,6 +296,8 @@ namespace MelmeTec.Profiles.BikeCadence
         {
             try
             {
+                // The sender gets every raw packet first, so it can pace its pending sends.
+                pageSender.HandleReceive(rxBuffer);
                 dynamic receivedPage = pageParser.Parse(rxBuffer);
                 // The key goes up before the handlers run, so every event raised for one packet
                 // carries the same key.

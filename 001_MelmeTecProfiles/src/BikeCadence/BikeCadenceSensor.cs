@@ -7,7 +7,7 @@ namespace MelmeTec.Profiles.BikeCadence
 	using MelmeTec.Profiles.Components;
 	using MelmeTec.Types;
 	using MelmeTec.Utils;
-	using Profiles.Components.EventSimulatorEngine;
+	using static Profiles.Components.EventSimulatorEngine;
 	using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 
 	[ProfileInformation(Version = "2.0 M.002", Icon = "BikeSpeedIcon132.png")]

@@ -5,7 +5,6 @@ namespace MelmeTec.Profiles.BikeCadence
     using MelmeTec.Profiles.Common;
 	using MelmeTec.Profiles.Components;
     using MelmeTec.Utils;
-    using MelmeTec.Profiles.Components.EventSimulatorEngine;
 
     #region Cumulative Operating Time
     /// <summary>

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.BikeCadence.BikeCadence;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 
 namespace MelmeTec.Profiles.BikeCadence

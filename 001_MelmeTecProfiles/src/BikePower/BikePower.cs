@@ -4,8 +4,6 @@ namespace MelmeTec.Profiles.BikePower
     using MelmeTec.Profiles.Components;
     using MelmeTec.Types;
 
-    using DeviceID = MelmeTec.Types.DeviceID;
-
     //// ------------------------------------------------------------
     //// Bike Power class, contains nested classes and definitions.
     //// ------------------------------------------------------------
@@ -285,9 +283,7 @@ namespace MelmeTec.Profiles.BikePower
 
                 set
                 {
-                    // The property name passed to Set has spaces, unlike the other properties, so
-                    // the change notice carries that string.
-                    this.Set(ref this.autoCrankLength, value, "Auto Crank Length");
+                    this.Set(ref this.autoCrankLength, value, "AutoCrankLength");
                 }
             }
 

@@ -39,6 +39,7 @@ namespace MelmeTec.Profiles.BikePower
         private bool autoCalResponse;
         private double cumulativeOperatingTime;
         private GetSetCrankParametersPage crankParameters;
+        private BikePower.SensorType sensorType;
 
 
         #endregion
@@ -142,6 +143,13 @@ namespace MelmeTec.Profiles.BikePower
         [DisplayName("Crank Length (mm)")]
         public double CrankLength { get { return crankLength; } set { Set(ref crankLength, value); } }
 
+        /// <summary>
+        /// Gets or sets whether the crank torque page is updated per crank event or per time interval.
+        /// </summary>
+        [Category("Configuration")]
+        [DisplayName("Sensor Type")]
+        public BikePower.SensorType SensorType { get { return sensorType; } set { Set(ref sensorType, value); } }
+
         #endregion
 
         #region Calculated Data Content
@@ -200,9 +208,7 @@ namespace MelmeTec.Profiles.BikePower
             get { return autoZeroSupportPageEnabled; }
             set
             {
-                // The change is reported under the name "AutoZeroSupportEnabled", not this
-                // property's own name.
-                Set(ref autoZeroSupportPageEnabled, value, "AutoZeroSupportEnabled");
+                Set(ref autoZeroSupportPageEnabled, value, "AutoZeroSupportPageEnabled");
                 if (AutoZeroSupportPageEnabled == true)
                 {
                     txScheduler.AddSupplementaryPage(AutoZeroSupport, BikePower.AutoZeroPageInterval);
@@ -421,12 +427,14 @@ namespace MelmeTec.Profiles.BikePower
             // scheduler.
             pageSender.CancelPendingSends();
             pedalSimulatorEngine.Start();        
+            crankTorqueSimulatorEngine.Start();
         }   //  TurnOn
 
         public override void TurnOff()
         {
             base.TurnOff();
             pedalSimulatorEngine.Stop();
+            crankTorqueSimulatorEngine.Stop();
         }   //  TurnOff
         [Browsable(false)]
         public void SendCalibrationMessage(StandardCalibrationPage page, byte numberTx = 1)
@@ -559,33 +567,37 @@ namespace MelmeTec.Profiles.BikePower
             StandardCalibrationPageReceived(calPage);
         }
 
+        internal void HandlePage(GetSetParametersPage receivedPage)
+        {
+            LogEvent(String.Format("Received General Get/Set Parameters page with unsupported subpage {0}", receivedPage.SubpageNumber));
+            GetSetParametersPageReceived(receivedPage);
+        }
+
         private void HandlePage(GetSetCrankParametersPage setPage)
         {
             // The wire value is in 0.5 mm steps starting from 110 mm. For example, 120 gives 120 *
-            // 0.5 + 110 = 170 mm. CrankLength is set before the invalid and auto checks, so it
-            // also takes this derived value for those sentinel codes.
-            CrankLength = (setPage.CrankLengthValue * 0.5) + 110.0;
-            string crankString = CrankLength + " mm";
+            // 0.5 + 110 = 170 mm. CrankLength is only set for a real length, not for the invalid
+            // and auto sentinel codes.
+            string crankString = (setPage.CrankLengthValue * 0.5) + 110.0 + " mm";
             if (setPage.CrankLengthValue == BikePower.InvalidCrankLength)
             {
-                CrankParameters.Status.CrankLengthStatus = BikePower.CrankLengthStatus.Invalid;
+                setPage.Status.CrankLengthStatus = BikePower.CrankLengthStatus.Invalid;
                 crankString = "Invalid";
             }
             else if (setPage.CrankLengthValue == BikePower.AutoCrank)
             {
-                CrankParameters.Status.CrankLengthStatus = BikePower.CrankLengthStatus.Auto;
+                setPage.Status.CrankLengthStatus = BikePower.CrankLengthStatus.Auto;
                 crankString = "Auto Crank";
             }
             else
             {
-                CrankParameters.Status.CrankLengthStatus = BikePower.CrankLengthStatus.Manual;
+                setPage.Status.CrankLengthStatus = BikePower.CrankLengthStatus.Manual;
+                CrankLength = (setPage.CrankLengthValue * 0.5) + 110.0;
             }
 
             LogEvent(String.Format("Set Crank Parameters received.\n   Full Crank Length = {0}", crankString));
             GetSetCrankParametersPageReceived(setPage);
-            // The incoming page replaces CrankParameters only after its status has been written on
-            // the old page object. The status assigned above therefore goes to the instance being
-            // replaced, not to setPage.
+            // The incoming page, with the status written on it above, replaces CrankParameters.
             CrankParameters = setPage;
         }
 
@@ -611,7 +623,14 @@ namespace MelmeTec.Profiles.BikePower
             try
             {
                 var pedalResults = pedalSimulatorEngine.Next(period);
-                UpdateEventBasedDataContent(pedalResults);
+                if (SensorType == BikePower.SensorType.TimeBased)
+                {
+                    UpdateTimeBasedDataContent(crankTorqueSimulatorEngine.Next(period), pedalResults);
+                }
+                else
+                {
+                    UpdateEventBasedDataContent(pedalResults);
+                }
 
                 // A queued acknowledged or requested send takes this transmit slot. The scheduled
                 // broadcast resumes once the sender is idle.
@@ -684,7 +703,7 @@ namespace MelmeTec.Profiles.BikePower
             // shown on the battery page is scaled to 2 s or 16 s units, so rounding does not build
             // up over repeated updates.
             cumulativeOperatingTime += results.ElapsedTime;
-            if(BatteryStatus.CumulativeOperatingTimeResolution == CumulativeOperatingTimeResolution.TwoSecond)
+            if(BatteryStatus.CumulativeOperatingTimeResolution == Common.Common.Resolution.TwoSeconds)
             {
                 // For example, 10,000 ms in two-second resolution gives 5. The (UInt32) cast
                 // truncates toward zero.
@@ -714,16 +733,19 @@ namespace MelmeTec.Profiles.BikePower
             StandardCrankTorque.InstantaneousCadence = Cadence;
             StandardCrankTorque.CrankTicks += crankRevEventCount;
             StandardCrankTorque.AccumulatedTorque += (UInt16)(crankRevEventCount * CrankTorque * 32.0);
-            // Divides by crankRevEventCount. If the interval is short enough that this count
-            // truncates to zero, the integer division throws DivideByZeroException.
-            StandardCrankTorque.AccumulatedCrankPeriod += (UInt16)(transmittedElapsedTime / crankRevEventCount);
+            // Divides by crankRevEventCount, so an interval short enough for this count to
+            // truncate to zero adds no crank period.
+            if (crankRevEventCount != 0)
+            {
+                StandardCrankTorque.AccumulatedCrankPeriod += (UInt16)(transmittedElapsedTime / crankRevEventCount);
+            }
             //  Set TransmittedVelocity Profile Variables
             if (transmittedElapsedTime != 0)
             {
                 TransmittedCadence = (60.0 * results.ElapsedEvents * 2048.0)/transmittedElapsedTime;
             }
             cumulativeOperatingTime += results.ElapsedTime;
-            if(BatteryStatus.CumulativeOperatingTimeResolution == CumulativeOperatingTimeResolution.TwoSecond)
+            if(BatteryStatus.CumulativeOperatingTimeResolution == Common.Common.Resolution.TwoSeconds)
             {
                 BatteryStatus.CumulativeOperatingTime = (UInt32)(cumulativeOperatingTime / 2000.0);
             }
@@ -748,7 +770,7 @@ namespace MelmeTec.Profiles.BikePower
             {
                 case "CumulativeOperatingTime":
                 case "CumulativeOperatingTimeResolution":
-                    if(BatteryStatus.CumulativeOperatingTimeResolution == CumulativeOperatingTimeResolution.TwoSecond)
+                    if(BatteryStatus.CumulativeOperatingTimeResolution == Common.Common.Resolution.TwoSeconds)
                     {
                         // This is the reverse of the scaling in UpdateEventBasedDataContent. An
                         // edit made in the property grid reseeds the millisecond total, and
@@ -772,8 +794,8 @@ namespace MelmeTec.Profiles.BikePower
                 // The case labels are compared against the PropertyName strings raised by
                 // AutoZeroSupportPage. If a property name on that page changes, this mapping stops
                 // updating without any error.
-                case "AutoZeroEnable":
-                case "AutoZeroOnOffStatus":
+                case "AutoZeroEnabled":
+                case "AutoZeroOn":
                     if(AutoZeroSupport.AutoZeroEnabled == false)
                     {
                         AutoResponseParameters.AutoZeroStatus = BikePower.AutoZeroStatus.NotSupported;

@@ -105,7 +105,7 @@ namespace MelmeTec.Profiles.BikePower
 
         double crankTorque;
         ushort torqueTicksStamp;
-        ushort slope;
+        double slope;
         /// <summary>
         /// The serial number can only be changed by a received serial-number request, because the
         /// property setter is private.
@@ -319,7 +319,7 @@ namespace MelmeTec.Profiles.BikePower
         /// </summary>
         [Category("Calibration")]
         [DisplayName("Saved Slope (Nm/Hz)")]
-        public ushort Slope
+        public double Slope
         {
             get
             {
@@ -327,9 +327,9 @@ namespace MelmeTec.Profiles.BikePower
             }
             set
             {
-                // Slope is accepted only in whole units from 10 to 204; because the value is an
-                // integer, the 204.7 bound stops at 204. Anything outside that range throws,
-                // including a received request that scales to a value outside it.
+                // Slope is accepted from 10 to 204.7 Nm/Hz, the page's 0.1 Nm/Hz units divided by
+                // 10. Anything outside that range throws, including a received request that scales
+                // to a value outside it.
                 if ((value >= 10) && (value <= 204.7))
                 {
                     Set(ref slope, value, "Slope");
@@ -494,17 +494,17 @@ namespace MelmeTec.Profiles.BikePower
         /// <param name="calRequest">CTF Calibration Page (Slope)</param>
         internal void HandlePage(CtfCalibrationSlopeRequestPage calRequest)
         {
-            // The received value is in units of 0.1 Nm/Hz but is divided by 10, which truncates
-            // any fraction. For example, 205 becomes 20. Values that come out below 10 or above
-            // 204 throw in the setter; the exception is logged, and no acknowledgement is sent.
-            Slope = (ushort)(calRequest.Slope / 10); //Scale to 0.1 Nm/Hz
+            // The received value is in units of 0.1 Nm/Hz and is divided by 10, keeping the tenths.
+            // For example, 205 becomes 20.5. Values that come out below 10 or above 204.7 throw in
+            // the setter; the exception is logged, and no acknowledgement is sent.
+            Slope = calRequest.Slope / 10.0; //Scale to 0.1 Nm/Hz
             LogEvent(string.Format("CTF Calibration Slope Request Received\n Slope: {0} Nm/Hz saved to flash.", Slope));
             CtfCalibrationSlopeRequestPageReceived(calRequest);
             CtfCalibrationSlopeRequest = calRequest;
             if (AutoCalibrationResponseEnabled)
             {
                 CtfCalibrationAcknowledgementResponsePage request = new CtfCalibrationAcknowledgementResponsePage();
-                request.CtfAckedMessage = CtfAckID.Slope;
+                request.CtfAckedMessage = BikePower.CtfAckID.Slope;
                 SendGeneralCalibrationResponse(request);
             }
         }
@@ -525,7 +525,7 @@ namespace MelmeTec.Profiles.BikePower
             if (AutoCalibrationResponseEnabled)
             {
                 CtfCalibrationAcknowledgementResponsePage request = new CtfCalibrationAcknowledgementResponsePage();
-                request.CtfAckedMessage = CtfAckID.SerialNumber;
+                request.CtfAckedMessage = BikePower.CtfAckID.SerialNumber;
                 SendGeneralCalibrationResponse(request);
             }
         }
@@ -603,7 +603,7 @@ namespace MelmeTec.Profiles.BikePower
             CrankTorqueFrequencyMain.TimeStamp += timeStamp;
             // The page carries slope in units of 0.1 Nm/Hz, so 20 is sent as 200. This matches the
             // division by 10 when a slope request is received.
-            CrankTorqueFrequencyMain.Slope = (ushort)(Slope * 10);
+            CrankTorqueFrequencyMain.Slope = (ushort)Math.Round(Slope * 10);
             CrankTorqueFrequencyMain.TorqueTicksStamp = TorqueTicksStamp;
         }
         #endregion

@@ -662,6 +662,8 @@ namespace MelmeTec.Profiles.BikePower
         {
             try
             {
+                // The sender gets every raw packet first, so it can pace its pending sends.
+                this.pageSender.HandleReceive(rxBuffer);
                 // The page is held as dynamic so the HandlePage call below binds at run time to
                 // the overload for its actual type. If no overload fits, the binder throws, the
                 // catch below logs it, and DataPageReceived is not raised for that page.
@@ -749,12 +751,14 @@ namespace MelmeTec.Profiles.BikePower
         {
             LogEvent("Received Temperature Sub Page  (SubField Data Common Page)");
             LogEvent(string.Format("Temperature : {0} degrees Celsius", receivedSubPage.Temperature));
+            this.TemperatureSubPageReceived(receivedSubPage, this.key);
         }
 
         private void HandleSubPage(BarometricPressureSubPage receivedSubPage)
         {
             LogEvent("Received Barometric Pressure Sub Page (SubField Data Common Page)");
             LogEvent(string.Format("Barometric Pressure: {0} kPA", receivedSubPage.BarometricPressure));
+            this.BarometricPressureSubPageReceived(receivedSubPage, this.key);
         }
 
         private void HandlePage(StandardPowerOnlyPage receivedPage)

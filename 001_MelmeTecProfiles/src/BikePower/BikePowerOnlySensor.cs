@@ -191,9 +191,7 @@ namespace MelmeTec.Profiles.BikePower
             }
             set
             {
-                // The change notification uses the name "AutoZeroSupportEnabled", which differs
-                // from this property's name.
-                this.Set(ref this.autoZeroSupportPageEnabled, value, "AutoZeroSupportEnabled");
+                this.Set(ref this.autoZeroSupportPageEnabled, value, "AutoZeroSupportPageEnabled");
                 if (this.AutoZeroSupportPageEnabled)
                 {
                     this.txScheduler.AddSupplementaryPage(this.AutoZeroSupport, BikePower.AutoZeroPageInterval);
@@ -619,6 +617,11 @@ namespace MelmeTec.Profiles.BikePower
             this.StandardCalibrationPageReceived(calPage);
         }
 
+        private void HandlePage(GetSetParametersPage receivedPage)
+        {
+            this.LogEvent(string.Format("Received General Get/Set Parameters page with unsupported subpage {0}", receivedPage.SubpageNumber));
+        }
+
         private void HandlePage(GetSetCrankParametersPage setPage)
         {
             this.CrankParameters.CrankLengthValue = setPage.CrankLengthValue;
@@ -628,22 +631,21 @@ namespace MelmeTec.Profiles.BikePower
             string clVal = setPage.CrankLengthValue * 0.5 + 110 + " mm";
             if (setPage.CrankLengthValue == BikePower.InvalidCrankLength)
             {
-                this.CrankParameters.Status.CrankLengthStatus = BikePower.CrankLengthStatus.Invalid;
+                setPage.Status.CrankLengthStatus = BikePower.CrankLengthStatus.Invalid;
                 clVal = "Invalid";
             }
             else if (setPage.CrankLengthValue == BikePower.AutoCrank)
             {
-                CrankParameters.Status.CrankLengthStatus = BikePower.CrankLengthStatus.Auto;
+                setPage.Status.CrankLengthStatus = BikePower.CrankLengthStatus.Auto;
                 clVal = "Auto Crank";
             }
             else
             {
-                this.CrankParameters.Status.CrankLengthStatus = BikePower.CrankLengthStatus.Manual;
+                setPage.Status.CrankLengthStatus = BikePower.CrankLengthStatus.Manual;
             }
             this.LogEvent(string.Format("Set Crank Parameters received.\n   Full Crank Length = {0}", clVal));
-            // The incoming page replaces the stored CrankParameters object, so the status set on
-            // the old object just above is not carried over. Whatever status the received page
-            // holds is what later requests return.
+            // The incoming page, with the status written on it above, replaces the stored
+            // CrankParameters object, so later requests return that status.
             this.CrankParameters = setPage;
             this.GetSetCrankParametersDataPageReceived(setPage);
         }
@@ -755,8 +757,8 @@ namespace MelmeTec.Profiles.BikePower
             {
                 // These property names must match the notifications raised by AutoZeroSupportPage,
                 // not the C# property names used here, or the response status will never update.
-                case "AutoZeroEnable":
-                case "AutoZeroOnOffStatus":
+                case "AutoZeroEnabled":
+                case "AutoZeroOn":
                     if (!this.AutoZeroSupport.AutoZeroEnabled)
                     {
                         // This keeps the auto-zero status reported in calibration responses

@@ -5,8 +5,7 @@ using MelmeTec.Types;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Profiles.Common;
 using ANT_Managed_Library;
-using MelmeTec.Profiles.BikePower.Utilities;
-using MelmeTec.Misc;
+using static MelmeTec.Profiles.BikePower.BikePower;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 
 namespace MelmeTec.Profiles.BikePower
@@ -198,7 +197,7 @@ namespace MelmeTec.Profiles.BikePower
             get { return autoZeroSupportPageEnabled; }
             set {
                 // An explicit property name is passed here instead of the caller's name.
-                Set(ref autoZeroSupportPageEnabled, value, "AutoZeroSupportEnabled");
+                Set(ref autoZeroSupportPageEnabled, value, "AutoZeroSupportPageEnabled");
                 if (AutoZeroSupportPageEnabled) txScheduler.AddSupplementaryPage(AutoZeroSupport, BikePower.AutoZeroPageInterval);
                 else txScheduler.RemoveSupplementaryPage(AutoZeroSupport);
             }
@@ -578,6 +577,11 @@ namespace MelmeTec.Profiles.BikePower
             onStandardCalibrationPage(calPage);
         }
 
+        internal void HandlePage(GetSetParametersPage receivedPage)
+        {
+            LogEvent(string.Format("Received General Get/Set Parameters page with unsupported subpage {0}", receivedPage.SubpageNumber));
+        }
+
         #endregion
 
         #endregion
@@ -671,7 +675,7 @@ namespace MelmeTec.Profiles.BikePower
             // This millisecond total is the source of truth for operating time. The battery page
             // value is derived from it in 2 s or 16 s steps, and the cast truncates partial steps.
             cumulativeOperatingTime += results.ElapsedTime;
-            if (BatteryStatus.CumulativeOperatingTimeResolution == CumulativeOperatingTimeResolution.ResolutionP2s)
+            if (BatteryStatus.CumulativeOperatingTimeResolution == Common.Common.Resolution.TwoSeconds)
             {
                 BatteryStatus.CumulativeOperatingTime = (uint)(cumulativeOperatingTime / 2000.0);
             }
@@ -697,7 +701,7 @@ namespace MelmeTec.Profiles.BikePower
                 case "CumulativeOperatingTime":
                 case "CumulativeOperatingTimeResolution":
                     {
-                        if (BatteryStatus.CumulativeOperatingTimeResolution == CumulativeOperatingTimeResolution.ResolutionP2s)
+                        if (BatteryStatus.CumulativeOperatingTimeResolution == Common.Common.Resolution.TwoSeconds)
                         {
                             // Converts the page value back to milliseconds using the active
                             // resolution: 2 s steps, or 16 s steps otherwise.
@@ -721,8 +725,8 @@ namespace MelmeTec.Profiles.BikePower
 
                 // These strings must match the property names raised by AutoZeroSupportPage. If
                 // they do not, this handler never updates the calibration response status.
-                case "AutoZeroEnable":
-                case "AutoZeroOnOffStatus":
+                case "AutoZeroEnabled":
+                case "AutoZeroOn":
 
                     if (AutoZeroSupport.AutoZeroEnabled == false)
                     {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Types;
+using static MelmeTec.Profiles.BikePower.BikePower;
 
 namespace MelmeTec.Profiles.BikePower
 {

@@ -5,7 +5,6 @@ namespace MelmeTec.Profiles.BikePower
     using MelmeTec.Profiles.Components;
     using MelmeTec.Types;
     using MelmeTec.Utils;
-    using DeviceID = MelmeTec.Types.DeviceID;
 
     //// ------------------------------------------------------------
     //// Standard Power Only Page

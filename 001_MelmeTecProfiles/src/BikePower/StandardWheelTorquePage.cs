@@ -5,8 +5,6 @@ namespace MelmeTec.Profiles.BikePower
     using MelmeTec.Types;
     using MelmeTec.Utils;
 
-    using DeviceID = MelmeTec.Types.DeviceID;
-
     //// ------------------------------------------------------------
     //// StandardWheelTorquePage Page
     //// ------------------------------------------------------------

@@ -6,8 +6,6 @@ namespace MelmeTec.Profiles.BikePower
 
     using MelmeTec.Utils;
 
-    using DeviceID = MelmeTec.Types.DeviceID;
-
     //// ------------------------------------------------------------
     //// Torque Effectiveness And Pedal Smoothness Page
     //// ------------------------------------------------------------

@@ -5,7 +5,7 @@ using System;
 using ANT_Managed_Library;
 using System.Collections.Generic;
 using MelmeTec.Utils;
-using ANT_Managed_Library.ANT_ReferenceLibrary;
+using static ANT_Managed_Library.ANT_ReferenceLibrary;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 
 namespace MelmeTec.Profiles.BikeSpeed

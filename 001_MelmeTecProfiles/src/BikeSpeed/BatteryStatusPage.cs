@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.BikeSpeed.BikeSpeed;
 
 namespace MelmeTec.Profiles.BikeSpeed
 {

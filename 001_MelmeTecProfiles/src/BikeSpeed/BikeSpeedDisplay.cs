@@ -9,6 +9,7 @@ namespace MelmeTec.Profiles.BikeSpeed
 	using Types;
 	using Utils;
 	using ANT_Managed_Library;
+	using static MelmeTec.Profiles.BikeSpeed.BikeSpeed;
 
 	/// <summary>
 	/// A Bike Speed and/or Cadence Display or Controller
@@ -357,6 +358,7 @@ namespace MelmeTec.Profiles.BikeSpeed
 		{
 			// Calculations are cleared before opening, so totals and pages from a previous session
 			// never mix with the new sensor's data.
+			pageSender.CancelPendingSends();
 			ResetCalculations();
 			slaveChannel.Open();
 		}
@@ -444,6 +446,8 @@ namespace MelmeTec.Profiles.BikeSpeed
 		{
 			try
 			{
+				// The sender gets every raw packet first, so it can pace its pending sends.
+				pageSender.HandleReceive(rxBuffer);
 				// The key counts received pages and tags every event raised for this packet, so
 				// listeners can match the typed event to the generic DataPageReceived one.
 				dynamic parsedPage = pageParser.Parse(rxBuffer);

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.BikeSpeed.BikeSpeed;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 
 namespace MelmeTec.Profiles.BikeSpeed

@@ -247,7 +247,7 @@ namespace MelmeTec.Profiles.BikeSpeedCadence
 		/// </summary>
 		void ResetCalculations()
 		{
-			// Nothing shown changes key after this, so every event carries zero.
+			// The key restarts at zero and goes up by one for each received page.
 			this.key = 0;
 			this.wheelEventTimeAccumulator.Reset();
 			this.wheelEventCountAccumulator.Reset();
@@ -285,6 +285,9 @@ namespace MelmeTec.Profiles.BikeSpeedCadence
 				// listeners is never changed by later messages.
 				var dataPage = new DefaultDataPage();
 				dataPage.Decode( rxBuffer );
+				// The key goes up before the events are raised, so every event for one packet
+				// carries the same key.
+				this.key++;
 				this.DefaultData = dataPage;
 				// Speed and cadence must run before DataPageReceived so listeners see the totals
 				// from this page.

@@ -3,7 +3,7 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
 using MelmeTec.Types;
 
-namespace MelmeTec.Profiles.Common
+namespace MelmeTec.Profiles.Components
 {
   /// <summary>
   /// The base profile class

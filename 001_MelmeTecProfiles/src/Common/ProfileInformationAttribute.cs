@@ -1,6 +1,6 @@
 using System;
 
-namespace MelmeTec.Profiles.Common
+namespace MelmeTec.Profiles.Components
 {
   /// <summary>
   /// Marks profile classes with display metadata, and only classes can carry it.

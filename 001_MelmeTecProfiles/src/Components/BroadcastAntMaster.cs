@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ANT_Managed_Library;
-using ANT_Managed_Library.ANT_ReferenceLibrary;
+using static ANT_Managed_Library.ANT_ReferenceLibrary;
 using MelmeTec.Types;
 using Action = System.Action;
 

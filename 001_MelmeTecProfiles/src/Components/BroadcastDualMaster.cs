@@ -5,7 +5,7 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Types;
 using MelmeTec.Utils;
 using ANT_Managed_Library;
-using ANT_Managed_Library.ANT_ReferenceLibrary;
+using static ANT_Managed_Library.ANT_ReferenceLibrary;
 
 namespace MelmeTec.Profiles.Components
 {

@@ -22,7 +22,7 @@ namespace MelmeTec.Profiles.Components
         /// <summary>
         /// Time in milliseconds of the last whole event; advances only in whole intervals.
         /// </summary>
-        private long lastEventTime;
+        private double lastEventTime;
         private long currentTime;
 
         internal EventSimulatorEngine()
@@ -57,7 +57,7 @@ namespace MelmeTec.Profiles.Components
 
             // Advancing by whole event time keeps remainders for later calls; e.g. 500 of 620 ms,
             // leaving latency 120.
-            lastEventTime += (ushort)results.ElapsedTime;
+            lastEventTime += results.ElapsedTime;
             results.EventLatency = currentTime - lastEventTime;
 
             return results;

@@ -367,7 +367,12 @@ namespace MelmeTec.Profiles.Components
                 return;
             }
 
+            // Every registered peripheral is reported as disconnected, and registration opens
+            // again for the next TurnOn.
+            foreach (var kvp in sharedRegistry)
+                DisconnectedPeripheral(kvp.Key, kvp.Value);
             sharedRegistry.Clear();
+            AddressAvailable.Flags.AddressesAvailable = true;
 
             state = HubState.Off;
 
@@ -398,8 +403,8 @@ namespace MelmeTec.Profiles.Components
                     }
                     else
                     {
-                        // Once the highest address is 253, registration stays off, because nothing
-                        // shown here sets the flag back to true.
+                        // Once the highest address is 253, registration stays off until
+                        // SwitchToOff empties the registry.
                         AddressAvailable.Flags.AddressesAvailable = false;
                     }
                 }

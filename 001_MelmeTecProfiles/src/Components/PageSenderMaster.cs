@@ -113,7 +113,7 @@ namespace MelmeTec.Profiles.Components
     /// <param name="numberTx">Number of times to send the message if sending broadcast</param>
     /// <param name="untilAcked">Should send until client is acknowledged by the client? Will ignore the numberTx parameter.</param>
     /// <param name="jumpQueue">Skip other messages and immediately send this message?</param>
-    internal void SendPage(DataPage page, bool ack, byte numberTx, bool untilAcked, bool jumpQueue)
+    internal void SendPage(DataPage page, bool ack = true, byte numberTx = 1, bool untilAcked = false, bool jumpQueue = false)
     {
       var request = new SendRequest(page, ack, numberTx, untilAcked);
 

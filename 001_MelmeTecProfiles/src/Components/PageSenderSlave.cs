@@ -99,7 +99,7 @@ namespace MelmeTec.Profiles.Components
         /// <param name="untilAcked">Will send until acked, or to the limit of the number specified during initialization.</param>
         /// <param name="jumpQueue">If true, and an existing transfer is in progress, will truncate the transfer and send this page instead.</param>
         /// <param name="onComplete">A callback invoked when this request has been decommissioned. Parameter is true if an acknowledged page was successfully sent.</param>
-        internal void SendPage(DataPage page, bool ack, byte numberTx, bool untilAcked, bool jumpQueue, Action<bool> onComplete = null)
+        internal void SendPage(DataPage page, bool ack = true, byte numberTx = 1, bool untilAcked = false, bool jumpQueue = false, Action<bool> onComplete = null)
         {
             lock (StateLock)
             {

@@ -182,11 +182,13 @@ namespace MelmeTec.Profiles.Components
             if (state == PeripheralState.AddressSet) AddressLost();
 
             backOff = 0;
-            sharedChannel.Close();
 
             timeoutTimer.Stop();
             SharedAddress = AcquiringSharedAddress;
             state = PeripheralState.Off;
+            // Closed only once Off, so the channel's Closed report finds the peripheral off
+            // already.
+            sharedChannel.Close();
 
             LogEvent("Device Off");
         }

@@ -1,6 +1,6 @@
 using System;
 using MelmeTec.Types;
-using ANT_Managed_Library.ANT_ReferenceLibrary;
+using static ANT_Managed_Library.ANT_ReferenceLibrary;
 
 namespace MelmeTec.Profiles.Components
 {

@@ -7,6 +7,7 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Profiles.Common;
 
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.Controls.Controls;
 
 namespace MelmeTec.Profiles.Controls
 {
@@ -55,7 +56,7 @@ namespace MelmeTec.Profiles.Controls
             set { Set(ref backOffRange, value); }
         }
         
-        private byte dataTimeout = RemoteControlProfile.InfiniteDataTimeout; //Default to an Infinite length
+        private byte dataTimeout = Controls.InfiniteDataTimeout; //Default to an Infinite length
 
         /// <summary>
         /// Duration that an unattended peripheral device can pair and wait for the hub to be ready to receive new page checkins. The hub should delete the pending peripheral data once the data timeout expires. A specified peripheral device can send an "Addresses Request"an unlimited number of times as long as the request is sent nine minutes before the timeout occurs
@@ -124,8 +125,7 @@ namespace MelmeTec.Profiles.Controls
         {
             /* Loaded Page Content */
             SharedAddress = rxBuffer[0];
-            // Decode skips the channel period in byte 3, so ChannelPeriod keeps its current value
-            // after a decode.
+            ChannelPeriod = (HubChannelPeriod)BitManipulation.GetHighNibble(rxBuffer[3]); //Current channel update rate
             Capabilities.AudioControlSupported = BitManipulation.GetBoolean(rxBuffer[4], 0); //Command capabilities of the device
             Capabilities.VideoControlSupported = BitManipulation.GetBoolean(rxBuffer[4], 5); //Command capabilities of the device
             BackOffRange = rxBuffer[5];

@@ -1,10 +1,10 @@
 using MelmeTec.Profiles.Common;
-using MelmeTec.Profiles.Common.RequestPage.Helper;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Types;
 using System;
 using System.ComponentModel;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
+using static MelmeTec.Profiles.Controls.Controls;
 
 namespace MelmeTec.Profiles.Controls
 {
@@ -83,7 +83,7 @@ namespace MelmeTec.Profiles.Controls
                 LogEvent("Command intended for a video device. Ignoring command.");
                 return;
             }
-            LogEvent(string.Format("Video command received:\n" +
+            LogEvent(string.Format("Audio command received:\n" +
                 "   Serial Number: {0}\t   Sequence Number: {1}\n" +
                 "   Command Data: {2}\t   Command Number: {3}",
                 command.SlaveSerialNumber,

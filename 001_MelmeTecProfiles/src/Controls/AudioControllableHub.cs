@@ -4,6 +4,7 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Types;
 using System;
 using PropertyGrid = Xceed.Wpf.Toolkit.PropertyGrid;
+using static MelmeTec.Profiles.Controls.Controls;
 
 namespace MelmeTec.Profiles.Controls
 {

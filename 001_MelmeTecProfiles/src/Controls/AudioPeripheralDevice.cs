@@ -7,6 +7,7 @@ using MelmeTec.Profiles.Controls;
 using MelmeTec.Types;
 using MelmeTec.Utils;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
+using static MelmeTec.Profiles.Controls.Controls;
 namespace MelmeTec.Profiles.Controls
 {
     /// <summary>
@@ -87,9 +88,10 @@ namespace MelmeTec.Profiles.Controls
                 // The registration must come before the duplicate check, which looks up the same
                 // slave and group 0 entry.
                 RegisteredSlaves.AddOrUpdateSlave(1, 0, false); //use '0' if no assigned group
-                // A repeated sequence number and synchronization pair is treated as a
-                // retransmission, so the command is logged and dropped instead of raised twice.
-                if (RegisteredSlaves.IsDuplicate(1, 0, command.SequenceNumber, command.Synchronization))
+                // A repeated sequence number is treated as a retransmission, including the
+                // countdown copies of a synchronized command, so the command is logged and dropped
+                // instead of raised twice.
+                if (RegisteredSlaves.IsDuplicate(1, 0, command.SequenceNumber))
                     throw new FormatException("Duplicate sequence number. Ignoring command");
 
                 var enumString = "";

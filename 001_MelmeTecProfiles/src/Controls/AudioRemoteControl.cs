@@ -6,6 +6,7 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Types;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 using MelmeTec.Profiles.Controls;
+using static MelmeTec.Profiles.Controls.Controls;
 
 namespace MelmeTec.Profiles.Controls
 {

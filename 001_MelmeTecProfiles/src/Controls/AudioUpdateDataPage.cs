@@ -1,9 +1,9 @@
 using System.ComponentModel;
 using System.Linq;
 using MelmeTec.Profiles.Components;
-using MelmeTec.Profiles.Components.Interfaces;
 using MelmeTec.Types;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.Controls.Controls;
 namespace MelmeTec.Profiles.Controls
 {
     /// <summary>
@@ -190,8 +190,10 @@ namespace MelmeTec.Profiles.Controls
             ShuffleState = (AudioShuffleState)BitManipulation.GetBits(rxBuffer[7], 0, 1);
             RepeatState = (AudioRepeatState)BitManipulation.GetBits(rxBuffer[7], 2, 3);
             // The enum casts are not range-checked, so an undefined value decodes as a bare
-            // number.
-            DeviceState = (AudioDeviceState)BitManipulation.GetBits(rxBuffer[7], 4, 7);
+            // number. Unknown (0xFF) travels as 0xF in this 4-bit field and decodes back to
+            // Unknown.
+            var deviceState = BitManipulation.GetBits(rxBuffer[7], 4, 7);
+            DeviceState = deviceState == 0x0F ? AudioDeviceState.Unknown : (AudioDeviceState)deviceState;
         }
         #endregion Encode and Decode
     }

@@ -6,7 +6,7 @@ namespace MelmeTec.Profiles.Controls
     using System.Linq;
 
     using MelmeTec.Profiles.Common;
-    using MelmeTec.Profiles.Common.Common;
+    using static MelmeTec.Profiles.Common.Common;
     using MelmeTec.Profiles.Components;
     using MelmeTec.Types;
     using MelmeTec.Utils;
@@ -484,7 +484,7 @@ namespace MelmeTec.Profiles.Controls
                 return;
             }
 
-            if (page.TimeQualifier == TimeCommandPage.EnumTimeQualifier.UTCTime)
+            if (page.TimeQualifier == Controls.TimeQualifier.SetUtcTime)
             {
                 // A new UTC time does not recompute localTimeOffset. The previous offset is kept
                 // until the next local-time command arrives.
@@ -580,7 +580,7 @@ namespace MelmeTec.Profiles.Controls
             try
             {
                 // Update operation time data
-                if (this.BatteryStatus.CumulativeOperatingTimeResolution == CumulativeOperatingTimeResolutionType.TwoSecond)
+                if (this.BatteryStatus.CumulativeOperatingTimeResolution == Resolution.TwoSeconds)
                 {
                     // Operating time is the stopwatch time since the last reset plus the offset,
                     // expressed in 2-second ticks. For example, an offset of 100 s plus 5.9 s
@@ -716,7 +716,7 @@ namespace MelmeTec.Profiles.Controls
                 // If this is a set, stop the stopwatch that tracks seconds-from-boot, reset it, and reset the offset accordingly.
                 this.operatingTime.Reset();
 
-                if (this.BatteryStatus.CumulativeOperatingTimeResolution == CumulativeOperatingTimeResolutionType.TwoSecond)
+                if (this.BatteryStatus.CumulativeOperatingTimeResolution == Resolution.TwoSeconds)
                 {
                     // The tick count is converted back to seconds with the same factor used when
                     // encoding, so the round trip is exact. For example, 52 ticks gives an offset

@@ -275,6 +275,7 @@ namespace MelmeTec.Profiles.Controls
             DeviceAvailability.DeviceCapabilities.HubFunctionalitySupported = true;
             DeviceAvailability.DeviceCapabilities.BurstCommandId3Supported = true;
 
+            DataPageParser.AddPage(new GenericCommandPage());
             DataPageParser.AddPage(new CommandBurstPage());
             // The numbers are the index values that select each burst page variant within the
             // command burst page.
@@ -719,7 +720,7 @@ namespace MelmeTec.Profiles.Controls
                 }
                 else
                 {
-                    LogEvent("Burst command ID 0x02 not supported.");
+                    LogEvent("Burst command ID 0x03 not supported.");
                 }
             }
             catch (System.UnauthorizedAccessException ex)

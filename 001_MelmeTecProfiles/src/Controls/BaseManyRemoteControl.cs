@@ -1,9 +1,7 @@
 using MelmeTec.Profiles.Common;
-using MelmeTec.Profiles.Common.RequestPage.Helper;
 using MelmeTec.Types;
 using System;
 using System.ComponentModel;
-using MelmeTec.Types.Background;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 
 namespace MelmeTec.Profiles.Controls

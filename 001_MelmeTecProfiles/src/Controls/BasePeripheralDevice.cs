@@ -473,10 +473,10 @@ namespace MelmeTec.Profiles.Controls
                     RegisteredSlaves.AddOrUpdateSlave(1, 0);
                     // A repeated sequence number is turned into a FormatException. The catch below
                     // logs it and drops it, so a repeat never reaches GenericCommandReceived.
-                    if (RegisteredSlaves.IsDuplicate(1, 0, command.SequenceNumber, command.Synchronization))
+                    if (RegisteredSlaves.IsDuplicate(1, 0, command.SequenceNumber))
                         throw new FormatException("Duplicate sequence number. Ignoring command");
 
-                    if (command.CommandNumber != (ushort)Controls.GenericCommand.NullCommand)
+                    if (command.CommandNumber != (ushort)Controls.GenericCommand.NoCommand)
                     {
                         var commandNumberStatus = "";
                         // Values of 0x8000 and up are treated as custom commands. Values below
@@ -541,7 +541,7 @@ namespace MelmeTec.Profiles.Controls
         void ChannelStatusChanged(ChannelStatus status)
         {
             // An unassigned channel stops the peripheral state machine.
-            if (status == ChannelStatus.Unassigned)
+            if (status == ChannelStatus.Closed)
             {
                 peripheral.TurnOff();
             }

@@ -868,7 +868,7 @@ namespace MelmeTec.Profiles.Controls
                         }
                     }
                 }
-                if (BatteryStatus.CumulativeOperatingTimeResolution == CumulativeOperatingTimeResolution.TwoSecond)
+                if (BatteryStatus.CumulativeOperatingTimeResolution == Common.Common.Resolution.TwoSeconds)
                 {
                     // Operating time is the stopwatch plus the offset restored from BatteryStatus,
                     // expressed in 2-second units. For example, 90 s of stopwatch time plus a 10 s
@@ -1019,7 +1019,7 @@ namespace MelmeTec.Profiles.Controls
             // the channel is open, HandleReceive writes CumulativeOperatingTime on every received
             // packet, and that write raises this same event. Without this guard, every such write
             // would reset the stopwatch and freeze the counter.
-            if (slaveChannel.ChannelState != ChannelState.Closed)
+            if (slaveChannel.ChannelState != ChannelStatus.Closed)
             {
                 return;
             }
@@ -1032,7 +1032,7 @@ namespace MelmeTec.Profiles.Controls
                 // reset, time counted before the change would be added on top of the newly entered
                 // value.
                 operatingTime.Reset();
-                if (BatteryStatus.CumulativeOperatingTimeResolution == CumulativeOperatingTimeResolution.TwoSecond)
+                if (BatteryStatus.CumulativeOperatingTimeResolution == Common.Common.Resolution.TwoSeconds)
                 {
                     // Converts the entered count back to seconds at the current resolution. For
                     // example, 50 two-second units give a 100 s offset. It is the inverse of the

@@ -4,6 +4,7 @@ using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Profiles.Common;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.Controls.Controls;
 
 namespace MelmeTec.Profiles.Controls
 {
@@ -100,9 +101,8 @@ namespace MelmeTec.Profiles.Controls
             txBuffer[1] = DataPageNumber;
             txBuffer[2] = ReservedZeroes;
             BitManipulation.SetBit(ref txBuffer[2], 0, PeripheralDeviceCapabilities.AudioControlSupported); //Command capabilities of the device
-            // The video flag is at bit 2 here, but the peripheral information page uses bit 5 for
-            // it. Keep Encode and Decode matched within this page.
-            BitManipulation.SetBit(ref txBuffer[2], 2, PeripheralDeviceCapabilities.VideoControlSupported); //Command capabilities of the device
+            // Keep Encode and Decode matched within this page.
+            BitManipulation.SetBit(ref txBuffer[2], 5, PeripheralDeviceCapabilities.VideoControlSupported); //Command capabilities of the device
             BitManipulation.SetBit(ref txBuffer[2], 7, PeripheralDeviceCapabilities.GroupsSupported); //Command capabilities of the device
             // Only the low 8 bits of the serial number are sent back, to match the request.
             txBuffer[3] = SerialNumberLsb;
@@ -122,8 +122,8 @@ namespace MelmeTec.Profiles.Controls
             /* Loaded Page Content */
             SharedAddress = rxBuffer[0];
             PeripheralDeviceCapabilities.AudioControlSupported = BitManipulation.GetBoolean(rxBuffer[2], 0); //Command capabilities of the device
-            // Uses the same bit positions as Encode: 0, 2 and 7.
-            PeripheralDeviceCapabilities.VideoControlSupported = BitManipulation.GetBoolean(rxBuffer[2], 2); //Command capabilities of the device
+            // Uses the same bit positions as Encode: 0, 5 and 7.
+            PeripheralDeviceCapabilities.VideoControlSupported = BitManipulation.GetBoolean(rxBuffer[2], 5); //Command capabilities of the device
             PeripheralDeviceCapabilities.GroupsSupported = BitManipulation.GetBoolean(rxBuffer[2], 7); //Command capabilities of the device
             SerialNumberLsb = rxBuffer[3];
             ModelNumber = BitManipulation.GetUshort(rxBuffer[4], rxBuffer[5]);

@@ -1,8 +1,8 @@
 using System.ComponentModel;
 using MelmeTec.Profiles.Components;
-using MelmeTec.Profiles.Components.Interfaces;
 using MelmeTec.Types;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.Controls.Controls;
 namespace MelmeTec.Profiles.Controls
 {
     /// <summary>

@@ -10,6 +10,7 @@ using MelmeTec.Utils;
 
 using CommandStatus = MelmeTec.Profiles.Common.Common.CommandStatus;
 using MelmeTec.Types;
+using static MelmeTec.Profiles.Controls.Controls;
 
 namespace MelmeTec.Profiles.Controls
 {

@@ -1,10 +1,9 @@
 using System;
 using System.ComponentModel;
 using MelmeTec.Profiles.Common;
-using MelmeTec.Profiles.Common.RequestPage.Helper;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Types;
-using MelmeTec.Types.Background;
+using static MelmeTec.Profiles.Controls.Controls;
 
 namespace MelmeTec.Profiles.Controls
 {

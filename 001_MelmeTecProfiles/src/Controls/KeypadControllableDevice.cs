@@ -8,7 +8,7 @@ using MelmeTec.Profiles.Components;
 using System.ComponentModel;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 using MelmeTec.Profiles.Controls;
-using MelmeTec.Profiles.Common.Common;
+using static MelmeTec.Profiles.Common.Common;
 
 namespace MelmeTec.Profiles.Controls
 {

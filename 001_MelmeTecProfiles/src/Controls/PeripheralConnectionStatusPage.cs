@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.Controls.Controls;
 
 namespace MelmeTec.Profiles.Controls
 {
@@ -67,10 +68,10 @@ namespace MelmeTec.Profiles.Controls
 			BitManipulation.SetBit(ref txBuffer[6], 6, AssignedGroups.Group14);
 			BitManipulation.SetBit(ref txBuffer[6], 7, AssignedGroups.Group15);
 			txBuffer[7] = ReservedZeroes;
-			// Bits 1 and 3 to 6 of byte 7 stay reserved zeroes; only audio (bit 0), video (bit 2)
+			// Bits 1 to 4 and 6 of byte 7 stay reserved zeroes; only audio (bit 0), video (bit 5)
 			// and groups (bit 7) are carried.
 			BitManipulation.SetBit(ref txBuffer[7], 0, Capabilities.AudioControlSupported);
-			BitManipulation.SetBit(ref txBuffer[7], 2, Capabilities.VideoControlSupported);
+			BitManipulation.SetBit(ref txBuffer[7], 5, Capabilities.VideoControlSupported);
 			BitManipulation.SetBit(ref txBuffer[7], 7, Capabilities.GroupsSupported);
 		}
 
@@ -100,7 +101,7 @@ namespace MelmeTec.Profiles.Controls
 			AssignedGroups.Group14 = BitManipulation.GetBoolean(rxBuffer[6], 6);
 			AssignedGroups.Group15 = BitManipulation.GetBoolean(rxBuffer[6], 7);
 			Capabilities.AudioControlSupported = BitManipulation.GetBoolean(rxBuffer[7], 0);
-			Capabilities.VideoControlSupported = BitManipulation.GetBoolean(rxBuffer[7], 2);
+			Capabilities.VideoControlSupported = BitManipulation.GetBoolean(rxBuffer[7], 5);
 			Capabilities.GroupsSupported = BitManipulation.GetBoolean(rxBuffer[7], 7);
 		}
 	}

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.Controls.Controls;
 
 namespace MelmeTec.Profiles.Controls
 {
@@ -64,7 +65,7 @@ namespace MelmeTec.Profiles.Controls
 			BitManipulation.SetBit(ref txBuffer[6], 7, AssignedGroups.Group15);
 			txBuffer[7] = ReservedZeroes;
 			BitManipulation.SetBit(ref txBuffer[7], 0, Capabilities.AudioControlSupported);
-			BitManipulation.SetBit(ref txBuffer[7], 2, Capabilities.VideoControlSupported);
+			BitManipulation.SetBit(ref txBuffer[7], 5, Capabilities.VideoControlSupported);
 			BitManipulation.SetBit(ref txBuffer[7], 7, Capabilities.GroupsSupported);
 		}
 
@@ -94,7 +95,7 @@ namespace MelmeTec.Profiles.Controls
 			AssignedGroups.Group14 = BitManipulation.GetBoolean(rxBuffer[6], 6);
 			AssignedGroups.Group15 = BitManipulation.GetBoolean(rxBuffer[6], 7);
 			Capabilities.AudioControlSupported = BitManipulation.GetBoolean(rxBuffer[7], 0);
-			Capabilities.VideoControlSupported = BitManipulation.GetBoolean(rxBuffer[7], 2);
+			Capabilities.VideoControlSupported = BitManipulation.GetBoolean(rxBuffer[7], 5);
 			Capabilities.GroupsSupported = BitManipulation.GetBoolean(rxBuffer[7], 7);
 		}
 	}

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
+using static MelmeTec.Profiles.Controls.Controls;
 
 namespace MelmeTec.Profiles.Controls
 {

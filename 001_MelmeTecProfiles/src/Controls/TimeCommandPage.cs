@@ -7,6 +7,7 @@ using MelmeTec.Profiles.Common;
 
 using MelmeTec.Utils;
 using MelmeTec.Types;
+using static MelmeTec.Profiles.Controls.Controls;
 
 namespace MelmeTec.Profiles.Controls
 {

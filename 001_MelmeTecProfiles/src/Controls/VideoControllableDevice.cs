@@ -2,10 +2,11 @@ using System;
 using System.ComponentModel;
 using System.Reflection;
 using MelmeTec.Profiles.Common;
-using MelmeTec.Profiles.Common.Common;
+using static MelmeTec.Profiles.Common.Common;
 using MelmeTec.Profiles.Components;
 using ANT_Managed_Library;
 using MelmeTec.Types;
+using static MelmeTec.Profiles.Controls.Controls;
 namespace MelmeTec.Profiles.Controls
 {
     [System.ComponentModel.DisplayName("Video Controllable Device")]

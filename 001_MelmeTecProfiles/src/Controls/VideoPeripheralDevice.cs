@@ -4,6 +4,7 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Types;
 using System;
 using PropertyGrid = Xceed.Wpf.Toolkit.PropertyGrid;
+using static MelmeTec.Profiles.Controls.Controls;
 
 namespace MelmeTec.Profiles.Controls
 {
@@ -75,8 +76,9 @@ namespace MelmeTec.Profiles.Controls
                     // every hub as one source.
                     RegisteredSlaves.AddOrUpdateSlave(1u, 0, false);
 
-                    // Synchronization is part of the duplicate check here, unlike on the hub.
-                    if (RegisteredSlaves.IsDuplicate(1u, 0, command.SequenceNumber, command.Synchronization))
+                    // As on the hub, only the sequence number is checked, so the countdown copies
+                    // of a synchronized command run it once.
+                    if (RegisteredSlaves.IsDuplicate(1u, 0, command.SequenceNumber))
                         throw new FormatException("Duplicate sequence number. Ignoring command");
 
                     var definedString = string.Empty;

@@ -1,9 +1,9 @@
 using System.ComponentModel;
 using System.Linq;
 using MelmeTec.Profiles.Components;
-using MelmeTec.Profiles.Components.Interfaces;
 using MelmeTec.Types;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.Controls.Controls;
 
 namespace MelmeTec.Profiles.Controls
 {

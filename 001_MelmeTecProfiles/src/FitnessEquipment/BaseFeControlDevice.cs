@@ -8,6 +8,7 @@ using MelmeTec.Types;
 using MelmeTec.Utils;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 using CommandStatus = MelmeTec.Profiles.Common.CommandStatusPage;
+using static MelmeTec.Profiles.FitnessEquipment.FitnessEquipment;
 
 namespace MelmeTec.Profiles.FitnessEquipment
 {
@@ -116,7 +117,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
         public ControlWindResistancePage ControlWindResistance
         {
             get { return _controlWindResistance; }
-            protected set { Set(ref _controlWindResistance, value, "ControlWindResistanceDataPage"); }
+            protected set { Set(ref _controlWindResistance, value, "ControlWindResistance"); }
         }
 
         #endregion Control Parameters

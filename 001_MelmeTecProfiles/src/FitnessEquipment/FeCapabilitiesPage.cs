@@ -2,6 +2,7 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
 using System;
 using System.ComponentModel;
+using static MelmeTec.Profiles.FitnessEquipment.FitnessEquipment;
 namespace MelmeTec.Profiles.FitnessEquipment
 {
     /// <summary>

@@ -147,10 +147,6 @@ namespace MelmeTec.Profiles.FitnessEquipment
             }
         }
 
-        /// <summary>
-        /// The string passed to Set for NegativeVerticalDistance differs from the property name, so
-        /// a change notification keyed on the property name will not match it.
-        /// </summary>
         public class TreadmillCapabilities : MelmeTec.Types.BindableObject
         {
             private bool negativeVerticalDistance = false;
@@ -158,7 +154,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
             public bool NegativeVerticalDistance
             {
                 get { return negativeVerticalDistance; }
-                set { Set(ref negativeVerticalDistance, value, "NegativeVerticalDisatnce"); }
+                set { Set(ref negativeVerticalDistance, value, "NegativeVerticalDistance"); }
             }
 
             private bool positiveVerticalDistance = false;

@@ -7,6 +7,7 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Types;
 using MelmeTec.Utils;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
+using static MelmeTec.Profiles.FitnessEquipment.FitnessEquipment;
 namespace MelmeTec.Profiles.FitnessEquipment
 {
 	/// <summary>
@@ -149,6 +150,30 @@ namespace MelmeTec.Profiles.FitnessEquipment
         ///     This event is called whenever a Specific Trainer Torque page is received
         /// </summary>
         public event Action<SpecificTrainerTorquePage, uint> SpecificTrainerTorquePageReceived = (param0, param1) => {};
+        /// <summary>
+        ///     This event is called whenever a Specific Treadmill page is received
+        /// </summary>
+        public event Action<SpecificTreadmillPage, uint> SpecificTreadmillPageReceived = (param0, param1) => {};
+        /// <summary>
+        ///     This event is called whenever a Specific Elliptical page is received
+        /// </summary>
+        public event Action<SpecificEllipticalPage, uint> SpecificEllipticalPageReceived = (param0, param1) => {};
+        /// <summary>
+        ///     This event is called whenever a Specific Stationary Bike page is received
+        /// </summary>
+        public event Action<SpecificStationaryBikePage, uint> SpecificStationaryBikePageReceived = (param0, param1) => {};
+        /// <summary>
+        ///     This event is called whenever a Specific Rower page is received
+        /// </summary>
+        public event Action<SpecificRowerPage, uint> SpecificRowerPageReceived = (param0, param1) => {};
+        /// <summary>
+        ///     This event is called whenever a Specific Climber page is received
+        /// </summary>
+        public event Action<SpecificClimberPage, uint> SpecificClimberPageReceived = (param0, param1) => {};
+        /// <summary>
+        ///     This event is called whenever a Specific Nordic Skier page is received
+        /// </summary>
+        public event Action<SpecificNordicPage, uint> SpecificNordicPageReceived = (param0, param1) => {};
         /// <summary>
         ///     This event is called whenever a Fe Capabilities page is received
         /// </summary>
@@ -569,6 +594,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
             pageParser.AddPage(new ManufacturerIdentificationPage());
             pageParser.AddPage(new ProductInformationPage());
             pageParser.AddPage(new CommandStatusPage());
+            pageParser.AddPage(new RequestDataPage());
             pageParser.AddPage(new CalibrationPage());
             pageParser.AddPage(new CalibrationProgressPage());
             pageParser.AddPage(new GeneralFePage());
@@ -576,6 +602,12 @@ namespace MelmeTec.Profiles.FitnessEquipment
             pageParser.AddPage(new GeneralFeMetabolicPage());
             pageParser.AddPage(new SpecificTrainerPage());
             pageParser.AddPage(new SpecificTrainerTorquePage());
+            pageParser.AddPage(new SpecificTreadmillPage());
+            pageParser.AddPage(new SpecificEllipticalPage());
+            pageParser.AddPage(new SpecificStationaryBikePage());
+            pageParser.AddPage(new SpecificRowerPage());
+            pageParser.AddPage(new SpecificClimberPage());
+            pageParser.AddPage(new SpecificNordicPage());
             pageParser.AddPage(new FeCapabilitiesPage());
             pageParser.AddPage(new ControlBasicResistancePage());
             pageParser.AddPage(new ControlTargetPowerPage());
@@ -636,14 +668,14 @@ namespace MelmeTec.Profiles.FitnessEquipment
         /// <param name="page"></param>
         [PropertyDefaultValue(typeof(UserConfigurationPage), "BikeWeight", 200)]
         [PropertyDefaultValue(typeof(UserConfigurationPage), "GearRatio", 0)]
-        [PropertyDefaultValue(typeof(UserConfigurationPage), "UserWeight", 1500)]
+        [PropertyDefaultValue(typeof(UserConfigurationPage), "UserWeight", 7500)]
         [PropertyDefaultValue(typeof(UserConfigurationPage), "WheelDiameter", 70)]
         public void SendUserConfiguration(UserConfigurationPage page)
         {
-            // The weights count in 0.05 kg units, so the defaults of 1500 and 200 become 75 kg and
-            // 10 kg. The gear ratio counts in 0.03 units. The wheel diameter is logged as it
-            // stands.
-            LogEvent("Sending User Configuration Page\n User Weight: " + (page.UserWeight * 0.05).ToString() +" kg\n Bike Weight: " + (page.BikeWeight * 0.05).ToString() + " kg\n Wheel Diamter: " + page.WheelDiameter.ToString() + " cm\n Gear Ratio: " + (page.GearRatio * 0.03));
+            // The user weight counts in 0.01 kg units and the bike weight in 0.05 kg units, so the
+            // defaults of 7500 and 200 become 75 kg and 10 kg. The gear ratio counts in 0.03
+            // units. The wheel diameter is logged as it stands.
+            LogEvent("Sending User Configuration Page\n User Weight: " + (page.UserWeight * 0.01).ToString() +" kg\n Bike Weight: " + (page.BikeWeight * 0.05).ToString() + " kg\n Wheel Diamter: " + page.WheelDiameter.ToString() + " cm\n Gear Ratio: " + (page.GearRatio * 0.03));
             pageSender.SendPage(page);
         }
         /// <summary>
@@ -730,6 +762,9 @@ namespace MelmeTec.Profiles.FitnessEquipment
         {
             try
             {
+                // The sender sees every packet first, since it sends its next copy or queued page
+                // on each one received.
+                pageSender.HandleReceive(rxBuffer);
                 // The page's runtime type chooses the HandlePage overload through dynamic
                 // dispatch. A page type with no matching overload throws, and the catch below logs
                 // it.
@@ -771,12 +806,20 @@ namespace MelmeTec.Profiles.FitnessEquipment
         {
             LogEvent("Received Temperature Sub Page  (SubField Data Common Page)");
             LogEvent("Temperature : " + receivedSubPage.Temperature + " degrees Celsius");
+            TemperatureSubPageReceived(receivedSubPage, key);
         }
 
         void HandleSubPage(BarometricPressureSubPage receivedSubPage)
         {
             LogEvent("Received Barometric Pressure Sub Page (SubField Data Common Page)");
             LogEvent("Barometric Pressure: " + receivedSubPage.BarometricPressure + " kPA");
+            BarometricPressureSubPageReceived(receivedSubPage, key);
+        }
+
+        void HandlePage(RequestDataPage receivedPage)
+        {
+            LogEvent("Received request for page " + receivedPage.RequestedPageNumber);
+            RequestDataPageReceived(receivedPage, key);
         }
 
         void HandlePage(ManufacturerIdentificationPage receivedPage)
@@ -884,6 +927,24 @@ namespace MelmeTec.Profiles.FitnessEquipment
             UpdateSpecificTrainerTorqueCalculations(receivedPage);
         }
 
+        void HandlePage(SpecificTreadmillPage receivedPage) => HandleEquipmentPage(receivedPage, receivedPage.Lap, receivedPage.State, SpecificTreadmillPageReceived);
+        void HandlePage(SpecificEllipticalPage receivedPage) => HandleEquipmentPage(receivedPage, receivedPage.Lap, receivedPage.State, SpecificEllipticalPageReceived);
+        void HandlePage(SpecificStationaryBikePage receivedPage) => HandleEquipmentPage(receivedPage, receivedPage.Lap, receivedPage.State, SpecificStationaryBikePageReceived);
+        void HandlePage(SpecificRowerPage receivedPage) => HandleEquipmentPage(receivedPage, receivedPage.Lap, receivedPage.State, SpecificRowerPageReceived);
+        void HandlePage(SpecificClimberPage receivedPage) => HandleEquipmentPage(receivedPage, receivedPage.Lap, receivedPage.State, SpecificClimberPageReceived);
+        void HandlePage(SpecificNordicPage receivedPage) => HandleEquipmentPage(receivedPage, receivedPage.Lap, receivedPage.State, SpecificNordicPageReceived);
+
+        /// <summary>
+        /// The equipment-specific pages carry only the lap and state that the display keeps, so
+        /// each is stored there before its own event is raised.
+        /// </summary>
+        void HandleEquipmentPage<T>(T receivedPage, bool lap, FeState state, Action<T, uint> pageReceived)
+        {
+            LapToggle = lap;
+            FeState = state;
+            pageReceived(receivedPage, key);
+        }
+
         void HandlePage(ControlBasicResistancePage receivedPage)
         {
             ControlBasicResistancePageReceived(receivedPage);
@@ -911,7 +972,8 @@ namespace MelmeTec.Profiles.FitnessEquipment
             // Wind speed is offset by 127, so the send default of 127 means 0 km/h, and 0 means
             // -127 km/h.
             double windSpeed = receivedPage.WindSpeed - 127;
-            double draftingFactor = receivedPage.DraftingFactor;
+            // The drafting factor counts in 0.01 units, so the send default of 100 means 1.00.
+            double draftingFactor = receivedPage.DraftingFactor * 0.01;
             LogEvent("Received Wind Resistance Page");
             LogEvent("Received Wind Resistance page: \n Wind Resistance Coefficient: " + windResistanceCoefficient + "kg/m \n Wind Speed: " + windSpeed + "km/hr \n Drafting Factor: " + draftingFactor);
         }
@@ -959,8 +1021,9 @@ namespace MelmeTec.Profiles.FitnessEquipment
 
         void UpdateGeneralFeMetabolicCalculations(GeneralFeMetabolicPage receivedPage)
         {
-            // The value shown is the one read before this page's calories are added. Each update
-            // therefore reports the total as of the previous metabolic page.
+            caloriesBurnedAccumulator.Accumulate(receivedPage.Calories);
+
+            // The value shown includes this page's calories.
             if (receivedPage.Capabilities.AccumulatedCalories)
             {
                 AccumulatedCaloriesBurned = caloriesBurnedAccumulator.Value;
@@ -968,11 +1031,9 @@ namespace MelmeTec.Profiles.FitnessEquipment
             else
             {
                 // When the device reports that it does not accumulate calories, the total is
-                // forced to 0. The accumulator is still fed by the line below.
+                // forced to 0. The accumulator is still fed above.
                 AccumulatedCaloriesBurned = 0;  
             }
-
-            caloriesBurnedAccumulator.Accumulate(receivedPage.Calories);
 
             // The METs field counts in 0.01 units. For example, 1000 becomes 10.0 METs.
             InstantaneousMets = receivedPage.MetabolicEquivalents * 0.01;

@@ -89,8 +89,8 @@ namespace MelmeTec.Profiles.FitnessEquipment
             // Bits 4 to 6 give the state, bit 0 gives the accumulated strides flag and bit 7 gives
             // the lap flag.
             State = (FitnessEquipment.FeState)((rxBuffer[7] & 0x70) >> 4);
-            Capabilities.AccumulatedStrides = Convert.ToBoolean(rxBuffer[7] & 0x01);
-            Lap = Convert.ToBoolean(rxBuffer[7] & 0x80);
+            Capabilities.AccumulatedStrides = System.Convert.ToBoolean(rxBuffer[7] & 0x01);
+            Lap = System.Convert.ToBoolean(rxBuffer[7] & 0x80);
         }
     }
 }

@@ -2,6 +2,7 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
 using System;
 using System.ComponentModel;
+using static MelmeTec.Profiles.FitnessEquipment.FitnessEquipment;
 namespace MelmeTec.Profiles.FitnessEquipment
 {
     /// <summary>
@@ -113,9 +114,9 @@ namespace MelmeTec.Profiles.FitnessEquipment
             // This reverses the encode step: mask bits 4 to 6 of byte 7, then shift down. For
             // example, 0x30 gives state 3.
             State = (FeState)((rxBuffer[7] & 0x70) >> 4);
-            Capabilities.StrideCount = Convert.ToBoolean(rxBuffer[7] & 0x02);
-            Capabilities.VerticalDistance = Convert.ToBoolean(rxBuffer[7] & 0x01);
-            Lap = Convert.ToBoolean(rxBuffer[7] & 0x80);
+            Capabilities.StrideCount = System.Convert.ToBoolean(rxBuffer[7] & 0x01);
+            Capabilities.VerticalDistance = System.Convert.ToBoolean(rxBuffer[7] & 0x02);
+            Lap = System.Convert.ToBoolean(rxBuffer[7] & 0x80);
         }
     }
 }

@@ -2,6 +2,7 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
 using System;
 using System.ComponentModel;
+using static MelmeTec.Profiles.FitnessEquipment.FitnessEquipment;
 
 namespace MelmeTec.Profiles.FitnessEquipment
 { public class SpecificNordicPage : DataPage
@@ -100,8 +101,8 @@ namespace MelmeTec.Profiles.FitnessEquipment
             // Mask with 0x70 and shift right by 4 to recover the three-bit state written by
             // Encode.
             State = (FeState)((rxBuffer[7] & 0x70) >> 4);
-            Capabilities.AccumulatedStrokes = Convert.ToBoolean(rxBuffer[7] & 0x04);
-            Lap = Convert.ToBoolean(rxBuffer[7] & 0x80);
+            Capabilities.AccumulatedStrokes = System.Convert.ToBoolean(rxBuffer[7] & 0x01);
+            Lap = System.Convert.ToBoolean(rxBuffer[7] & 0x80);
         }
     }
 }

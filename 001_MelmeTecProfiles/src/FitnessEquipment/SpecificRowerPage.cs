@@ -2,6 +2,7 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
 using System;
 using System.ComponentModel;
+using static MelmeTec.Profiles.FitnessEquipment.FitnessEquipment;
 namespace MelmeTec.Profiles.FitnessEquipment
 {
     /// <summary>
@@ -102,8 +103,8 @@ namespace MelmeTec.Profiles.FitnessEquipment
 
             // This recovers the three-bit state from bits 4 to 6 of byte 7.
             State = (FeState)((rxBuffer[7] & 0x70) >> 4);
-            Capabilities.AccumulatedStrokes = Convert.ToBoolean(rxBuffer[7] & 0x01);
-            Lap = Convert.ToBoolean(rxBuffer[7] & 0x80);
+            Capabilities.AccumulatedStrokes = System.Convert.ToBoolean(rxBuffer[7] & 0x01);
+            Lap = System.Convert.ToBoolean(rxBuffer[7] & 0x80);
         }
     }
 }

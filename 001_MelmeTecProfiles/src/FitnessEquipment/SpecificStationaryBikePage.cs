@@ -80,9 +80,9 @@ namespace MelmeTec.Profiles.FitnessEquipment
             Power = BitManipulation.GetUshort(rxBuffer[5], rxBuffer[6]);
             // The mask 0x70 keeps bits 4 to 6, so the lap bit is never read as part of the state.
             State = (FitnessEquipment.FeState)((rxBuffer[7] & 0x70) >> 4);
-            Capabilities.PositiveVerticalDistance = Convert.ToBoolean(rxBuffer[7] & 0x02);
-            Capabilities.NegativeVerticalDistance = Convert.ToBoolean(rxBuffer[7] & 0x01);
-            Lap = Convert.ToBoolean(rxBuffer[7] & 0x80);
+            Capabilities.PositiveVerticalDistance = System.Convert.ToBoolean(rxBuffer[7] & 0x01);
+            Capabilities.NegativeVerticalDistance = System.Convert.ToBoolean(rxBuffer[7] & 0x02);
+            Lap = System.Convert.ToBoolean(rxBuffer[7] & 0x80);
 
         }
 

@@ -2,6 +2,7 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
 using System;
 using System.ComponentModel;
+using static MelmeTec.Profiles.FitnessEquipment.FitnessEquipment;
 namespace MelmeTec.Profiles.FitnessEquipment
 {
     /// <summary>
@@ -99,9 +100,9 @@ namespace MelmeTec.Profiles.FitnessEquipment
             PositiveVerticalDistance = rxBuffer[6];
             // Mask with 0x70 and shift right by 4. For example, 0x20 gives state 2.
             State = (FeState)((rxBuffer[7] & 0x70) >> 4);
-            Capabilities.PositiveVerticalDistance = Convert.ToBoolean(rxBuffer[7] & 0x01);
-            Capabilities.NegativeVerticalDistance = Convert.ToBoolean(rxBuffer[7] & 0x02);
-            Lap = Convert.ToBoolean(rxBuffer[7] & 0x80);
+            Capabilities.PositiveVerticalDistance = System.Convert.ToBoolean(rxBuffer[7] & 0x01);
+            Capabilities.NegativeVerticalDistance = System.Convert.ToBoolean(rxBuffer[7] & 0x02);
+            Lap = System.Convert.ToBoolean(rxBuffer[7] & 0x80);
         }
     }
 }

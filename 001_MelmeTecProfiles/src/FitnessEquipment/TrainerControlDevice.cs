@@ -5,6 +5,7 @@ using MelmeTec;
 using MelmeTec.Types;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Profiles.Common;
+using static MelmeTec.Profiles.FitnessEquipment.FitnessEquipment;
 // ReSharper disable InconsistentNaming
 
 namespace MelmeTec.Profiles.FitnessEquipment
@@ -17,7 +18,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
     public class TrainerControlDevice : BaseFeControlDevice
     {
         #region default control parameters
-        private const double DefaultUserWeight = 70;
+        private const double DefaultUserWeight = 75;
         private const double DefaultBikeWeight = 10;
         private const double DefaultGrade = 0.0;
         private const double DefaultRollingResistanceCoefficient = 0.004;
@@ -44,6 +45,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
         private double simulatedResistance;
         private double gearRatio;
         private double distanceTraveled;
+        private double elapsedTime;
         private bool specificTrainerPageEnabled;
         private bool specificTrainerTorquePageEnabled;
         #endregion
@@ -230,7 +232,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
             get { return specificTrainerPageEnabled; }
             set
             {
-                Set(ref specificTrainerPageEnabled, value, "specificTrainerPageEnabled");
+                Set(ref specificTrainerPageEnabled, value, "SpecificTrainerPageEnabled");
                 if (specificTrainerPageEnabled)
                 {
                     txScheduler.AddSupplementaryPage(SpecificTrainer, SpecificTrainerPageInterval);
@@ -262,7 +264,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
             get { return specificTrainerTorquePageEnabled; }
             set
             {
-                Set(ref specificTrainerTorquePageEnabled, value, "specificTrainerTorquePageEnabled");
+                Set(ref specificTrainerTorquePageEnabled, value, "SpecificTrainerTorquePageEnabled");
                 if (specificTrainerTorquePageEnabled)
                 {
                     txScheduler.AddSupplementaryPage(SpecificTrainerTorque, SpecificTrainerTorquePageInterval);
@@ -383,8 +385,6 @@ namespace MelmeTec.Profiles.FitnessEquipment
             if (receivedPage.UserWeight == 0xFFFF)
             {
                 LogEvent("Invalid user weight, value set to default: 75kg");
-                // This replaces the value with DefaultUserWeight, which is 70 kg, while the log
-                // text says 75 kg and the field starts at 75.
                 UserWeight = DefaultUserWeight; 
             }
 
@@ -412,7 +412,6 @@ namespace MelmeTec.Profiles.FitnessEquipment
         internal override void HandlePage(ControlBasicResistancePage receivedPage)
         {
             base.HandlePage(receivedPage);
-            OnControlBasicResistancePageReceived(receivedPage);
             // Raw resistance is in 0.5% steps, so 200 becomes 100%; target power and simulated
             // resistance are cleared so only one control mode shows a value.
             TotalResistance = receivedPage.TotalResistance * 0.5;
@@ -425,7 +424,6 @@ namespace MelmeTec.Profiles.FitnessEquipment
         internal override void HandlePage(ControlTargetPowerPage receivedPage)
         {
             base.HandlePage(receivedPage);
-            OnControlTargetPowerPageReceived(receivedPage);
             // Raw target power is in 0.25 W steps, so 800 becomes 200 W.
             TargetPower = receivedPage.TargetPower * 0.25;
             LogEvent("Received Target Power Page");
@@ -437,15 +435,14 @@ namespace MelmeTec.Profiles.FitnessEquipment
         internal override void HandlePage(ControlWindResistancePage receivedPage) 
         {
             base.HandlePage(receivedPage);
-            OnControlWindResistancePageReceived(receivedPage);
 
             // Raw coefficient is in 0.01 kg/m steps, so 51 becomes 0.51 kg/m.
             WindResistanceCoefficient = receivedPage.WindResistanceCoefficient * 0.01;
             // Wind speed is offset by 127, so raw 127 is still air and raw 117 is 10 km/h against
             // the rider's direction of negative sign.
             WindSpeed = receivedPage.WindSpeed - 127;
-            // The drafting factor is used as received, with no scaling.
-            DraftingFactor = receivedPage.DraftingFactor;
+            // Raw drafting factor is in 0.01 steps, so 100 becomes 1.00.
+            DraftingFactor = receivedPage.DraftingFactor * 0.01;
             LogEvent("Received Wind Resistance Page");
 
             if (receivedPage.WindResistanceCoefficient == 0xFF)
@@ -478,7 +475,6 @@ namespace MelmeTec.Profiles.FitnessEquipment
         internal override void HandlePage(ControlTrackResistancePage receivedPage)
         {
             base.HandlePage(receivedPage);
-            OnControlTrackResistancePageReceived(receivedPage);
 
             // Grade is in 0.01% steps with a 200% offset, so raw 20000 is flat and raw 20500 is a
             // 5% climb.
@@ -570,9 +566,10 @@ namespace MelmeTec.Profiles.FitnessEquipment
             wheelPeriod += addedTime;
 
             GeneralFe.EquipmentType = FeType;
-            // Elapsed time is in 0.25 s units, so each 250 ms adds one, and any fractional
-            // remainder is lost on every call.
-            GeneralFe.ElapsedTime += (byte)(results.IntervalLength / 250.0);
+            // Elapsed time is in 0.25 s units, so each 250 ms adds one; the total is kept in
+            // milliseconds so no fractional remainder is lost, and the byte wraps every 64 s.
+            elapsedTime += results.IntervalLength;
+            GeneralFe.ElapsedTime = (byte)(elapsedTime / 250.0);
             // Distance is sent as a byte, so it wraps every 256 m.
             GeneralFe.DistanceTraveled = (byte)distanceTraveled;
             // Speed is sent in mm/s, so 30 km/h becomes 8333.

@@ -531,7 +531,10 @@ namespace MelmeTec.Profiles.Geocache
         private void HandlePage(TrackableIdDataPage idPage)
         {
             LogEvent($"Retrieved trackable ID data page. ID: {idPage.TrackableID}.");
-            TrackableID.TrackableID = idPage.TrackableID;
+            // An erased or invalid page decodes to its marker text, which is not an ID to copy.
+            if (idPage.TrackableID == "UNPROGRAMMED") { TrackableID.SetUnprogrammed(); }
+            else if (idPage.TrackableID == "INVALID") { TrackableID.SetInvalid(); }
+            else { TrackableID.TrackableID = idPage.TrackableID; }
             TrackableIdDataPageReceived(idPage);
         }
 
@@ -616,6 +619,7 @@ namespace MelmeTec.Profiles.Geocache
             // Low power is set before the channel opens, so it opens at the slow period.
             SwitchToLowPower();
             MasterChannel.Open();
+            geocacheSimulatorEngine.Start();
         }
 
         public void TurnOff()
@@ -623,6 +627,7 @@ namespace MelmeTec.Profiles.Geocache
             // Off is set first, so timer ticks stop counting down.
             state = DeviceState.Off;
             MasterChannel.Close();
+            geocacheSimulatorEngine.Stop();
         }
 
         public void SwitchToLowPower()
@@ -704,11 +709,11 @@ namespace MelmeTec.Profiles.Geocache
                         }
                         enoughConsecutivePagesFree = true;
                     }
+                    if (enoughConsecutivePagesFree) { return startSearchNumber; }
+                    // Pages already checked in this run are skipped, on top of the loop's own
+                    // increment.
+                    startSearchNumber += i;
                 }
-                if (enoughConsecutivePagesFree) { return startSearchNumber; }
-                // Pages already checked in this run are skipped, on top of the loop's own
-                // increment.
-                startSearchNumber += i;
             }
             // 0 means no run was found, and callers then keep the current page number.
             return 0;

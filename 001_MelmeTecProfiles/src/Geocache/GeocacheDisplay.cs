@@ -533,22 +533,20 @@ namespace MelmeTec.Profiles.Geocache
             //  Erase existing data pages 0x00 and 0x01 (for HW geocache)
             //  erase by writing the default (erased) values for these pages
             TrackableIdDataPage trackableIdPage = new TrackableIdDataPage();
-            PinDataPage pinPage = new PinDataPage();
+            PinDataPage pinPage = new PinDataPage { Pin = PinDataPage.UnprogrammedPin };
 
-            // Writing default-constructed pages puts the erased values into the trackable ID and
-            // PIN pages.
+            // A default trackable ID page and a PIN page with the unprogrammed PIN put the erased
+            // values into the trackable ID and PIN pages.
             this.pageSender.SendPage(trackableIdPage, true, 8, true, false, null);
             this.pageSender.SendPage(pinPage, true, 8, true, false, null);
 
             //  Erase existing data pages 0x02 - 0x1F (for HW geocache)
             //  erase by writing the default (erased) values for these pages
-            ProgrammableDataPage pdPage = new ProgrammableDataPage();
-
-            // This covers every programmable page, 2 to 0x1F (30 pages). A single page object is
-            // reused, with only its page number changed for each send.
+            // This covers every programmable page, 2 to 0x1F (30 pages). Each send gets its own
+            // page, because queued pages are encoded only when their turn comes.
             for (byte i = 2; i <= 0x1F; i++)
             {
-                pdPage.ProgrammableDataPageNumber = i;
+                ProgrammableDataPage pdPage = new ProgrammableDataPage(i);
 
                 this.pageSender.SendPage(pdPage, true, 8, true, false, null);
             }
@@ -733,6 +731,9 @@ namespace MelmeTec.Profiles.Geocache
         {
             try
             {
+                // The sender sends its next copy or queued page on each packet received.
+                this.pageSender.HandleReceive(rxBuffer);
+
                 // Tracking runs before parsing so that a page which later fails to parse still
                 // counts as received.
                 this.TrackReceivedPages(rxBuffer[0]);
@@ -842,6 +843,9 @@ namespace MelmeTec.Profiles.Geocache
             // completion count or gap detection.
             if (receivedPageNumber != 80 && receivedPageNumber != 32)
             {
+                // remove this page from the missing pages list
+                this.missingPages.Remove(receivedPageNumber);
+
                 // add this pages
                 if (!this.receivedPages.Contains(receivedPageNumber))
                 {
@@ -849,9 +853,6 @@ namespace MelmeTec.Profiles.Geocache
                 }
                 else
                 {
-                    // remove this page from the missing pages list
-                    this.missingPages.Remove(receivedPageNumber);
-
                     // sort the pages
                     receivedPages.Sort();
 
@@ -906,7 +907,7 @@ namespace MelmeTec.Profiles.Geocache
             {
                 // request next missing page
                 var requestPage = new RequestDataPage();
-                requestPage.CommandType = Common.Common.CommandType.RequestDataPage;
+                requestPage.CommandType = Common.CommandType.RequestDataPage;
                 // The cache is asked to send the requested page four times, to improve the chance
                 // that one copy arrives.
                 requestPage.RequestedNumberTx = 4;

@@ -13,7 +13,7 @@ namespace MelmeTec.Profiles.Geocache
     {
         #region Properties
 
-        private int firstPageNumber;
+        private int firstPageNumber = Geocache.LowestProgrammablePageNumber;
         [Browsable(false)]
         public int FirstPageNumber
         {

@@ -67,9 +67,9 @@ namespace MelmeTec.Profiles.Geocache
                 if (isSetByUser)
                 {
                     isSetByUser = false;
-                    // A negative degree value becomes a negative double, and its cast to uint is
-                    // unchecked, so -90 degrees becomes the two's complement word 0xC0000000.
-                    Semicircles = (uint)(degrees * degreesToSemicirclesConversionFactor);
+                    // A negative degree value goes through long, so its cast to uint keeps the
+                    // two's complement word on every platform: -90 degrees becomes 0xC0000000.
+                    Semicircles = (uint)(long)(degrees * degreesToSemicirclesConversionFactor);
                     isSetByUser = true;
                 }
 

@@ -81,10 +81,9 @@ namespace MelmeTec.Profiles.Geocache
                         missedPageNumbers.Add(i);
                     }
                     isPartial = true;
-                    // The page that arrived after the gap is not appended, and
-                    // lastReceivedPageNumber does not advance, so every later page also counts as
-                    // a gap.
-                    return;
+                    // The page that arrived after the gap is appended, and the build goes on
+                    // from it.
+                    lastReceivedPageNumber = rxBuffer[0];
                 }
                 else
                 {

@@ -122,7 +122,7 @@ namespace MelmeTec.Profiles.Geocache
             // Wraps after the highest key, e.g. with keys 1, 16 and 80, calls return 1, 16, 80, 1
             // and so on.
             if (keyIndex > pagesToSend.Keys.Max()) keyIndex = 0;
-            return pagesToSend != null ? packet : GetMainPage();
+            return packet != null ? packet : GetMainPage();
         }
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.Glucose.Glucose;
 
 namespace MelmeTec.Profiles.Glucose
 {

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Types;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.Glucose.Glucose;
 
 namespace MelmeTec.Profiles.Glucose
 {

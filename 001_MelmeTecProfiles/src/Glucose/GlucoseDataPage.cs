@@ -144,7 +144,7 @@ namespace MelmeTec.Profiles.Glucose
             // at most 4095.
             Concentration = rxBuffer[6].GetUshort(rxBuffer[7].GetLowNibble());
             RateOfChange = (Glucose.RateOfChange)rxBuffer[7].GetBits(4, 6);
-            IsRateOfChangeStable = rxBuffer[7].GetBoolean(7);
+            IsRateOfChangeStable = !rxBuffer[7].GetBoolean(7);
         }
     }
 }

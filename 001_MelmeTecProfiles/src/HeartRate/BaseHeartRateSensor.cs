@@ -109,6 +109,7 @@ namespace MelmeTec.Profiles.HeartRate
             ChannelParameters = new MasterChannelParameters<ushort>();
             ChannelParameters.ChannelPeriod = MelmeTec.Profiles.HeartRate.HeartRate.MasterChannelPeriod;
             ChannelParameters.DeviceType = MelmeTec.Profiles.HeartRate.HeartRate.DeviceType;
+            ChannelParameters.TransmissionType = BitManipulation.GetByte(MelmeTec.Profiles.HeartRate.HeartRate.LowerTransmissionType, MelmeTec.Profiles.HeartRate.HeartRate.UpperTransmissionType);
             ChannelParameters.RadioFrequency = network.RadioFrequency;
             ChannelParameters.DeviceNumber = MasterChannelParameters.GetAutoDeviceNumber(channel);
 

@@ -64,6 +64,7 @@ namespace MelmeTec.Profiles.HeartRate
             pageParser.AddPage(new ManufacturerIdPage());
             pageParser.AddPage(new ProductIdPage());
             pageParser.AddPage(new CumulativeOperatingTimePage());
+            pageParser.AddPage(new BatteryStatusPage());
             pageParser.ToggleBitDetected += () => LogEvent("Toggle bit detected");
             pageSender = new PageSenderSlave(slaveChannel);
             LogSources.Add(pageSender);
@@ -99,6 +100,16 @@ namespace MelmeTec.Profiles.HeartRate
             LogEvent(string.Format("Requesting page {0}", requestPage.RequestedPageNumber));
             // The request asks the sensor to send the page 8 times.
             pageSender.SendPage(requestPage, true, 0x08);
+        }
+
+        /// <summary>
+        /// Sends the mode settings page to the sensor
+        /// </summary>
+        /// <param name="modeSettingsPage">Mode settings page holding the sport mode</param>
+        public void SendModeSettingsPage(ModeSettingsPage modeSettingsPage)
+        {
+            LogEvent("Sending mode settings page");
+            pageSender.SendPage(modeSettingsPage, true, 0x08, true, false);
         }
 
         /// <summary>
@@ -141,6 +152,11 @@ namespace MelmeTec.Profiles.HeartRate
         /// Exposes the Previous Heart Beat (i.e. Base) page
         /// </summary>
         public event Action<BaseDataPage, uint> BaseDataPageReceived = delegate { };
+
+        /// <summary>
+        /// Exposes the Battery Status page
+        /// </summary>
+        public event Action<BatteryStatusPage, uint> BatteryStatusPageReceived = delegate { };
 
         /// <summary>
         /// Exposes the Heart Rate Data
@@ -380,6 +396,9 @@ namespace MelmeTec.Profiles.HeartRate
         {
             try
             {
+                // The sender sees every packet first, since it sends its next copy or queued page
+                // on each one received.
+                pageSender.HandleReceive(rxBuffer);
                 // The result is dynamic so that HandlePage and UpdateCalculations bind at run time
                 // to the overload matching the decoded page's actual type.
                 dynamic page = pageParser.Parse(rxBuffer);
@@ -427,6 +446,12 @@ namespace MelmeTec.Profiles.HeartRate
         {
             BaseData = receivedPage;
             BaseDataPageReceived(BaseData, key);
+        }
+
+        private void HandlePage(BatteryStatusPage receivedPage)
+        {
+            LogEvent("Received Battery Status page");
+            BatteryStatusPageReceived(receivedPage, key);
         }
 
         private void HandlePage(DefaultDataPage receivedPage)

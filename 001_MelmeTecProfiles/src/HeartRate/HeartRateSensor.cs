@@ -282,7 +282,7 @@ namespace MelmeTec.Profiles.HeartRate
         {
             // Only while idle does an edit to the page reset the running total, 2000 per page
             // unit; while running, UpdateDataPages owns the value.
-            if (sensorState == SensorState.Idle && args.PropertyName.Equals("CumulativeOperatingTime"))
+            if (sensorState == SensorState.Off && args.PropertyName.Equals("CumulativeOperatingTime"))
                 cumulativeOperatingTime = CumulativeOperatingTime.CumulativeOperatingTime * 2000ul;
         }
 

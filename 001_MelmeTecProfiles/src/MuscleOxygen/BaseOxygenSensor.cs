@@ -6,7 +6,8 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Types;
 using MelmeTec.Utils;
 using ANT_Managed_Library;
-using ANT_Managed_Library.ANT_ReferenceLibrary;
+using static ANT_Managed_Library.ANT_ReferenceLibrary;
+using static MelmeTec.Profiles.MuscleOxygen.MuscleOxygen;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 
 namespace MelmeTec.Profiles.MuscleOxygen
@@ -121,6 +122,11 @@ namespace MelmeTec.Profiles.MuscleOxygen
 
         internal abstract void HandlePage(RequestDataPage request);
 
+        protected void OnRequestDataPageReceived(RequestDataPage request)
+        {
+            RequestDataPageReceived(request);
+        }
+
         protected BaseOxygenSensor(ANT_Channel channel, Types.Network network)
         {
             antChannel = channel;
@@ -217,7 +223,7 @@ namespace MelmeTec.Profiles.MuscleOxygen
                 // Converts elapsed time plus offset into ticks, e.g. 100 s is 50 ticks at
                 // two-second resolution or 6 ticks at sixteen-second resolution (fraction
                 // dropped).
-                if (BatteryStatus.CumulativeOperatingTimeResolution == CumulativeOperatingTimeResolution.TwoSeconds)
+                if (BatteryStatus.CumulativeOperatingTimeResolution == Common.Common.Resolution.TwoSeconds)
                 {
                     BatteryStatus.CumulativeOperatingTime = (UInt32)(operatingTime.Elapsed.Add(offset).TotalMilliseconds / 2000.0);
                 }
@@ -316,7 +322,7 @@ namespace MelmeTec.Profiles.MuscleOxygen
             // gives an offset of 60 s and the stopwatch restarts from zero.
             operatingTime.Reset();
 
-            if (BatteryStatus.CumulativeOperatingTimeResolution == CumulativeOperatingTimeResolution.TwoSeconds)
+            if (BatteryStatus.CumulativeOperatingTimeResolution == Common.Common.Resolution.TwoSeconds)
             {
                 offset = TimeSpan.FromSeconds(BatteryStatus.CumulativeOperatingTime*2);
             }

@@ -201,7 +201,7 @@ namespace MelmeTec.Profiles.MuscleOxygen
             // command never gets a time written into it.
             lock(timeCmdLock)
             {
-                if (page.CommandID == MuscleOxygen.CommandId.SetTime)
+                if (page.CommandID == MuscleOxygen.CommandID.SetTime)
                 {
                     timeCmd = page;
                 }

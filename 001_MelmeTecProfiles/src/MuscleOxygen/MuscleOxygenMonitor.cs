@@ -109,14 +109,6 @@ namespace MelmeTec.Profiles.MuscleOxygen
         }
         #endregion
 
-        #region Events
-
-        /// <summary>
-        /// Raised when request received
-        /// </summary>
-        public event Action<RequestDataPage> RequestDataPageReceived = delegate { };
-        #endregion
-
         internal override void HandlePage(RequestDataPage request)
         {
             // ANT-FS requests are accepted only while the data page says ANT-FS is supported, and
@@ -125,7 +117,7 @@ namespace MelmeTec.Profiles.MuscleOxygen
             this.Requestee.AntfsRequestEnabled = this.MuscleOxygenData.Capabilities.AntFsSupported;
 
             // Call user hooks
-            this.RequestDataPageReceived(request);
+            this.OnRequestDataPageReceived(request);
 
             // Send response page
             DataPage page = this.Requestee.HandleRequest(request);

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Types;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.PressureSensorArray.PressureSensorArray;
 
 namespace MelmeTec.Profiles.PressureSensorArray
 {
@@ -19,16 +20,15 @@ namespace MelmeTec.Profiles.PressureSensorArray
         internal Field<byte, ChannelPeriod, double> ChannelPeriod;
 
         /// <summary>
-        /// Values are rates in Hz used as divisors of 32768 in ChannelPeriodToCounts; Disable is
-        /// deliberately absent.
+        /// Values are rates in Hz used as divisors of 32768 in ChannelPeriodToCounts.
         /// </summary>
         private static readonly Dictionary<ChannelPeriod, double> ChannelPeriodMapping = new Dictionary
             <ChannelPeriod, double>
         {
-            {PressureSensorArray.ChannelPeriod.FourSecondCounts, 0.5},
-            {PressureSensorArray.ChannelPeriod.EightSecondCounts, 1},
-            {PressureSensorArray.ChannelPeriod.FourMinutes, 2},
-            {PressureSensorArray.ChannelPeriod.EightMinutes, 4},
+            {PressureSensorArray.ChannelPeriod.HalfHz, 0.5},
+            {PressureSensorArray.ChannelPeriod.OneHz, 1},
+            {PressureSensorArray.ChannelPeriod.TwoHz, 2},
+            {PressureSensorArray.ChannelPeriod.FourHz, 4},
             {PressureSensorArray.ChannelPeriod.EightHz, 8}
         };
 
@@ -36,12 +36,11 @@ namespace MelmeTec.Profiles.PressureSensorArray
             new Dictionary<TransmitIntervalResolution, double>
             {
                 {TransmitIntervalResolution.EightSecond, 0.125},
-                {TransmitIntervalResolution.DisableInterval, double.NaN}
+                {TransmitIntervalResolution.Continuous, double.NaN}
             };
 
         /// <summary>
-        /// Internal and not readonly, so other code can read or replace this table; Continuous has
-        /// no entry here.
+        /// Internal and not readonly, so other code can read or replace this table.
         /// </summary>
         internal static Dictionary<UpdateIntervalResolution, double> UpdateIntervalResolutionValues =
             new Dictionary<UpdateIntervalResolution, double>
@@ -50,8 +49,8 @@ namespace MelmeTec.Profiles.PressureSensorArray
                 {UpdateIntervalResolution.QuarterSecond, 0.25},
                 {UpdateIntervalResolution.HalfSecond, 0.5},
                 {UpdateIntervalResolution.OneSecond, 1},
-                {UpdateIntervalResolution.TwoSecond, 2},
-                {UpdateIntervalResolution.DisableInterval, double.NaN}
+                {UpdateIntervalResolution.TwoSeconds, 2},
+                {UpdateIntervalResolution.Continuous, double.NaN}
             };
 
         private PressureSensorArrayType type = PressureSensorArrayType.Foot;
@@ -235,14 +234,13 @@ namespace MelmeTec.Profiles.PressureSensorArray
 
         internal static ushort ChannelPeriodToCounts(ChannelPeriod period)
         {
-            // Disable has no rate in the mapping and returns the 0xFFFF sentinel; any other period
-            // absent from the mapping throws KeyNotFoundException.
+            // HalfHz would give 65536, which does not fit a ushort, so it keeps the 0xFFFF clamp;
+            // any other period absent from the mapping throws KeyNotFoundException.
             ushort countPeriod = 0xFFFF;
-            if (period != PressureSensorArray.ChannelPeriod.Disable)
+            if (period != PressureSensorArray.ChannelPeriod.HalfHz)
             {
                 // Each mapped value is a rate in Hz, so counts are 32768 ticks divided by it:
-                // EightHz (8) gives 4096, FourSecondCounts (0.5) gives 65536, which overflows
-                // ushort and wraps to 0.
+                // EightHz (8) gives 4096.
                 countPeriod = (ushort) (32768/ChannelPeriodMapping[period]);
             }
             return countPeriod;

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.PressureSensorArray.PressureSensorArray;
 
 namespace MelmeTec.Profiles.PressureSensorArray
 {
@@ -34,7 +35,7 @@ namespace MelmeTec.Profiles.PressureSensorArray
         }
 
         /// <summary>
-        /// No Decode override is shown, so this page is only encoded here.
+        /// Decode below reads back the same layout.
         /// </summary>
         public override void Encode(byte[] txBuffer)
         {
@@ -81,6 +82,31 @@ namespace MelmeTec.Profiles.PressureSensorArray
 
             txBuffer[6] = ReservedOnes;
             txBuffer[7] = ReservedOnes;
+        }
+
+        /// <summary>
+        /// Status and PressureProfile have private setters, so the decoded values are written
+        /// into the existing objects; reserved bits are not read back.
+        /// </summary>
+        public override void Decode(byte[] rxBuffer)
+        {
+            Status.SensorInitializationRequired = BitManipulation.GetBoolean(rxBuffer[1], 0);
+            Status.SensorExpired = BitManipulation.GetBoolean(rxBuffer[1], 1);
+            Status.SensorOrientation = BitManipulation.GetBoolean(rxBuffer[1], 2) ? Orientation.RightArray : Orientation.LeftArrayNa;
+            Status.RequestBatteryStatus = BitManipulation.GetBoolean(rxBuffer[1], 3);
+            Status.RequestFurtherError = BitManipulation.GetBoolean(rxBuffer[1], 4);
+
+            // Zones 03 and 06 are put back together from their two parts.
+            PressureProfile.Position01 = (PressureProfileLevel) BitManipulation.GetBits(rxBuffer[2], 0, 2);
+            PressureProfile.Position02 = (PressureProfileLevel) BitManipulation.GetBits(rxBuffer[2], 3, 5);
+            PressureProfile.Position03 = (PressureProfileLevel) (BitManipulation.GetBits(rxBuffer[2], 6, 7) | (BitManipulation.GetBits(rxBuffer[3], 0, 0) << 2));
+            PressureProfile.Position04 = (PressureProfileLevel) BitManipulation.GetBits(rxBuffer[3], 1, 3);
+            PressureProfile.Position05 = (PressureProfileLevel) BitManipulation.GetBits(rxBuffer[3], 4, 6);
+            PressureProfile.Position06 = (PressureProfileLevel) (BitManipulation.GetBits(rxBuffer[3], 7, 7) | (BitManipulation.GetBits(rxBuffer[4], 0, 1) << 1));
+            PressureProfile.Position07 = (PressureProfileLevel) BitManipulation.GetBits(rxBuffer[4], 2, 4);
+            PressureProfile.Position08 = (PressureProfileLevel) BitManipulation.GetBits(rxBuffer[4], 5, 7);
+            PressureProfile.Position09 = (PressureProfileLevel) BitManipulation.GetBits(rxBuffer[5], 0, 2);
+            PressureProfile.Position10 = (PressureProfileLevel) BitManipulation.GetBits(rxBuffer[5], 3, 5);
         }
     }
 }

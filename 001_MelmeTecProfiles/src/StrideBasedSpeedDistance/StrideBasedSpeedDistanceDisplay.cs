@@ -6,6 +6,7 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Types;
 using MelmeTec.Utils;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
+using static MelmeTec.Profiles.StrideBasedSpeedDistance.StrideBasedSpeedDistance;
 
 namespace MelmeTec.Profiles.StrideBasedSpeedDistance
 {
@@ -340,6 +341,9 @@ namespace MelmeTec.Profiles.StrideBasedSpeedDistance
         {
             try
             {
+                // The sender sees every packet first, since it sends its next copy or queued page
+                // on each one received.
+                pageSender.HandleReceive(rxBuffer);
                 // The parser returns the matching page object. The dynamic cast on the HandlePage
                 // call picks the overload from the page's runtime type, so every page type
                 // registered in the constructor needs a matching HandlePage overload. If none

@@ -10,7 +10,7 @@ namespace MelmeTec.Profiles.StrideBasedSpeedDistance
     using MelmeTec.Types;
     using MelmeTec.Utils;
     using ANT_Managed_Library;
-    using ANT_Managed_Library.ANT_ReferenceLibrary;
+    using static ANT_Managed_Library.ANT_ReferenceLibrary;
     using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
     
     /// <summary>
@@ -555,9 +555,8 @@ namespace MelmeTec.Profiles.StrideBasedSpeedDistance
                 this.Calories.Cadence = this.BaseData.Cadence;
             }
 
-            // Stride count on the summary page wraps below 0x00FFFFFF; the count itself never
-            // reaches that value.
-            uint StrideCountModulus = 0x00FFFFFF;                                 // stride count limit for summary page
+            // Stride count on the summary page is 24 bits, so it wraps from 0x00FFFFFF to 0.
+            uint StrideCountModulus = 0x01000000;                                 // stride count limit for summary page
 
             // The byte cast cuts each step to 255 events, and the byte stride count on the default
             // page wraps at 256.
@@ -574,9 +573,9 @@ namespace MelmeTec.Profiles.StrideBasedSpeedDistance
                 ushort time = this.DefaultData.Time;
 
                 NewTime = (ushort)(time + ts);
-                // The timestamp is kept below 0xC7FF by taking the sum modulo that value after the
-                // ushort addition.
-                this.DefaultData.Time = (ushort)(NewTime % 0xC7FF);						// $C7FF from par2998p06.pdf section 3.2
+                // The timestamp rolls over after 0xC7FF (51199), so the sum is taken modulo 0xC800
+                // after the ushort addition.
+                this.DefaultData.Time = (ushort)(NewTime % 0xC800);						// $C7FF from par2998p06.pdf section 3.2
             }
 
             // Example: 1.125 m/s over 333.3 ms is 0.375 m.
@@ -731,7 +730,7 @@ namespace MelmeTec.Profiles.StrideBasedSpeedDistance
                 case "Calories":
                     // The seed is multiplied by 1000 to match the thousandths-of-a-kcal unit of
                     // cumulativeCalories, so any fraction of a kcal is lost.
-                    this.cumulativeCalories = this.Calories.Calories * 1000;
+                    this.cumulativeCalories = (ulong)this.Calories.Calories * 1000;
                     break;
 
                 case "Distance":

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
+using static MelmeTec.Profiles.Suspension.Suspension;
 
 namespace MelmeTec.Profiles.Suspension
 {

@@ -280,9 +280,7 @@ namespace MelmeTec.Profiles.Suspension
             // Logged only for the first status page, while no earlier page is stored.
             if (this.SuspensionStatus == null)
                 this.LogEvent("Receiving suspension status data page");
-            // The stored status is replaced before the settings are copied. If a copy below
-            // throws, the new status stays stored but SuspensionStatusDataPageReceived is not
-            // raised.
+            // The stored status is replaced before the settings are copied.
             this.SuspensionStatus = page;
             // BothForkAndRearShock copies the same auto-unlock and damping values into both the
             // fork and the rear shock settings.
@@ -293,8 +291,6 @@ namespace MelmeTec.Profiles.Suspension
                 if (this.ForkDeviceSettings == null)
                     this.ForkDeviceSettings = new SuspensionDeviceSettings(SuspensionDeviceType.Fork);
                 this.ForkDeviceSettings.AutoUnlock = this.SuspensionStatus.AutoUnlock;
-                // The setter throws when the value is above 100, and HandleReceive catches the
-                // error.
                 this.ForkDeviceSettings.DampingFactor = this.SuspensionStatus.DampingFactor;
             }
             if (this.SuspensionStatus.SuspensionDeviceType == SuspensionDeviceType.RearShock || this.SuspensionStatus.SuspensionDeviceType == SuspensionDeviceType.BothForkAndRearShock)

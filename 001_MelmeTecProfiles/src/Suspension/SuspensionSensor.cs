@@ -10,6 +10,7 @@ using MelmeTec.Profiles.Components;
 using MelmeTec.Utils;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 using MelmeTec.Profiles.Common;
+using static MelmeTec.Profiles.Suspension.Suspension;
 
 namespace MelmeTec.Profiles.Suspension
 {
@@ -110,7 +111,7 @@ namespace MelmeTec.Profiles.Suspension
 
             // The extended device number packs the low and high device number bytes and the upper
             // transmission type, with a zero high byte. For example, device number 0x1234 with
-            // upper type 0x5 gives 0x00053412.
+            // upper type 0x5 gives 0x00051234.
             ExtendedDeviceNumber = BitManipulation.GetUint(
                 BitManipulation.GetByte0(ChannelParameters.DeviceNumber),
                 BitManipulation.GetByte1(ChannelParameters.DeviceNumber),

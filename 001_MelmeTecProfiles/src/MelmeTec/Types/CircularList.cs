@@ -42,7 +42,8 @@ namespace MelmeTec.Types
             if (items.Contains(item))
             {
                 // When the current item is removed, the cursor moves to its successor first; if it
-                // was the only item, the node is detached and the cursor is left on it.
+                // was the only item, the cursor is left on the detached node and NextOrFirst starts
+                // again from the first item.
                 if (currentItem != null && currentItem.Value.Equals(item))
                     NextOrFirst();
 
@@ -52,7 +53,7 @@ namespace MelmeTec.Types
 
         internal void NextOrFirst()
         {
-            if (currentItem == null)
+            if (currentItem == null || currentItem.List == null)
                 currentItem = items.First;
             else if(currentItem.Next == null)
                 currentItem = currentItem.List.First;

@@ -20,7 +20,6 @@ namespace VWC.ANT
         private BikePowerDisplay bpdisp2;
         private HeartRateDisplay hrdisp;
         private FitnessEquipmentDisplay fiteqdisp;
-        MelmeTec.Types.Network MelmeTecNetwork;
         private DateTime lastHRValue;
         private DateTime lastBPValue;
         private DateTime lastBPPage;
@@ -261,7 +260,7 @@ namespace VWC.ANT
             switch(e.BasicStatus)
 			{
                 case ANT_ReferenceLibrary.BasicChannelStatusCode.TRACKING:
-                    return hrdisp.ExtendedDeviceNumber;
+                    return (int)hrdisp.ExtendedDeviceNumber;
                 case ANT_ReferenceLibrary.BasicChannelStatusCode.SEARCHING:
                     return -1;
             }
@@ -283,7 +282,7 @@ namespace VWC.ANT
             switch (e.BasicStatus)
             {
                 case ANT_ReferenceLibrary.BasicChannelStatusCode.TRACKING:
-                    return bpdisp.ExtendedDeviceNumber;
+                    return (int)bpdisp.ExtendedDeviceNumber;
                 case ANT_ReferenceLibrary.BasicChannelStatusCode.SEARCHING:
                     return -1;
             }
@@ -305,7 +304,7 @@ namespace VWC.ANT
             switch (e.BasicStatus)
             {
                 case ANT_ReferenceLibrary.BasicChannelStatusCode.TRACKING:
-                    return fiteqdisp.ExtendedDeviceNumber;
+                    return (int)fiteqdisp.ExtendedDeviceNumber;
                 case ANT_ReferenceLibrary.BasicChannelStatusCode.SEARCHING:
                     return -1;
             }

@@ -67,6 +67,7 @@ namespace VWC.Components
             time_start = DateTime.Now;
             Player_lastXPupdate = DateTime.Now;
             lastPaused = time_start;
+            lastTick = time_start;
             started = true;
             // Start asks the trainer for a fixed 100 W target when the ride begins.
             myPlayer.setTargetWatt(100);

@@ -1,0 +1,10 @@
+// Stand-in for CefSharp's DefaultRequestHandler: a request handler that changes nothing.
+namespace CefSharp.Handler
+{
+    public class DefaultRequestHandler : IRequestHandler
+    {
+        public DefaultRequestHandler()
+        {
+        }
+    }
+}
