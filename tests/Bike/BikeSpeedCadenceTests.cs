@@ -82,6 +82,28 @@ namespace Tests
         }
 
         [Fact]
+        public void SpeedDisplay_KeepsItsLastSpeed_WhileTheWheelStands()
+        {
+            using var air = new Air();
+            var sensor = new BikeSpeedSensor(air.SensorChannel, air.Network);
+            var display = new BikeSpeedDisplay(air.DisplayChannel, air.Network);
+            uint key = 0;
+            display.BikeSpeedDataReceived += (data, k) => key = k;
+            sensor.TurnOn();
+            display.TurnOn();
+            Assert.True(Air.WaitFor(() => Math.Abs(display.Speed - 27) < 0.2));
+
+            // Pages keep coming with no new revolution: the speed is not recalculated from them.
+            sensor.Speed = 0;
+            var stoppedAt = key;
+            Assert.True(Air.WaitFor(() => key > stoppedAt + 4));
+            var revolutions = display.TotalWheelEventCount;
+            Assert.True(Air.WaitFor(() => key > stoppedAt + 12));
+            Assert.Equal(revolutions, display.TotalWheelEventCount);
+            Assert.InRange(display.Speed, 26.8, 27.2);
+        }
+
+        [Fact]
         public void SpeedDisplay_KeepsSpeedAndTotalsAcrossCounterRollover()
         {
             using var air = new Air();

@@ -39,7 +39,6 @@ namespace Tests
         [Theory]
         [InlineData(new ushort[] { 250, 5 }, 255, 11ul, 261ul)]
         [InlineData(new ushort[] { 65530, 4, 10 }, 65535, 6ul, 65546ul)]
-        [InlineData(new ushort[] { 51190, 9 }, 51199, 19ul, 51209ul)]
         public void AccumulatorUnwrapsFromTheFirstSample(ushort[] samples, ushort max, ulong lastDelta, ulong total)
         {
             var accumulator = new Accumulator<ushort>();

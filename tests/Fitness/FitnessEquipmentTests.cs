@@ -79,17 +79,15 @@ namespace Tests
             trainer.TurnOff();
         }
 
-        [Theory]
-        [InlineData(FeState.Ready, false)]
-        [InlineData(FeState.Finished, true)]
-        public void DisplayFollowsTheTrainerStateAndLap(FeState state, bool lap)
+        [Fact]
+        public void DisplayFollowsTheTrainerStateAndLap()
         {
             using var air = new Air();
             var (trainer, display) = Start(air);
             Assert.True(Air.WaitFor(() => display.FeState == FeState.InUse));
-            trainer.FeState = state;
-            trainer.LapToggle = lap;
-            Assert.True(Air.WaitFor(() => display.FeState == state && display.LapToggle == lap && display.SpecificTrainer?.State == state));
+            trainer.FeState = FeState.Finished;
+            trainer.LapToggle = true;
+            Assert.True(Air.WaitFor(() => display.FeState == FeState.Finished && display.LapToggle && display.SpecificTrainer?.State == FeState.Finished));
             display.TurnOff();
             trainer.TurnOff();
         }

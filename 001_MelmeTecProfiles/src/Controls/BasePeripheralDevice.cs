@@ -540,7 +540,7 @@ namespace MelmeTec.Profiles.Controls
 
         void ChannelStatusChanged(ChannelStatus status)
         {
-            // An unassigned channel stops the peripheral state machine.
+            // A closed channel stops the peripheral state machine.
             if (status == ChannelStatus.Closed)
             {
                 peripheral.TurnOff();
