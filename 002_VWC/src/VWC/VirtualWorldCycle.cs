@@ -41,7 +41,6 @@ namespace VWC
             Height = 800;
             ContextMenuStrip = new ContextMenuStrip();
             ContextMenuStrip.Items.Add("Fullscreen (F11)", null, (s, e) => ToggleFullscreen());
-            ContextMenuStrip.Items.Add("Reload", null, (s, e) => ReloadBrowser());
             ContextMenuStrip.Items.Add("Quit (X)", null, (s, e) => CloseApplication(true));
 
             // Without a /URL argument the start page comes from the resources scheme.
