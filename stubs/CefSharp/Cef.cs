@@ -9,8 +9,6 @@ namespace CefSharp
     {
         internal static CefSettings Settings { get; private set; } = new CefSettings();
 
-        public static bool IsInitialized { get; private set; }
-
         public static void EnableHighDPISupport()
         {
         }
@@ -18,13 +16,7 @@ namespace CefSharp
         public static bool Initialize(CefSettings settings, bool performDependentInitialization = true)
         {
             Settings = settings;
-            IsInitialized = true;
             return true;
-        }
-
-        public static void Shutdown()
-        {
-            IsInitialized = false;
         }
     }
 
@@ -54,6 +46,6 @@ namespace CefSharp
     public interface ISchemeHandlerFactory
     {
         /// <summary>The content for <paramref name="url"/>, or null when there is none.</summary>
-        Stream Create(string schemeName, string url);
+        Stream Create(string url);
     }
 }

@@ -6,15 +6,6 @@ namespace CefSharp
 {
     public interface IWebBrowser
     {
-        string Address { get; }
-
-        bool IsBrowserInitialized { get; }
-
-        IKeyboardHandler KeyboardHandler { get; set; }
-
-        IRequestHandler RequestHandler { get; set; }
-
-        void Load(string url);
     }
 
     /// <summary>The browser behind a control; the stand-in has no separate one and passes null.</summary>
@@ -35,20 +26,12 @@ namespace CefSharp
 
     public enum KeyType
     {
-        RawKeyDown,
-        KeyDown,
-        KeyUp,
-        Char
+        RawKeyDown
     }
 
-    [Flags]
     public enum CefEventFlags
     {
-        None = 0,
-        CapsLockOn = 1 << 0,
-        ShiftDown = 1 << 1,
-        ControlDown = 1 << 2,
-        AltDown = 1 << 3
+        None = 0
     }
 
     public class JavascriptResponse
@@ -57,8 +40,6 @@ namespace CefSharp
 
         /// <summary>null, bool, int, double, string, List&lt;object&gt; for arrays, or the script's object.</summary>
         public object Result { get; set; }
-
-        public string Message { get; set; }
     }
 
     public class AddressChangedEventArgs : EventArgs
@@ -69,18 +50,5 @@ namespace CefSharp
         }
 
         public string Address { get; }
-    }
-
-    public class FrameLoadEndEventArgs : EventArgs
-    {
-        public FrameLoadEndEventArgs(string url, int httpStatusCode)
-        {
-            Url = url;
-            HttpStatusCode = httpStatusCode;
-        }
-
-        public string Url { get; }
-
-        public int HttpStatusCode { get; }
     }
 }

@@ -54,6 +54,7 @@ namespace Tests
 
             Assert.True(Air.WaitFor(() => acked.Count == 2));
             Assert.Equal(new[] { true, true }, acked);
+            Assert.True(Air.WaitFor(() => { lock (reachedSensor) return reachedSensor.Count == 2; }));
             lock (reachedSensor)
                 Assert.Equal(new byte[] { 0x46, 0x50 }, reachedSensor);
 

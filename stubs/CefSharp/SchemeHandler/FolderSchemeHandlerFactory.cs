@@ -11,14 +11,14 @@ namespace CefSharp.SchemeHandler
         private readonly string hostName;
         private readonly string defaultPage;
 
-        public FolderSchemeHandlerFactory(string rootFolder, string schemeName = null, string hostName = null, string defaultPage = "index.html")
+        public FolderSchemeHandlerFactory(string rootFolder, string hostName = null, string defaultPage = "index.html")
         {
             this.rootFolder = rootFolder.Replace('\\', Path.DirectorySeparatorChar);
             this.hostName = hostName;
             this.defaultPage = defaultPage;
         }
 
-        public Stream Create(string schemeName, string url)
+        public Stream Create(string url)
         {
             Uri uri = new Uri(url);
             if (hostName != null && !string.Equals(uri.Host, hostName, StringComparison.OrdinalIgnoreCase))

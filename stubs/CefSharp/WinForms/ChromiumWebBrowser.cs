@@ -66,7 +66,7 @@ namespace CefSharp.WinForms
         public event EventHandler<AddressChangedEventArgs> AddressChanged;
 
         /// <summary>Raised on the script thread after the page's scripts have run.</summary>
-        public event EventHandler<FrameLoadEndEventArgs> FrameLoadEnd;
+        public event EventHandler FrameLoadEnd;
 
         public string Address { get; private set; }
 
@@ -98,14 +98,14 @@ namespace CefSharp.WinForms
         }
 
         /// <summary>Hands a key to the KeyboardHandler as the browser would (Windows key codes).</summary>
-        public bool SendKeyEvent(KeyType type, int windowsKeyCode, CefEventFlags modifiers = CefEventFlags.None)
+        public bool SendKeyEvent(KeyType type, int windowsKeyCode)
         {
             IKeyboardHandler handler = KeyboardHandler;
             bool isKeyboardShortcut = false;
             if (handler == null)
                 return false;
-            return handler.OnPreKeyEvent(this, null, type, windowsKeyCode, 0, modifiers, false, ref isKeyboardShortcut)
-                || handler.OnKeyEvent(this, null, type, windowsKeyCode, 0, modifiers, false);
+            return handler.OnPreKeyEvent(this, null, type, windowsKeyCode, 0, CefEventFlags.None, false, ref isKeyboardShortcut)
+                || handler.OnKeyEvent(this, null, type, windowsKeyCode, 0, CefEventFlags.None, false);
         }
 
         internal Task<JavascriptResponse> Evaluate(string script)
@@ -117,7 +117,7 @@ namespace CefSharp.WinForms
                 {
                     JsValue value = engine == null ? null : engine.Evaluate(script);
                     if (value == null)
-                        result.SetResult(new JavascriptResponse { Message = "No page is loaded" });
+                        result.SetResult(new JavascriptResponse());
                     else if (value.IsPromise())
                         Await(value.AsObject(), result);
                     else
@@ -125,12 +125,12 @@ namespace CefSharp.WinForms
                 }
                 catch (Exception e)
                 {
-                    result.TrySetResult(new JavascriptResponse { Message = e.Message });
+                    result.TrySetResult(new JavascriptResponse());
                 }
                 Repaint();
             });
             if (!queued)
-                result.SetResult(new JavascriptResponse { Message = "The browser is disposed" });
+                result.SetResult(new JavascriptResponse());
             return result.Task;
         }
 
@@ -144,13 +144,7 @@ namespace CefSharp.WinForms
         protected override void OnKeyDown(KeyEventArgs e)
         {
             base.OnKeyDown(e);
-            SendKeyEvent(KeyType.RawKeyDown, (int)e.KeyCode, Modifiers(e));
-        }
-
-        protected override void OnKeyUp(KeyEventArgs e)
-        {
-            base.OnKeyUp(e);
-            SendKeyEvent(KeyType.KeyUp, (int)e.KeyCode, Modifiers(e));
+            SendKeyEvent(KeyType.RawKeyDown, (int)e.KeyCode);
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -211,10 +205,8 @@ namespace CefSharp.WinForms
             }
             else
             {
-                Stream content = OpenLocal(uri, url);
-                HttpStatusCode status = content == null ? HttpStatusCode.NotFound : HttpStatusCode.OK;
-                using (content = content ?? new MemoryStream(Encoding.UTF8.GetBytes("<title>Not found</title>" + WebUtility.HtmlEncode(url))))
-                    doc = context.OpenAsync(r => r.Content(content).Address(url).Status(status)).GetAwaiter().GetResult();
+                using (Stream content = OpenLocal(uri, url) ?? new MemoryStream(Encoding.UTF8.GetBytes("<title>Not found</title>" + WebUtility.HtmlEncode(url))))
+                    doc = context.OpenAsync(r => r.Content(content).Address(url)).GetAwaiter().GetResult();
             }
             if (doc.ActiveElement == null && doc.Body is IHtmlElement body)
             {
@@ -226,7 +218,7 @@ namespace CefSharp.WinForms
             document = doc;
             IsBrowserInitialized = true;
             Repaint();
-            FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(url, (int)doc.StatusCode));
+            FrameLoadEnd?.Invoke(this, EventArgs.Empty);
         }
 
         private static Stream OpenLocal(Uri uri, string url)
@@ -234,7 +226,7 @@ namespace CefSharp.WinForms
             if (uri.IsFile)
                 return File.Exists(uri.LocalPath) ? File.OpenRead(uri.LocalPath) : null;
             CefCustomScheme scheme = Cef.Settings.Schemes.FirstOrDefault(s => string.Equals(s.SchemeName, uri.Scheme, StringComparison.OrdinalIgnoreCase));
-            return scheme?.SchemeHandlerFactory.Create(uri.Scheme, url);
+            return scheme?.SchemeHandlerFactory.Create(url);
         }
 
         /// <summary>Installs the registered objects in each new page's engine, before its scripts run.</summary>
@@ -296,7 +288,7 @@ namespace CefSharp.WinForms
                 }),
                 new ClrFunction(engine, "", (self, a) =>
                 {
-                    result.TrySetResult(new JavascriptResponse { Message = a.Length > 0 ? a[0].ToString() : "" });
+                    result.TrySetResult(new JavascriptResponse());
                     return JsValue.Undefined;
                 })
             });
@@ -332,11 +324,6 @@ namespace CefSharp.WinForms
             if (value == null || type.IsInstanceOfType(value))
                 return value;
             return Convert.ChangeType(value, Nullable.GetUnderlyingType(type) ?? type, CultureInfo.InvariantCulture);
-        }
-
-        private static CefEventFlags Modifiers(KeyEventArgs e)
-        {
-            return (e.Shift ? CefEventFlags.ShiftDown : 0) | (e.Control ? CefEventFlags.ControlDown : 0) | (e.Alt ? CefEventFlags.AltDown : 0);
         }
 
         /// <summary>Takes a snapshot of the page's title and text (on the script thread) for OnPaint.</summary>
