@@ -203,7 +203,7 @@ namespace ANT_Managed_Library
 
         private void Close()
         {
-            if (status == BasicChannelStatusCode.SEARCHING || status == BasicChannelStatusCode.TRACKING)
+            if (IsOpen)
                 status = BasicChannelStatusCode.ASSIGNED_0x1;
             Air.Remove(this);
             payload = null;

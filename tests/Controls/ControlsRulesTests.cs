@@ -156,12 +156,10 @@ namespace Tests
                 return buffer;
             }
 
-            var available = new AddressAvailablePage();
-            available.Decode(Encode(new AddressAvailablePage { ChannelPeriod = HubChannelPeriod.EightHz }));
+            var available = (AddressAvailablePage)DataPage.CreateCopy(new AddressAvailablePage { ChannelPeriod = HubChannelPeriod.EightHz });
             Assert.Equal(HubChannelPeriod.EightHz, available.ChannelPeriod);
 
-            var update = new AudioUpdateDataPage();
-            update.Decode(Encode(new AudioUpdateDataPage { DeviceState = AudioDeviceState.Unknown }));
+            var update = (AudioUpdateDataPage)DataPage.CreateCopy(new AudioUpdateDataPage { DeviceState = AudioDeviceState.Unknown });
             Assert.Equal(AudioDeviceState.Unknown, update.DeviceState);
 
             // Every page carrying the peripheral's capabilities puts video control in bit 5.

@@ -147,14 +147,9 @@ namespace MelmeTec.Profiles.FitnessEquipment
         internal abstract void HandleReceive(byte[] rxBuffer);
 
         /// <summary>
-        /// Broadcasts the next scheduled page; subclasses that simulate data update the pages first.
+        /// Runs each time the master channel needs its next broadcast.
         /// </summary>
-        internal virtual void HandleTransmit(ANT_ReferenceLibrary.ANTEventID eventID)
-        {
-            var txBuffer = new byte[8];
-            txScheduler.NextPage().Encode(txBuffer);
-            masterChannel.SendBroadcastData(txBuffer);
-        }
+        internal abstract void HandleTransmit(ANT_ReferenceLibrary.ANTEventID eventID);
 
         #endregion Methods
     }

@@ -3,8 +3,5 @@ namespace CefSharp.Handler
 {
     public class DefaultRequestHandler : IRequestHandler
     {
-        public DefaultRequestHandler()
-        {
-        }
     }
 }

@@ -123,7 +123,7 @@ namespace CefSharp.WinForms
                     else
                         result.SetResult(new JavascriptResponse { Success = true, Result = ToClr(value) });
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     result.TrySetResult(new JavascriptResponse());
                 }
@@ -295,19 +295,14 @@ namespace CefSharp.WinForms
             engine.Advanced.ProcessTasks();
         }
 
+        /// <summary>Jint's own conversion, but integral numbers as int and arrays as List&lt;object&gt;.</summary>
         private static object ToClr(JsValue value)
         {
-            if (value.IsNull() || value.IsUndefined())
-                return null;
-            if (value.IsBoolean())
-                return value.AsBoolean();
             if (value.IsNumber())
             {
                 double d = value.AsNumber();
                 return d % 1 == 0 && d >= int.MinValue && d <= int.MaxValue ? (object)(int)d : d;
             }
-            if (value.IsString())
-                return value.AsString();
             if (value.IsArray())
             {
                 JsArray array = value.AsArray();

@@ -5,7 +5,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Checks for the pages of the profiles that have only pages (Glucose, PressureSensorArray).
+    /// Checks of a page on its own: its encode and decode, and its field rules.
     /// </summary>
     internal static class PageAssert
     {
@@ -22,6 +22,9 @@ namespace Tests
             Assert.Equal(sent, resent);
         }
 
+        /// <summary>
+        /// The page's field rules pass, or fail with an ArgumentException.
+        /// </summary>
         internal static void Validates(DataPage page, bool valid)
         {
             var error = Record.Exception(page.Validate);
