@@ -106,6 +106,28 @@ namespace Tests
             trainer.TurnOff();
         }
 
+        [Fact]
+        public void RestartCountsTorqueEventsAfresh()
+        {
+            using var air = new Air();
+            var (trainer, display) = Start(air, t =>
+            {
+                // A 10 cm wheel at 100 km/h turns about 88 times a second.
+                t.WheelDiameter = 10;
+                t.BikeSpeed = 100;
+                t.SpecificTrainerTorquePageInterval = 4;
+                t.SpecificTrainerTorquePageEnabled = true;
+            });
+            // Past one wrap of the byte counters, so the old session's total differs from the raw count.
+            Assert.True(Air.WaitFor(() => display.TotalWheelTicks > 300, 8000));
+            display.TurnOff();
+            display.TurnOn();
+            // The trainer sends its wheel ticks as the torque event count, so both totals start together.
+            Assert.True(Air.WaitFor(() => display.TotalWheelTicks > 5 && display.TotalUpdateEventCountTrainerTorque == display.TotalWheelTicks, 8000));
+            display.TurnOff();
+            trainer.TurnOff();
+        }
+
         public static TheoryData<DataPage> EquipmentPages => new TheoryData<DataPage>
         {
             new SpecificEllipticalPage { Capabilities = { StrideCount = true } },

@@ -29,6 +29,24 @@ namespace Tests
         }
 
         [Fact]
+        public void RrIntervalAcrossTheEventTimeWrap()
+        {
+            using var air = new Air();
+            var sensor = new HeartRateSensor(air.SensorChannel, air.Network) { PreviousEventTimeEnabled = true, HeartRate = 30, HeartBeatEventTime = 63688 };
+            var display = new HeartRateDisplay(air.DisplayChannel, air.Network);
+            sensor.TurnOn();
+            // 30 bpm is 2048 ticks a beat: the first beat's time wraps to 200, and it is the
+            // first page the display hears.
+            Assert.True(Air.WaitFor(() => sensor.HeartBeatEventTime == 200));
+            display.TurnOn();
+
+            Assert.True(Air.WaitFor(() => display.RrInterval > 0));
+            Assert.Equal(2000, display.RrInterval);
+            display.TurnOff();
+            sensor.TurnOff();
+        }
+
+        [Fact]
         public void SensorSendsBackgroundAndRequestedPages()
         {
             using var air = new Air();

@@ -16,10 +16,10 @@ namespace Tests
             display.TurnOn();
             Assert.True(Air.WaitFor(() => display.ForkDeviceSettings != null));
 
-            display.SendDampingSettingsPage((byte)SuspensionDeviceType.Fork, (byte)SuspensionSetting.SetDampingValue, 110);
-            Assert.True(Air.WaitFor(() => sensor.ForkDeviceSettings.DampingFactor == 110 && display.ForkDeviceSettings.DampingFactor == 110));
+            display.SendDampingSettingsPage((byte)SuspensionDeviceType.Fork, (byte)SuspensionSetting.SetDampingValue, 90);
+            Assert.True(Air.WaitFor(() => sensor.ForkDeviceSettings.DampingFactor == 90 && display.ForkDeviceSettings.DampingFactor == 90));
             display.SendDampingSettingsPage((byte)SuspensionDeviceType.Fork, (byte)SuspensionSetting.EnableDisableAutoUnlock, 1);
-            Assert.True(Air.WaitFor(() => display.ForkDeviceSettings.AutoUnlock && display.SuspensionStatus.DampingFactor == 110));
+            Assert.True(Air.WaitFor(() => display.ForkDeviceSettings.AutoUnlock && display.SuspensionStatus.DampingFactor == 90));
             display.TurnOff();
             sensor.TurnOff();
         }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using MelmeTec.Profiles.Common;
 using MelmeTec.Profiles.Geocache;
@@ -74,7 +75,10 @@ namespace Tests
             display.SendTrackableIdPage(new TrackableIdDataPage { TrackableID = "NEW1" });
             display.SendPinPage(new PinDataPage { Pin = 777, TotalPages = 5 });
             display.SendLongitudeData(new LongitudeData { DataPageNumber = 3, Degrees = 10 });
-            display.SendHintData(new HintData { Hint = "Go north" });
+            var hint = new HintData { Hint = "Go north" };
+            // A refused hint leaves the hint and its page count as they were.
+            Assert.ThrowsAny<Exception>(() => hint.Hint = new string('x', 174));
+            display.SendHintData(hint);
 
             Assert.True(Air.WaitFor(() => cache.Hint.Hint == "Go north"));
             Assert.Equal("NEW1", cache.TrackableID.TrackableID.Trim());
@@ -130,12 +134,17 @@ namespace Tests
             bool? wasRequested = null;
             display.AuthenticationResponsePageReceived += (page, requested) => wasRequested = requested;
 
-            display.SendAuthenticationRequest(new AuthenticationRequestPage { Nonce = 0xBEEF, SerialNumber = 12345 });
+            display.SendAuthenticationRequest(new AuthenticationRequestPage { SerialNumber = 12345 });
 
             Assert.True(Air.WaitFor(() => wasRequested == true));
             Assert.Equal(token, display.AuthenticationResponse.AuthenticationToken);
-            Assert.Equal(0xBEEF, asked.Nonce);
             Assert.Equal(12345u, asked.SerialNumber);
+            // Each request carries the display's own nonce, whatever the caller's page held.
+            ushort nonce = asked.Nonce;
+            asked = null;
+            display.SendAuthenticationRequest(new AuthenticationRequestPage { Nonce = 0xBEEF, SerialNumber = 12345 });
+            Assert.True(Air.WaitFor(() => asked != null));
+            Assert.Equal(nonce, asked.Nonce);
             Stop(cache, display);
         }
     }

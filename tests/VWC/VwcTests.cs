@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CefSharp;
+using VWC.ANT;
 using VWC.Components;
 using Xunit;
 
@@ -90,6 +91,24 @@ namespace Tests
             Assert.True(Air.WaitFor(() => w.Text("targetwatt") != "-"));
             ushort target = (ushort)(int.Parse(w.Text("targetwatt")) * 4);
             Assert.True(Air.WaitFor(() => w.Trainer.ControlTargetPower?.TargetPower == target));
+        }
+
+        [Fact]
+        public void StoppedPedallingPowerGoesStale()
+        {
+            ANT_BikePower ant = ANT_BikePower.GetInstance();
+            Assert.True(Air.WaitFor(() => ant.GetCurrentPower() == 200));
+            // No events count up while the pages keep coming: the last power goes stale after 3 s.
+            w.Power.SensorTimeInterval = 0;
+            try
+            {
+                Assert.True(Air.WaitFor(() => ant.GetCurrentPower() == -1, 8000));
+            }
+            finally
+            {
+                w.Power.SensorTimeInterval = 2;
+            }
+            Assert.True(Air.WaitFor(() => ant.GetCurrentPower() == 200));
         }
 
         [Fact]

@@ -217,7 +217,6 @@ namespace MelmeTec.Profiles.BikeCadence
         {
             // Calculations are cleared before the channel opens so a new sensor's rollovers are
             // not added onto the previous sensor's totals.
-            pageSender.CancelPendingSends();
             ResetCalculations();
             slaveChannel.Open();
         }

@@ -39,7 +39,6 @@ namespace MelmeTec.Profiles.BikePower
         private bool autoCalResponse;
         private double cumulativeOperatingTime;
         private GetSetCrankParametersPage crankParameters;
-        private BikePower.SensorType sensorType;
 
 
         #endregion
@@ -142,13 +141,6 @@ namespace MelmeTec.Profiles.BikePower
         [Category("Configuration")]
         [DisplayName("Crank Length (mm)")]
         public double CrankLength { get { return crankLength; } set { Set(ref crankLength, value); } }
-
-        /// <summary>
-        /// Gets or sets whether the crank torque page is updated per crank event or per time interval.
-        /// </summary>
-        [Category("Configuration")]
-        [DisplayName("Sensor Type")]
-        public BikePower.SensorType SensorType { get { return sensorType; } set { Set(ref sensorType, value); } }
 
         #endregion
 
@@ -427,14 +419,12 @@ namespace MelmeTec.Profiles.BikePower
             // scheduler.
             pageSender.CancelPendingSends();
             pedalSimulatorEngine.Start();        
-            crankTorqueSimulatorEngine.Start();
         }   //  TurnOn
 
         public override void TurnOff()
         {
             base.TurnOff();
             pedalSimulatorEngine.Stop();
-            crankTorqueSimulatorEngine.Stop();
         }   //  TurnOff
         [Browsable(false)]
         public void SendCalibrationMessage(StandardCalibrationPage page, byte numberTx = 1)
@@ -623,14 +613,7 @@ namespace MelmeTec.Profiles.BikePower
             try
             {
                 var pedalResults = pedalSimulatorEngine.Next(period);
-                if (SensorType == BikePower.SensorType.TimeBased)
-                {
-                    UpdateTimeBasedDataContent(crankTorqueSimulatorEngine.Next(period), pedalResults);
-                }
-                else
-                {
-                    UpdateEventBasedDataContent(pedalResults);
-                }
+                UpdateEventBasedDataContent(pedalResults);
 
                 // A queued acknowledged or requested send takes this transmit slot. The scheduled
                 // broadcast resumes once the sender is idle.
@@ -733,12 +716,9 @@ namespace MelmeTec.Profiles.BikePower
             StandardCrankTorque.InstantaneousCadence = Cadence;
             StandardCrankTorque.CrankTicks += crankRevEventCount;
             StandardCrankTorque.AccumulatedTorque += (UInt16)(crankRevEventCount * CrankTorque * 32.0);
-            // Divides by crankRevEventCount, so an interval short enough for this count to
-            // truncate to zero adds no crank period.
-            if (crankRevEventCount != 0)
-            {
-                StandardCrankTorque.AccumulatedCrankPeriod += (UInt16)(transmittedElapsedTime / crankRevEventCount);
-            }
+            // Divides by crankRevEventCount. If the interval is short enough that this count
+            // truncates to zero, the integer division throws DivideByZeroException.
+            StandardCrankTorque.AccumulatedCrankPeriod += (UInt16)(transmittedElapsedTime / crankRevEventCount);
             //  Set TransmittedVelocity Profile Variables
             if (transmittedElapsedTime != 0)
             {

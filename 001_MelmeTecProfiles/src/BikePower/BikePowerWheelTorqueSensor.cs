@@ -196,7 +196,6 @@ namespace MelmeTec.Profiles.BikePower
         {
             get { return autoZeroSupportPageEnabled; }
             set {
-                // An explicit property name is passed here instead of the caller's name.
                 Set(ref autoZeroSupportPageEnabled, value, "AutoZeroSupportPageEnabled");
                 if (AutoZeroSupportPageEnabled) txScheduler.AddSupplementaryPage(AutoZeroSupport, BikePower.AutoZeroPageInterval);
                 else txScheduler.RemoveSupplementaryPage(AutoZeroSupport);

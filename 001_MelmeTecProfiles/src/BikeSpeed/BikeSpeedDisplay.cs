@@ -358,7 +358,6 @@ namespace MelmeTec.Profiles.BikeSpeed
 		{
 			// Calculations are cleared before opening, so totals and pages from a previous session
 			// never mix with the new sensor's data.
-			pageSender.CancelPendingSends();
 			ResetCalculations();
 			slaveChannel.Open();
 		}

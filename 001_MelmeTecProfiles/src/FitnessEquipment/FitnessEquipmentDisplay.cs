@@ -151,29 +151,9 @@ namespace MelmeTec.Profiles.FitnessEquipment
         /// </summary>
         public event Action<SpecificTrainerTorquePage, uint> SpecificTrainerTorquePageReceived = (param0, param1) => {};
         /// <summary>
-        ///     This event is called whenever a Specific Treadmill page is received
-        /// </summary>
-        public event Action<SpecificTreadmillPage, uint> SpecificTreadmillPageReceived = (param0, param1) => {};
-        /// <summary>
-        ///     This event is called whenever a Specific Elliptical page is received
-        /// </summary>
-        public event Action<SpecificEllipticalPage, uint> SpecificEllipticalPageReceived = (param0, param1) => {};
-        /// <summary>
         ///     This event is called whenever a Specific Stationary Bike page is received
         /// </summary>
         public event Action<SpecificStationaryBikePage, uint> SpecificStationaryBikePageReceived = (param0, param1) => {};
-        /// <summary>
-        ///     This event is called whenever a Specific Rower page is received
-        /// </summary>
-        public event Action<SpecificRowerPage, uint> SpecificRowerPageReceived = (param0, param1) => {};
-        /// <summary>
-        ///     This event is called whenever a Specific Climber page is received
-        /// </summary>
-        public event Action<SpecificClimberPage, uint> SpecificClimberPageReceived = (param0, param1) => {};
-        /// <summary>
-        ///     This event is called whenever a Specific Nordic Skier page is received
-        /// </summary>
-        public event Action<SpecificNordicPage, uint> SpecificNordicPageReceived = (param0, param1) => {};
         /// <summary>
         ///     This event is called whenever a Fe Capabilities page is received
         /// </summary>
@@ -602,12 +582,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
             pageParser.AddPage(new GeneralFeMetabolicPage());
             pageParser.AddPage(new SpecificTrainerPage());
             pageParser.AddPage(new SpecificTrainerTorquePage());
-            pageParser.AddPage(new SpecificTreadmillPage());
-            pageParser.AddPage(new SpecificEllipticalPage());
             pageParser.AddPage(new SpecificStationaryBikePage());
-            pageParser.AddPage(new SpecificRowerPage());
-            pageParser.AddPage(new SpecificClimberPage());
-            pageParser.AddPage(new SpecificNordicPage());
             pageParser.AddPage(new FeCapabilitiesPage());
             pageParser.AddPage(new ControlBasicResistancePage());
             pageParser.AddPage(new ControlTargetPowerPage());
@@ -927,22 +902,11 @@ namespace MelmeTec.Profiles.FitnessEquipment
             UpdateSpecificTrainerTorqueCalculations(receivedPage);
         }
 
-        void HandlePage(SpecificTreadmillPage receivedPage) => HandleEquipmentPage(receivedPage, receivedPage.Lap, receivedPage.State, SpecificTreadmillPageReceived);
-        void HandlePage(SpecificEllipticalPage receivedPage) => HandleEquipmentPage(receivedPage, receivedPage.Lap, receivedPage.State, SpecificEllipticalPageReceived);
-        void HandlePage(SpecificStationaryBikePage receivedPage) => HandleEquipmentPage(receivedPage, receivedPage.Lap, receivedPage.State, SpecificStationaryBikePageReceived);
-        void HandlePage(SpecificRowerPage receivedPage) => HandleEquipmentPage(receivedPage, receivedPage.Lap, receivedPage.State, SpecificRowerPageReceived);
-        void HandlePage(SpecificClimberPage receivedPage) => HandleEquipmentPage(receivedPage, receivedPage.Lap, receivedPage.State, SpecificClimberPageReceived);
-        void HandlePage(SpecificNordicPage receivedPage) => HandleEquipmentPage(receivedPage, receivedPage.Lap, receivedPage.State, SpecificNordicPageReceived);
-
-        /// <summary>
-        /// The equipment-specific pages carry only the lap and state that the display keeps, so
-        /// each is stored there before its own event is raised.
-        /// </summary>
-        void HandleEquipmentPage<T>(T receivedPage, bool lap, FeState state, Action<T, uint> pageReceived)
+        void HandlePage(SpecificStationaryBikePage receivedPage)
         {
-            LapToggle = lap;
-            FeState = state;
-            pageReceived(receivedPage, key);
+            LapToggle = receivedPage.Lap;
+            FeState = receivedPage.State;
+            SpecificStationaryBikePageReceived(receivedPage, key);
         }
 
         void HandlePage(ControlBasicResistancePage receivedPage)
@@ -1101,9 +1065,9 @@ namespace MelmeTec.Profiles.FitnessEquipment
             TotalUpdateEventCountTrainerTorque = trainerTorqueEventCountAccumulator.Value;
             TotalAccumulatedWheelPeriod = wheelPeriodAccumulator.Value;
             
-           // Distance is ticks times circumference in cm, then times 10 / 1000, so the result is
-           // in metres divided by 10? Working it through: 70 cm * π * 10 * 100 ticks / 1000 ≈
-           // 2199. The value is stored only in a private field.
+           // Distance in metres is ticks times circumference in cm, then times 10 / 1000. For
+           // example, 70 cm * π * 10 * 100 ticks / 1000 ≈ 219.9 m. The value is stored only in a
+           // private field.
            totalDistanceTrainerTorque = wheelDiameter*Math.PI* 10*wheelTicksAccumulator.Value/1000;
         }
         #endregion
@@ -1162,8 +1126,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
             averageAngularVelocityTrainerTorque = 0;
             AverageTorqueTrainerTorque = 0;
             AveragePowerTrainerTorque = 0;
-            // The torque event count accumulator is not reset here, so its delta across a restart
-            // is taken against the last value from the previous session.
+            trainerTorqueEventCountAccumulator.Reset();
             trainerTorqueAccumulator.Reset();
         }
     }

@@ -515,6 +515,7 @@ namespace MelmeTec.Profiles.Geocache
         {
             this.LogEvent(String.Format("Requesting authentication", new object[0]));
 
+            requestPage.Nonce = this.nonce;
             // send the request page
             this.pageSender.SendPage(requestPage, true, 8, true, true, null);
 

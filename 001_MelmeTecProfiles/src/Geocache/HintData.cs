@@ -105,15 +105,15 @@ namespace MelmeTec.Profiles.Geocache
         // if too long, throws exception
         private void ValidateHint(string str)
         {
-            CalculateNumberOfRequiredPages(str);
-
-            if (NumberOfRequiredPages > Geocache.MaximumTotalProgrammablePages)
+            if ((str.Length / 6) + 1 > Geocache.MaximumTotalProgrammablePages)
             {
                 // A hint shorter than 6 characters needs 1 page, and each further 6 characters
                 // adds a page; an exact multiple of 6 still adds a page so the hint ends in a zero
                 // byte.
                 throw new Exception($"Geocache Hint is too long. Hints can be up to {(Geocache.MaximumTotalProgrammablePages * 6) - 1} characters long.");
             }
+
+            CalculateNumberOfRequiredPages(str);
         }
 
         private void CalculateNumberOfRequiredPages(string str)

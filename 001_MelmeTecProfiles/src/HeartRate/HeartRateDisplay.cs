@@ -479,10 +479,10 @@ namespace MelmeTec.Profiles.HeartRate
             if (basePage != null)
             {
                 previousHeartBeatTimeAccumulator.Accumulate(basePage.PreviousHeartBeatEventTime);
-                // The cumulative times are used rather than the raw 16-bit fields so that a wrap
-                // of the event time between beats still gives a positive difference. Ticks are
-                // 1/1024 s, so 1024 ticks between beats gives 1000 ms.
-                RrInterval = (heartBeatTimeAccumulator.Value - previousHeartBeatTimeAccumulator.Value) * 1000.0 / 1024.0;
+                // The page's two 16-bit event times are subtracted modulo 2^16, so a wrap of the
+                // event time between beats still gives a positive difference. Ticks are 1/1024 s,
+                // so 1024 ticks between beats gives 1000 ms.
+                RrInterval = (ushort)(basePage.HeartBeatEventTime - basePage.PreviousHeartBeatEventTime) * 1000.0 / 1024.0;
             }
             else if (heartBeatCountAccumulator.Delta == 1)
                 RrInterval = heartBeatTimeAccumulator.Delta * 1000.0 / 1024.0;

@@ -25,10 +25,10 @@ namespace MelmeTec.Profiles.Suspension
                 get { return this.dampingFactor; }
                 set
                 {
-                    // Only 0 to 127 inclusive, the 7 bits the status page carries, is accepted. Any
-                    // other value throws and leaves the stored value unchanged.
-                    if (value > 127 || value < 0)
-                        throw new ArgumentException("Damping factor must be greater than or equal to 0 and less than or equal to 127");
+                    // Only 0 to 100 inclusive is accepted. Any other value throws and leaves the
+                    // stored value unchanged.
+                    if (value > 100 || value < 0)
+                        throw new ArgumentException("Damping factor must be greater than or equal to 0 and less than or equal to 100");
                     this.Set(ref this.dampingFactor, value, "DampingFactor");
                 }
             }

@@ -74,6 +74,7 @@ namespace VWC.ANT
 
             //Fitness Equipment
             fiteqdisp = new FitnessEquipmentDisplay(antchannel3, MelmeTecNetwork);
+            fiteqdisp.SpecificStationaryBikePageReceived += ActSpecificStationaryBikePage;
 
             // Init is run from inside the constructor. The handlers it can trigger call
             // GetInstance, and that would build a second instance if an event arrived before
@@ -116,9 +117,6 @@ namespace VWC.ANT
         public void InitFitnessEq()
         {
             fiteqdisp.TurnOn();
-            // The handler is attached again every time this runs. Each retry from
-            // GetFEQDeviceStatus adds one more subscription.
-            fiteqdisp.SpecificStationaryBikePageReceived += ActSpecificStationaryBikePage;
         }
 
         public void InitBikePower()
@@ -207,10 +205,10 @@ namespace VWC.ANT
         {
             ANT_BikePower thi = GetInstance();
             // Values are updated only when the event count changes, so repeated pages for the same
-            // event do not refresh the "fresh data" time. lastBPPageEventTime is never assigned,
-            // so in practice this compares against 0.
+            // event do not refresh the "fresh data" time.
             if (thi.lastBPPageEventTime != page.EventCount)
             {
+                thi.lastBPPageEventTime = page.EventCount;
                 thi.currentPower = page.InstantaneousPower;
                 thi.currentCadence = page.InstantaneousCadence;
                 thi.currentPedalPowerPercent = page.PedalPowerPercent;
