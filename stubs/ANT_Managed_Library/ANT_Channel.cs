@@ -1,5 +1,8 @@
 // Stand-in for a channel of the ANT USB radio: remembers its configuration and, once open, takes
 // part in the shared air as a master (transmits once a period) or a slave (searches, tracks).
+// Proximity and transmit power are accepted and not kept: every master reaches every slave. A
+// shared slave's address is the first byte of its last broadcast; it is handed only master data
+// whose first byte (a burst's first packet's) is that address or 0, for all.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,10 +26,8 @@ namespace ANT_Managed_Library
         private ushort period;
         private byte searchTimeout;
         private byte lowPrioritySearchTimeout;
-        private byte proximityBin;
-        private TransmitPower transmitPower;
 
-        private byte[] payload;          // a master's current broadcast, null until one is loaded
+        private byte[] payload;          // the channel's current broadcast, null until one is loaded
         private ANTEventID? pendingResult; // a master's ack/burst result, raised in place of its next EVENT_TX
         private ANT_Channel tracked;      // the master a slave tracks
         private long lastHeard, searchEnd;
@@ -72,9 +73,9 @@ namespace ANT_Managed_Library
 
         public bool setLowPrioritySearchTimeout(byte searchTimeout, uint responseWaitTime = 0) => Configure(true, () => lowPrioritySearchTimeout = searchTimeout);
 
-        public bool setProximitySearch(byte thresholdBin, uint responseWaitTime = 0) => Configure(true, () => proximityBin = thresholdBin);
+        public bool setProximitySearch(byte thresholdBin, uint responseWaitTime = 0) => Configure(true, () => { });
 
-        public bool setChannelTransmitPower(TransmitPower transmitPower, uint responseWaitTime) => Configure(true, () => this.transmitPower = transmitPower);
+        public bool setChannelTransmitPower(TransmitPower transmitPower, uint responseWaitTime) => Configure(true, () => { });
 
         public bool openChannel(uint responseWaitTime) =>
             Configure(status == BasicChannelStatusCode.ASSIGNED_0x1, () =>
@@ -119,10 +120,9 @@ namespace ANT_Managed_Library
             lock (Air.Sync)
             {
                 if (!IsOpen || device.Disposed) return false;
-                if (IsMaster)
-                    payload = data.Take(8).ToArray();
-                else if (Peer() is ANT_Channel master)
-                    master.Raise(ANTMessageID.BROADCAST_DATA_0x4E, 0, data.Take(8));
+                payload = data.Take(8).ToArray();
+                if (!IsMaster && Peer() is ANT_Channel master)
+                    master.Raise(ANTMessageID.BROADCAST_DATA_0x4E, 0, payload);
                 return true;
             }
         }
@@ -167,7 +167,7 @@ namespace ANT_Managed_Library
                 if (payload != null)
                 {
                     foreach (var slave in Air.Open.Where(s => s.Hears(this)).ToList())
-                        slave.Receive(this, ANTMessageID.BROADCAST_DATA_0x4E, 0, payload);
+                        slave.Receive(this, ANTMessageID.BROADCAST_DATA_0x4E, 0, payload, payload[0]);
                 }
                 RaiseEvent(ANTEventID.EVENT_TX_0x03);
             }
@@ -232,13 +232,18 @@ namespace ANT_Managed_Library
                 && (transmissionType == 0 || transmissionType == master.transmissionType);
         }
 
-        private void Receive(ANT_Channel master, ANTMessageID id, byte sequenceBits, IEnumerable<byte> data)
+        /// <summary>A slave hears a master's packet and keeps tracking it; the data goes up only if addressed to it.</summary>
+        private void Receive(ANT_Channel master, ANTMessageID id, byte sequenceBits, IEnumerable<byte> data, byte address)
         {
             tracked = master;
             status = BasicChannelStatusCode.TRACKING;
             lastHeard = Air.Now;
-            Raise(id, sequenceBits, data);
+            if (Addressed(address))
+                Raise(id, sequenceBits, data);
         }
+
+        /// <summary>A shared slave takes address 0 and the first byte of its last broadcast; any other channel takes all.</summary>
+        private bool Addressed(byte address) => type != ChannelType.ADV_Shared_0x20 || address == 0 || address == payload?[0];
 
         /// <summary>The master a tracking slave follows, if it is still open.</summary>
         private ANT_Channel Peer() => status == BasicChannelStatusCode.TRACKING && tracked != null && tracked.IsOpen ? tracked : null;
@@ -251,6 +256,7 @@ namespace ANT_Managed_Library
                 if (!IsOpen || device.Disposed) return MessagingReturnCode.Fail;
                 var peers = IsMaster ? Air.Open.Where(s => s.tracked == this).ToList()
                     : Peer() is ANT_Channel master ? new[] { master }.ToList() : new List<ANT_Channel>();
+                int reached = peers.Count(p => p.Addressed(data[0]));
                 int packets = (length + 7) / 8;
                 for (int i = 0; i < packets; i++)
                 {
@@ -260,17 +266,17 @@ namespace ANT_Managed_Library
                     foreach (var peer in peers)
                     {
                         if (IsMaster)
-                            peer.Receive(this, id, (byte)(sequence << 5), packet);
+                            peer.Receive(this, id, (byte)(sequence << 5), packet, data[0]);
                         else
                             peer.Raise(id, (byte)(sequence << 5), packet);
                     }
                 }
-                var result = peers.Count > 0 ? ANTEventID.EVENT_TRANSFER_TX_COMPLETED_0x05 : ANTEventID.EVENT_TRANSFER_TX_FAILED_0x06;
+                var result = reached > 0 ? ANTEventID.EVENT_TRANSFER_TX_COMPLETED_0x05 : ANTEventID.EVENT_TRANSFER_TX_FAILED_0x06;
                 if (IsMaster)
                     pendingResult = result;
                 else
                     RaiseEvent(result);
-                return peers.Count > 0 ? MessagingReturnCode.Pass : MessagingReturnCode.Fail;
+                return reached > 0 ? MessagingReturnCode.Pass : MessagingReturnCode.Fail;
             }
         }
 

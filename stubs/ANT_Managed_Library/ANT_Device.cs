@@ -1,5 +1,6 @@
 // Stand-in for the ANT USB radio: a device with 8 channels on the shared in-process air. Each
-// device raises its channels' events on its own background thread, in order.
+// device raises its channels' events on its own background thread, in order. Network keys are
+// accepted and not kept: channels on the same network number hear each other.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -20,7 +21,6 @@ namespace ANT_Managed_Library
         private readonly ANT_Channel[] channels = new ANT_Channel[8];
         private readonly BlockingCollection<Action> events = new BlockingCollection<Action>();
         private readonly ANT_DeviceCapabilities capabilities = new ANT_DeviceCapabilities();
-        private readonly byte[][] networkKeys = new byte[8][];
         private readonly int usbDeviceNum;
         internal bool Disposed;
 
@@ -51,7 +51,6 @@ namespace ANT_Managed_Library
         {
             lock (Air.Sync)
             {
-                networkKeys[netNumber] = (byte[])networkKey.Clone();
                 return !Disposed;
             }
         }

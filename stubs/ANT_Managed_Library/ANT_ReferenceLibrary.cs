@@ -52,12 +52,9 @@ namespace ANT_Managed_Library
             TX = Pass,
         }
 
+        /// <summary>Only cast to from the channel parameters' byte; no member is named.</summary>
         public enum TransmitPower : byte
         {
-            RADIO_TX_POWER_MINUS20DB_0x00 = 0,
-            RADIO_TX_POWER_MINUS10DB_0x01 = 1,
-            RADIO_TX_POWER_MINUS5DB_0x02 = 2,
-            RADIO_TX_POWER_0DB_0x03 = 3,
         }
     }
 }

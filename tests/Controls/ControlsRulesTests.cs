@@ -36,7 +36,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Hub_AllocatesAddressesAboveTheHighest_ReclaimsSilentOnes_AndReleasesAllOnTurnOff()
+        public void Hub_AllocatesAddressesAboveTheHighest_ReclaimsSilentOnes()
         {
             var hub = new Hub(new NoChannel());
             var joined = new List<byte>();
@@ -58,9 +58,6 @@ namespace Tests
             // Address 2 stays silent through the polling cycles; address 3 answers.
             Transmit(hub, 60, alive: 3);
             Assert.Equal(new byte[] { 1, 2 }, left);
-
-            hub.TurnOff();
-            Assert.Equal(new byte[] { 1, 2, 3 }, left);
         }
 
         [Fact]

@@ -160,7 +160,15 @@ namespace Tests
             var side = new Side(air, video: false, withHub: true);
             var commandPages = new ConcurrentQueue<AudioVideoCommandSharedPage>();
             side.Peripheral.SharedDataPageReceived += p => { if (p is AudioVideoCommandSharedPage c) commandPages.Enqueue(c); };
+            // A second peripheral, at address 2, in no group.
+            var other = new AudioPeripheralDevice(air.DisplayRadio.getChannel(2), air.Network);
+            var otherPages = new ConcurrentQueue<AudioVideoCommandSharedPage>();
+            var otherGot = new ConcurrentQueue<AudioVideoCommand>();
+            other.SharedDataPageReceived += p => { if (p is AudioVideoCommandSharedPage c) otherPages.Enqueue(c); };
+            other.AudioCommandReceived += (c, d) => otherGot.Enqueue(c);
             side.TurnOn();
+            other.TurnOn();
+            Assert.True(Air.WaitFor(() => other.SharedAddress == 2));
 
             side.Remote.SendSharedFormatBurstCommand(new ICommandSharedPage[]
             {
@@ -173,8 +181,10 @@ namespace Tests
                 new AudioVideoCommandSharedPage { Group = 4, CommandNumber = AudioVideoCommand.Play },
                 new AudioVideoCommandSharedPage { Group = 3, CommandNumber = AudioVideoCommand.Stop }
             });
-            Assert.True(Air.WaitFor(() => commandPages.Any(p => p.Group == 4) && side.PeripheralGot.Count > 0));
+            Assert.True(Air.WaitFor(() => commandPages.Any(p => p.Group == 4) && side.PeripheralGot.Count > 0 && otherPages.Any(p => p.Group == 3)));
             Assert.Equal(new[] { AudioVideoCommand.Stop }, side.PeripheralGot.ToArray());
+            Assert.False(other.PeripheralConnectionStatus.AssignedGroups.Group03);
+            Assert.Empty(otherGot);
         }
 
         [Fact]

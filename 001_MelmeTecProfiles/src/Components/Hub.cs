@@ -367,10 +367,7 @@ namespace MelmeTec.Profiles.Components
                 return;
             }
 
-            // Every registered peripheral is reported as disconnected, and registration opens
-            // again for the next TurnOn.
-            foreach (var kvp in sharedRegistry)
-                DisconnectedPeripheral(kvp.Key, kvp.Value);
+            // Registration opens again for the next TurnOn.
             sharedRegistry.Clear();
             AddressAvailable.Flags.AddressesAvailable = true;
 
