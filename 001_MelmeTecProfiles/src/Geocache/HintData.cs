@@ -105,7 +105,8 @@ namespace MelmeTec.Profiles.Geocache
         // if too long, throws exception
         private void ValidateHint(string str)
         {
-            if ((str.Length / 6) + 1 > Geocache.MaximumTotalProgrammablePages)
+            var requiredPages = CalculateNumberOfRequiredPages(str);
+            if (requiredPages > Geocache.MaximumTotalProgrammablePages)
             {
                 // A hint shorter than 6 characters needs 1 page, and each further 6 characters
                 // adds a page; an exact multiple of 6 still adds a page so the hint ends in a zero
@@ -113,13 +114,13 @@ namespace MelmeTec.Profiles.Geocache
                 throw new Exception($"Geocache Hint is too long. Hints can be up to {(Geocache.MaximumTotalProgrammablePages * 6) - 1} characters long.");
             }
 
-            CalculateNumberOfRequiredPages(str);
+            NumberOfRequiredPages = requiredPages;
         }
 
-        private void CalculateNumberOfRequiredPages(string str)
+        private byte CalculateNumberOfRequiredPages(string str)
         {
             // 6 characters => 2 pages; 5 => 1; an empty string => 1 page of zeros.
-            NumberOfRequiredPages = (byte)((str.Length / 6) + 1);
+            return (byte)((str.Length / 6) + 1);
         }
 
         // assumes NumberOfRequiredPages has been set based on provided string

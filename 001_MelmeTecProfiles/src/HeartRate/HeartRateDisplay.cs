@@ -32,7 +32,6 @@ namespace MelmeTec.Profiles.HeartRate
         private readonly PageSenderSlave pageSender;
         private readonly Accumulator<byte> heartBeatCountAccumulator = new Accumulator<byte>();
         private readonly Accumulator<ushort> heartBeatTimeAccumulator = new Accumulator<ushort>();
-        private readonly Accumulator<ushort> previousHeartBeatTimeAccumulator = new Accumulator<ushort>();
 
         private ushort deviceNumber;
         private uint key;
@@ -356,7 +355,6 @@ namespace MelmeTec.Profiles.HeartRate
             TotalHeartBeatEventTime = 0;
             heartBeatCountAccumulator.Reset();
             heartBeatTimeAccumulator.Reset();
-            previousHeartBeatTimeAccumulator.Reset();
             // uint.MaxValue marks the serial number as not yet known, rather than 0.
             FullSerialNumber = uint.MaxValue;
             DefaultData = null;
@@ -478,7 +476,6 @@ namespace MelmeTec.Profiles.HeartRate
             var basePage = page as BaseDataPage;
             if (basePage != null)
             {
-                previousHeartBeatTimeAccumulator.Accumulate(basePage.PreviousHeartBeatEventTime);
                 // The page's two 16-bit event times are subtracted modulo 2^16, so a wrap of the
                 // event time between beats still gives a positive difference. Ticks are 1/1024 s,
                 // so 1024 ticks between beats gives 1000 ms.
