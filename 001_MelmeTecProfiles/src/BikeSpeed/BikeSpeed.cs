@@ -37,11 +37,11 @@ namespace MelmeTec.Profiles.BikeSpeed
         {
             /// <summary>
             /// These values are the period counts for each rate. Each halving of the frequency
-            /// doubles the count: 8070, 16140, 32280.
+            /// doubles the count: 8118, 16236, 32472.
             /// </summary>
-            FourHz = 0x1f86,
-            TwoHz = 0x3F0C,
-            OneHz = 0x7E18,
+            FourHz = 0x1FB6,
+            TwoHz = 0x3F6C,
+            OneHz = 0x7ED8,
         }
 
         public enum BatteryStatus : byte
