@@ -56,6 +56,7 @@ namespace MelmeTec.Profiles.Common
         public override void Decode(byte[] rxBuffer)
         {
             base.Decode(rxBuffer);
+            this.CommandSequence.Clear();
 
             // This assumes CommandData length is a multiple of 4. Because it is whole 8-byte
             // packets, each packet holds two entries.
