@@ -234,6 +234,16 @@ namespace MelmeTec.Profiles.Components
                 // Errors are only logged, not rethrown, so Open returns normally even when the
                 // channel did not open.
                 LogEvent("Error: " + e.Message);
+
+                // Release the channel so that a later open can assign it again.
+                try
+                {
+                    antChannel.unassignChannel(500);
+                }
+                catch (Exception unassignError)
+                {
+                    LogEvent("Error: " + unassignError.Message);
+                }
             }
         }
 
