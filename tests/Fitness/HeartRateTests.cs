@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.Threading;
 using MelmeTec.Profiles.Common;
+using MelmeTec.Profiles.Components;
 using MelmeTec.Profiles.HeartRate;
 using Xunit;
 
@@ -44,6 +47,24 @@ namespace Tests
             Assert.Equal(2000, display.RrInterval);
             display.TurnOff();
             sensor.TurnOff();
+        }
+
+        [Fact]
+        public void SearchTimeoutLeavesTheChannelClosed()
+        {
+            using var air = new Air();
+            var display = new HeartRateDisplay(air.DisplayChannel, air.Network);
+            display.ChannelParameters.HighPrioritySearchTimeout = 0;
+            display.ChannelParameters.LowPrioritySearchTimeout = 0;
+            var states = new List<ChannelStatus>();
+            display.ChannelStatusChanged += states.Add;
+            display.TurnOn();
+
+            // With no sensor on the air the search times out at once; the radio's closed event
+            // that follows must not start a new search.
+            Assert.True(Air.WaitFor(() => states.Contains(ChannelStatus.Closed)));
+            Thread.Sleep(1000);
+            Assert.Equal(new List<ChannelStatus> { ChannelStatus.Searching, ChannelStatus.Closed }, states);
         }
 
         [Fact]

@@ -204,8 +204,9 @@ namespace MelmeTec.Profiles.Components
 			catch (Exception e)
 			{
 				// Configuration failures are logged and not thrown. If this happens, the state
-				// stays Closed, and any earlier steps are not undone.
+				// stays Closed, and the channel is unassigned so a later Open can assign it again.
 				LogEvent("Error: " + e.Message);
+				if (channelState == ChannelStatus.Closed) { antChannel.unassignChannel(500); }
 			}
 		}
 
@@ -282,10 +283,10 @@ namespace MelmeTec.Profiles.Components
 							SwitchToClosed();
 							break;
 						case ANT_ReferenceLibrary.ANTEventID.EVENT_CHANNEL_CLOSED_0x07:
-							// A channel-closed event goes back to searching without a closed
-							// check. Because the state is not Closed here, the open channel is not
-							// configured again.
-							SwitchToSearching();
+							// A channel-closed event goes back to searching only if the channel
+							// was not closed on request. Because the state is not Closed here, the
+							// open channel is not configured again.
+							if (channelState != ChannelStatus.Closed) { SwitchToSearching(); }
 							break;
 						case ANT_ReferenceLibrary.ANTEventID.EVENT_RX_FAIL_GO_TO_SEARCH_0x08:
 							SwitchToSearching();
