@@ -383,7 +383,15 @@ namespace MelmeTec.Profiles.Components
                             {
                                 // Switch to the other stream's parameters before asking for its
                                 // payload, so the reload fills the buffer for the next slot.
-                                ToggleChannelParameters();
+                                try
+                                {
+                                    ToggleChannelParameters();
+                                }
+                                catch (Exception ex)
+                                {
+                                    LogEvent("Error: " + ex.Message);
+                                    return;
+                                }
 
                                 // On the first dual-mode event there is no earlier result, so the
                                 // current code stands in for it.
@@ -468,7 +476,7 @@ namespace MelmeTec.Profiles.Components
                 receivingDeviceType = alternateDeviceType;
             }
 
-            // Throws on failure; inside the event handler this exception is not caught here.
+            // Throws on failure; the response handler catches and logs it.
             if (!antChannel.setChannelFreq(radioFrequency, 500))
                 throw new Exception("Channel Configuration Failure: Set RF Frequency");
 
