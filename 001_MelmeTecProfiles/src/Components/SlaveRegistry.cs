@@ -90,7 +90,7 @@ namespace MelmeTec.Profiles.Components
             // replaces the stored one.
             if (this[key].LastSequenceNumber.HasValue &&
                 this[key].LastSequenceNumber.Value == sequence &&
-                this[key].LastSynchronizationNumber.Value == synchronization)
+                this[key].LastSynchronizationNumber == synchronization)
                 return true;
 
             this[key].LastSequenceNumber = sequence;
