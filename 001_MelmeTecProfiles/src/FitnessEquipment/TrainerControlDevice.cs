@@ -253,7 +253,8 @@ namespace MelmeTec.Profiles.FitnessEquipment
             {
                 Set(ref specificTrainerPageInterval, value, "SpecificTrainerPageInterval");
                 txScheduler.RemoveSupplementaryPage(SpecificTrainer);
-                txScheduler.AddSupplementaryPage(SpecificTrainer, SpecificTrainerPageInterval);
+                if (specificTrainerPageEnabled)
+                    txScheduler.AddSupplementaryPage(SpecificTrainer, SpecificTrainerPageInterval);
             }
         }
 
@@ -285,7 +286,8 @@ namespace MelmeTec.Profiles.FitnessEquipment
             {
                 Set(ref specificTrainerTorquePageInterval, value, "SpecificTrainerTorquePageInterval");
                 txScheduler.RemoveSupplementaryPage(SpecificTrainerTorque);
-                txScheduler.AddSupplementaryPage(SpecificTrainerTorque, SpecificTrainerTorquePageInterval);
+                if (specificTrainerTorquePageEnabled)
+                    txScheduler.AddSupplementaryPage(SpecificTrainerTorque, SpecificTrainerTorquePageInterval);
             }
         }
         #endregion
