@@ -69,5 +69,8 @@ namespace Tests
             Assert.Equal(2, cache.Latitude.DataPageNumber);
             Assert.Equal(4, cache.LoggedVisits.DataPageNumber);
         }
+
+        [Fact]
+        public void DecodedTrackableIdEncodesAgain() => PageAssert.RoundTrips(new TrackableIdDataPage { TrackableID = "GEO42" });
     }
 }

@@ -205,9 +205,12 @@ namespace MelmeTec.Profiles.Geocache
             encodedBytes[7] = (byte)(((rxBuffer[6] >> 0) & 0x3F));
             encodedBytes[8] = (byte)((rxBuffer[7] >> 2) & 0x3F);
 
-            // Writes the field directly, so the sentinel flags and change notification are left
-            // untouched.
-            trackableID = getAsciiFrom6Bit(encodedBytes);
+            // Clears the sentinel flags and sets the ID without the manual-edit validation.
+            isUnprogrammed = false;
+            isInvalid = false;
+            isManualEdit = false;
+            TrackableID = getAsciiFrom6Bit(encodedBytes);
+            isManualEdit = true;
         }
 
         private byte[] get6BitAsciiChars(string str)
