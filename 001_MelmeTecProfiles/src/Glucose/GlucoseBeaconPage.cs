@@ -208,14 +208,15 @@ namespace MelmeTec.Profiles.Glucose
             ChannelPeriod.Value = rxBuffer[7].GetBits(0, 6);
             
             // All raw fields are assigned before this check so that any one sentinel marks the
-            // page as constant. No branch ever sets the flag back to false, so a later normal page
-            // leaves it true.
+            // page as constant. A page with no sentinel sets the flag back to false.
             if(currentTransmissionTime == Glucose.CurrentTimeConstantTransmission ||
                     MaxTransmitInterval.Resolution == Glucose.TransmitIntervalResolution.Continuous ||
                     UpdateInterval.Resolution == Glucose.UpdateIntervalResolution.Continuous ||
                     MaxTransmitInterval.Value == Glucose.IntervalConstantTransmission ||
                     UpdateInterval.Value == Glucose.IntervalConstantTransmission)
                 IsConstantTransmission = true;
+            else
+                IsConstantTransmission = false;
         }
         /// <summary>
         /// Converts a period to ANT channel counts at 32768 counts per second. For example, 8 Hz
