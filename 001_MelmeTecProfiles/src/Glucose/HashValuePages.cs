@@ -87,15 +87,15 @@ namespace MelmeTec.Profiles.Glucose
             set { Set(ref timestamp, value, "Timestamp"); }
         }
         /// <summary>
-        /// Unlike the other properties, this setter assigns the field directly, so changes to
-        /// Concentration raise no change notification.
+        /// Like the other properties, this setter goes through Set, so changes to
+        /// Concentration raise a change notification.
         /// </summary>
         [DisplayName("Concentration")]
         [Xceed.Wpf.Toolkit.PropertyGrid.Attributes.ExpandableObjectAttribute]
         public UInt16 Concentration
         {
             get { return concentration; }
-            set { concentration = value; }
+            set { Set(ref concentration, value, "Concentration"); }
         }
         [DisplayName("Rate of Change")]
         public Glucose.RateOfChange RateOfChange { get { return rateOfChange; } set { Set(ref rateOfChange, value, "RateOfChange"); } }
@@ -251,9 +251,9 @@ namespace MelmeTec.Profiles.Glucose
         public override void Decode(byte[] rxBuffer)
         {
             DisplayIdentifier = BitManipulation.GetUshort(rxBuffer[2],rxBuffer[3]);
-            // This assigns the field directly, so decoding a new hash value raises no change
+            // This assigns through the property, so decoding a new hash value raises a change
             // notification for HashValue.
-            hashValue = BitManipulation.GetUint(rxBuffer[4], rxBuffer[5], rxBuffer[6], rxBuffer[7]);
+            HashValue = BitManipulation.GetUint(rxBuffer[4], rxBuffer[5], rxBuffer[6], rxBuffer[7]);
         }
     }
     #endregion
