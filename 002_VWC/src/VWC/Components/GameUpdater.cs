@@ -48,6 +48,9 @@ namespace VWC.Components
 
         private void wc_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            if (e.Cancelled || e.Error != null)
+                return;
+
             if (File.Exists(old_dir + "VWC.exe"))
                 File.Delete(old_dir + "VWC.exe");
 
