@@ -116,15 +116,15 @@ namespace Tests
         {
             w.StartRide();
             DateTime started = DateTime.Now.AddSeconds(-1);
-            w.Eval("document.getElementById('title').value = 'Test ride'; endRide()");
+            w.Eval("document.getElementById('title').value = 'Test & ride'; endRide()");
             Assert.True(Air.WaitFor(() => w.Eval("RideResult") != null));
             string json = (string)w.Eval("RideResult");
-            Assert.StartsWith("{ \"name\": \"Test ride\", \"data\": [[", json);
+            Assert.StartsWith("{ \"name\": \"Test & ride\", \"data\": [[", json);
             Assert.Contains("\"PosLat\": 47.0", json);
             // No Strava token: nothing is uploaded and the ride is still returned.
             string gpx = Directory.GetFiles("gpx").Single(f => File.GetLastWriteTime(f) >= started);
             string text = File.ReadAllText(gpx);
-            Assert.Contains("<name>Test ride</name>", text);
+            Assert.Contains("<name>Test &amp; ride</name>", text);
             Assert.Contains("<trkpt lat=\"47.0", text);
             Assert.Contains("<power>200</power>", text);
         }

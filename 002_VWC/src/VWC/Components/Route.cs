@@ -229,13 +229,13 @@ namespace VWC.Components
 		/// </summary>
 		public string SaveRouteToGPXFile()
         {
-            //Wait for Timer
-            while (TickRunning)
-            {
-                Thread.Sleep(1);
-            }
             lock (this)
             {
+                //Wait for Timer
+                while (TickRunning)
+                {
+                    Thread.Sleep(1);
+                }
                 TickRunning = true;
                 // Changes the decimal separator of the calling thread's culture for good, because
                 // all the numbers below are concatenated using the current culture.
@@ -262,7 +262,7 @@ namespace VWC.Components
                 //md = metadata
                 lines.Add("<metadata>\r\n<time>" + GetDateTimeStringForGPX(time_start.AddSeconds(timezoneshift*-1)) + "</time>\r\n</metadata>\r\n");
                 lines.Add("<trk>");
-                lines.Add("<name>" + GetRouteName() + "</name>");
+                lines.Add("<name>" + System.Security.SecurityElement.Escape(GetRouteName()) + "</name>");
                 lines.Add("<trkseg>");
                 DateTime lastpoint = new DateTime();
 
