@@ -86,7 +86,11 @@ namespace VWC.Controls
 
         public void openExternalBrowser(string url)
         {
-            Process.Start(url);
+            System.Uri uri;
+            if (!System.Uri.TryCreate(url, System.UriKind.Absolute, out uri) ||
+                (uri.Scheme != System.Uri.UriSchemeHttp && uri.Scheme != System.Uri.UriSchemeHttps))
+                return;
+            Process.Start(uri.AbsoluteUri);
         }
     }
 }
