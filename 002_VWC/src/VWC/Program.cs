@@ -25,8 +25,6 @@ namespace VWC
                 settings.CefCommandLineArgs.Add("disable-application-cache", "1");
                 settings.CefCommandLineArgs.Add("disable-session-storage", "1");
 
-                settings.CefCommandLineArgs.Add("disable-web-security", "1");
-
                 settings.RegisterScheme(new CefCustomScheme
                 {
                     SchemeName = "resources",
