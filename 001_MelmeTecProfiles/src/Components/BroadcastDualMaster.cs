@@ -270,8 +270,11 @@ namespace MelmeTec.Profiles.Components
             catch (Exception ex)
             {
                 // Any step failing leaves channelState unchanged, so a later call retries from the
-                // same state.
+                // same state; a channel assigned before the failing step is released, so that
+                // call can assign it again.
                 LogEvent("Error: " + ex.Message);
+                if (channelState == State.Closed)
+                    antChannel.unassignChannel(500);
             }
         }
 
