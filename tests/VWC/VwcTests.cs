@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -116,17 +118,47 @@ namespace Tests
         {
             w.StartRide();
             DateTime started = DateTime.Now.AddSeconds(-1);
-            w.Eval("document.getElementById('title').value = 'Test & ride'; endRide()");
+            w.Eval("document.getElementById('title').value = 'Test & \\\\ \"ride\"'; endRide()");
             Assert.True(Air.WaitFor(() => w.Eval("RideResult") != null));
-            string json = (string)w.Eval("RideResult");
-            Assert.StartsWith("{ \"name\": \"Test & ride\", \"data\": [[", json);
-            Assert.Contains("\"PosLat\": 47.0", json);
+            Assert.Equal("Test & \\ \"ride\"", w.Eval("JSON.parse(RideResult).name"));
+            Assert.Contains("\"PosLat\": 47.0", (string)w.Eval("RideResult"));
             // No Strava token: nothing is uploaded and the ride is still returned.
             string gpx = Directory.GetFiles("gpx").Single(f => File.GetLastWriteTime(f) >= started);
             string text = File.ReadAllText(gpx);
-            Assert.Contains("<name>Test &amp; ride</name>", text);
+            Assert.Contains("<name>Test &amp; \\ &quot;ride&quot;</name>", text);
             Assert.Contains("<trkpt lat=\"47.0", text);
             Assert.Contains("<power>200</power>", text);
+        }
+
+        [Fact]
+        public void RideWithNoPointYetGivesPositionZero()
+        {
+            Route route = new Route(w.Form.GetPlayer());
+            route.Start();
+            Assert.Contains("\"PosLat\": 0, \"PosLon\": 0,", route.RideToJSON());
+        }
+
+        [Fact]
+        public void FirstPositionedPointInSecondZeroIsKept()
+        {
+            Route route = new Route(w.Form.GetPlayer());
+            route.Start();
+            var points = (List<RouteTimePoint>)typeof(Route).GetField("ValueStack", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(route);
+            DateTime minute = new DateTime(2026, 12, 13, 10, 0, 0);
+            points.Add(new RouteTimePoint { time = minute.AddSeconds(-1), power = 80 });
+            points.Add(new RouteTimePoint { time = minute, power = 120, position = new RoutePosition { Lat = 47, Lng = 8 } });
+            Assert.Contains("\"data\": [[0,0,0,100,47,8,0,0,0]]", route.RideToJSON());
+            Assert.Contains("<trkpt lat=\"47\"", File.ReadAllText(route.SaveRouteToGPXFile()));
+        }
+
+        [Fact]
+        public void FailedPositionCallbackDoesNotStopTicks()
+        {
+            w.StartRide();
+            w.Eval("Real = VWC_getPosition; Failed = 0; VWC_getPosition = function () { Failed++; return 'no position'; }");
+            Assert.True(Air.WaitFor(() => Convert.ToInt32(w.Eval("Failed")) > 1));
+            w.Eval("VWC_getPosition = Real; show('heartrate', '-')");
+            Assert.True(Air.WaitFor(() => w.Text("heartrate") == "72"));
         }
 
         [Fact]

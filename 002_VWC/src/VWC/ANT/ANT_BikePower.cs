@@ -77,8 +77,8 @@ namespace VWC.ANT
             fiteqdisp.SpecificStationaryBikePageReceived += ActSpecificStationaryBikePage;
 
             // Init is run from inside the constructor. The handlers it can trigger call
-            // GetInstance, and that would build a second instance if an event arrived before
-            // instance is assigned.
+            // GetInstance, so instance is assigned first.
+            instance = this;
             Init();
         }
 

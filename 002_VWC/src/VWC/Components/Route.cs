@@ -122,7 +122,6 @@ namespace VWC.Components
                 // Compares only the Second field, so two samples exactly one minute apart count as
                 // the same second.
                 if (!(!first && item.time.Second == LastSec.Second)) { 
-                    first = false;
                     // Points recorded before the browser returned a position are not emitted.
                     // Their power is carried into the next positioned point instead.
                     if (item.position.Lat == 0)
@@ -130,6 +129,7 @@ namespace VWC.Components
                         StackOfThisSecond.Add(item);
                         continue;
 					}
+                    first = false;
 
                     tmppoint.position = item.position;
                     tmppoint.elevation = item.elevation;
@@ -270,13 +270,12 @@ namespace VWC.Components
                 foreach (RouteTimePoint item in ValueStack)
                 {
                     // Same one-point-per-Second rule as GetDownsampledRoute. The Lat check below
-                    // stops leading 0,0 positions from being written, but it does not stop the
-                    // first-point flag from being cleared by them.
+                    // stops leading 0,0 positions from being written.
                     if (!(!firstpoint && item.time.Second == lastpoint.Second)){
-                        firstpoint = false;
                         //XML Import not working with 0;0 points at the beginning
                         if (item.position.Lat != 0)
                         {
+                            firstpoint = false;
                             lines.Add("<trkpt lat=\"" + item.position.Lat + "\" lon=\"" + item.position.Lng + "\">");
                             lines.Add("<ele>" + item.elevation + "</ele>\n<time>" + GetDateTimeStringForGPX(item.time.AddSeconds(timezoneshift*-1)) + "</time>");
                             lines.Add("<extensions>");
@@ -303,40 +302,38 @@ namespace VWC.Components
 			return filename;
         }
         /// <summary>
-        /// Builds the ride summary sent to the page. It reads ValueStack's last element and throws
+        /// Builds the ride summary sent to the page. Its position is ValueStack's last point, or 0
         /// when no tick has stored a point yet.
         /// </summary>
         public string RideToJSON()
         {
             string json="";
-            while (TickRunning)
-            {
-                Thread.Sleep(1);
-            }
             lock (this)
             {
+                while (TickRunning)
+                {
+                    Thread.Sleep(1);
+                }
                 TickRunning = true;
                 CultureInfo newCulture = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
                 newCulture.NumberFormat.NumberDecimalSeparator = ".";
                 Thread.CurrentThread.CurrentCulture = newCulture;
-                // The flag is released at once, so the serialisation below can overlap with Tick
-                // adding points to ValueStack.
-                TickRunning = false;
                 //Convert all points to json, one value per second
                 string route = DataPointsToJson(GetDownsampledRoute());
                 TimeZone localZone = TimeZone.CurrentTimeZone;
                 TimeSpan difference = localZone.GetUtcOffset(DateTime.Now);
-                json = "{ \"name\": \"" + GetRouteName() + "\", \"data\": " + route + ", \"distance\": " + Distance
+                json = "{ \"name\": " + System.Web.HttpUtility.JavaScriptStringEncode(GetRouteName(), true) + ", \"data\": " + route + ", \"distance\": " + Distance
                        + ", \"elegain\": " + ElevationGain + ", \"timerunning\": " + GetTotalTimeRunning() + ", \"timeelapsed\": " + GetTotalTimeElapsed()
                        + ", \"speed\": " + GetSpeed(true)
                        + ", \"startdate\": " + (int)(new TimeSpan(time_start.Ticks - new DateTime(1970, 1, 1).Ticks).TotalSeconds)
                        + ", \"timezoneplayer\": "+difference.TotalSeconds
                        + ", \"timezonevirtual\": "+ timezoneVirtual
                        +", \"XPrest\": " + Player_XP + ", \"XPtotal\": " + (Player_XP+Player_XPTotal)
-                       +", \"PosLat\": " + ValueStack[ValueStack.Count - 1].position.Lat
-                       +", \"PosLon\": " + ValueStack[ValueStack.Count - 1].position.Lng
+                       +", \"PosLat\": " + ValueStack.LastOrDefault().position.Lat
+                       +", \"PosLon\": " + ValueStack.LastOrDefault().position.Lng
                        +", \"watts_max\": " + watts_max
                        +"}";
+                TickRunning = false;
             }
             return json;
 		}
@@ -385,7 +382,8 @@ namespace VWC.Components
         /// <summary>
         /// Called repeatedly by a timer. Each call samples the sensors, advances distance, XP and
         /// pause time, pushes the values to the page, then asks the page for the position. The busy
-        /// flag stays set until that async callback finishes, so at most one tick is in flight.
+        /// flag stays set until that async callback ends (even by a throw), so at most one tick is
+        /// in flight.
         /// </summary>
         public void Tick()
         {
@@ -403,17 +401,15 @@ namespace VWC.Components
 
 				if (!started)
 				{                    
-                    // Polls the page until it reports it is running. The flag is cleared only in
-                    // the callback, so a failed or faulted evaluation would leave every later tick
-                    // skipped.
+                    // Polls the page until it reports it is running. The flag is cleared after the
+                    // callback, whatever happens in it.
                     WebBrowserExtensions.EvaluateScriptAsync(b, " !(typeof SiteIsRunning === 'undefined' || SiteIsRunning==false)").ContinueWith(t =>
                     {
                         if (t.Result.Success){
                             if((bool)t.Result.Result)
                                 this.Start();
                         }
-                        TickRunning = false;
-                    });
+                    }).ContinueWith(t => TickRunning = false);
                     return;
 				}
 				//Save and prepare data for GPS File
@@ -565,8 +561,7 @@ namespace VWC.Components
                     double diff = Math.Round((DateTime.Now - ts).TotalMilliseconds);
                     if(diff>=50)
                         VirtualWorldCycle.getSingleton().DebugOutput("Route-Tick took: " + diff + " ms \n");
-                    TickRunning = false;
-                });
+                }).ContinueWith(t => TickRunning = false);
             }
         }
     }
