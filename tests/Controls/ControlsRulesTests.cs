@@ -144,6 +144,33 @@ namespace Tests
         }
 
         [Fact]
+        public void SharedFormatBurst_DecodedTwice_HoldsOnlyItsOwnCommands()
+        {
+            var sent = new SharedFormatCommandPage();
+            sent.AddCommand(new AudioVideoCommandSharedPage { CommandNumber = AudioVideoCommand.Play });
+            sent.AddCommand(new GenericCommandSharedPage { CommandNumber = (ushort)GenericCommand.Lap });
+            var buffer = new byte[sent.BurstLength * 8];
+            sent.Encode(buffer);
+
+            var got = new SharedFormatCommandPage();
+            got.Decode(buffer);
+            got.Decode(buffer);
+            Assert.Equal(2, got.Commands.Count());
+            got.Encode(new byte[buffer.Length]);
+        }
+
+        [Fact]
+        public void PeripheralInformation_SendsNoCapabilityBitsLeftInTheBuffer()
+        {
+            var page = new byte[8];
+            var shared = new byte[8];
+            page[2] = shared[2] = 0xFF;
+            new PeripheralDeviceInformationPage().Encode(page);
+            new PeripheralDeviceInformationSharedPage().Encode(shared);
+            Assert.Equal(new byte[] { 0, 0 }, new[] { page[2], shared[2] });
+        }
+
+        [Fact]
         public void Pages_CarryWhatTheirPeersRead()
         {
             byte[] Encode(DataPage page)

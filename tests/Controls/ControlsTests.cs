@@ -232,6 +232,41 @@ namespace Tests
             Assert.Equal((ushort)GenericCommand.MenuSelect, status.RequestedCommandID);
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DeviceOrHub_RefusingNewRemotes_TakesAFillerOnlyBurst_WithoutError(bool hub)
+        {
+            using var air = new Air();
+            BaseControllableDevice device = hub
+                ? new AudioControllableHub(air.SensorChannel, air.SensorRadio.getChannel(1), air.Network)
+                : (BaseControllableDevice)new GenericControllableDevice(air.SensorChannel, air.Network);
+            device.DeviceAvailability.DeviceCapabilities.BurstCommandSupported = true;
+            var remote = new GenericRemoteControl(air.DisplayChannel, air.Network);
+            var bursts = new ConcurrentQueue<DataPage>();
+            device.DataPageReceived += p => { if (p is CommandBurstPage) bursts.Enqueue(p); };
+            var found = false;
+            remote.ControllableDeviceFound += (number, type) => found = true;
+            device.TurnOn();
+            remote.TurnOn();
+            Assert.True(Air.WaitFor(() => found));
+
+            device.DeviceAvailability.CurrentNotifications.MaximumNumberOfRemotesConnected = true;
+            remote.SendHighDensityCommandSequence(new ushort[] { 0xFFFF, 0xFFFF });
+            remote.SendHighDensityTimestampedCommandSequence(new[] { new TimestampedCommand(1, 0xFFFF), new TimestampedCommand(2, 0xFFFF) });
+            Assert.True(Air.WaitFor(() => bursts.Count == 2));
+        }
+
+        [Fact]
+        public void VideoDevice_ThatNeverSetsTimeRemaining_SendsItsDefault()
+        {
+            using var air = new Air();
+            var side = new Side(air, video: true, withHub: false);
+            side.TurnOn();
+
+            Assert.Equal(0xFFFF, ((VideoRemoteControl)side.Remote).VideoUpdateData.TimeRemaining);
+        }
+
         [Fact]
         public void GenericRemote_SwitchesHubsReportingMode()
         {

@@ -557,8 +557,9 @@ namespace MelmeTec.Profiles.Controls
             catch (System.UnauthorizedAccessException ex)
             {
                 LogEvent(ex.Message);
-                // Last throws InvalidOperationException when every entry is 0xFFFF, which this
-                // catch does not handle.
+                // A burst of only 0xFFFF filler has no command to reject.
+                if (command.CommandSequence.All(x => x.CommandNumber == 0xFFFF))
+                    return;
                 var lastCmd = command.CommandSequence.Last(x => x.CommandNumber != 0xFFFF);
                 HandleGenericCommand(lastCmd.CommandNumber, command.SlaveManufacturerID, lastCmd.SequenceNumber,
                     command.DataPageNumber, true);
@@ -604,6 +605,8 @@ namespace MelmeTec.Profiles.Controls
             catch (System.UnauthorizedAccessException ex)
             {
                 LogEvent(ex.Message);
+                if (command.CommandSequence.All(x => x.CommandNumber == 0xFFFF))
+                    return;
                 var lastCmd = command.CommandSequence.Last(x => x.CommandNumber != 0xFFFF);
                 HandleGenericCommand(lastCmd.CommandNumber, command.SlaveManufacturerID, 
                     BitManipulation.GetByte0(lastCmd.Timestamp),

@@ -158,8 +158,11 @@ namespace MelmeTec.Profiles.Controls
                 LogEvent(e.Message);
 
                 // The rejection echoes the last real command in the burst. 0xFFFF entries are
-                // filler, so they are skipped. If every entry is filler, Last throws
-                // InvalidOperationException, and the outer catch does not handle it.
+                // filler, so they are skipped; a burst of only filler has nothing to reject.
+                if (command.CommandSequence.All(x => x.CommandNumber == 0xFFFF))
+                {
+                    return;
+                }
                 NumberedCommand last = command.CommandSequence.Last(x => x.CommandNumber != 0xFFFF);
 
                 // Slave needs to be registered and it isn't - send rejection
@@ -207,7 +210,10 @@ namespace MelmeTec.Profiles.Controls
                 LogEvent(e.Message);
 
                 // The last non-filler entry is the one rejected, as in the untimestamped sequence.
-                // If every entry is 0xFFFF, Last throws here.
+                if (command.CommandSequence.All(x => x.CommandNumber == 0xFFFF))
+                {
+                    return;
+                }
                 TimestampedCommand last = command.CommandSequence.Last(x => x.CommandNumber != 0xFFFF);
                 // Slave needs to be registered and it isn't - send rejection
                 HandleGenericCommand(last.CommandNumber, command.SlaveManufacturerID, BitManipulation.GetByte0(last.Timestamp), command.DataPageNumber, true);

@@ -110,8 +110,8 @@ namespace MelmeTec.Profiles.Controls
             /* ANT Message Block */
             txBuffer[0] = DataPageNumber;
             txBuffer[1] = SharedAddress;
-            // Only bits 0, 5 and 7 of byte 2 are written, and byte 2 is not cleared first. Any
-            // other bits left in the buffer from earlier are sent unchanged.
+            // Byte 2 is cleared first, so only bits 0, 5 and 7 can go out set.
+            txBuffer[2] = DataPage.ReservedZeroes;
             BitManipulation.SetBit(ref txBuffer[2], 0, PeripheralDeviceCapabilities.AudioControlSupported); //Command capabilities of the peripheral device
             BitManipulation.SetBit(ref txBuffer[2], 5, PeripheralDeviceCapabilities.VideoControlSupported); //Command capabilities of the peripheral device
             BitManipulation.SetBit(ref txBuffer[2], 7, PeripheralDeviceCapabilities.GroupsSupported); //Command capabilities of the peripheral device

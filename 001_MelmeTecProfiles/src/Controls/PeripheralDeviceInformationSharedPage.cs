@@ -80,8 +80,8 @@ namespace MelmeTec.Profiles.Controls
         {
             txBuffer[0] = SharedAddress;
             txBuffer[1] = DataPageNumber;
-            // Only bits 0, 5 and 7 are set; the other bits of byte 2 keep whatever the buffer
-            // already held.
+            // Byte 2 is cleared first, so only bits 0, 5 and 7 can go out set.
+            txBuffer[2] = ReservedZeroes;
             BitManipulation.SetBit(ref txBuffer[2], 0, PeripheralDeviceCapabilities.AudioControlSupported);
             BitManipulation.SetBit(ref txBuffer[2], 5, PeripheralDeviceCapabilities.VideoControlSupported);
             BitManipulation.SetBit(ref txBuffer[2], 7, PeripheralDeviceCapabilities.GroupsSupported);

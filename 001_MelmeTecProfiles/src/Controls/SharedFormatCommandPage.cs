@@ -49,12 +49,13 @@ namespace MelmeTec.Profiles.Controls
         }
 
         /// <summary>
-        /// Decoding appends to CommandSequence without clearing it, so decoding twice into the same
-        /// page accumulates commands.
+        /// CommandSequence is cleared first, so decoding twice into the same page keeps only the
+        /// last burst's commands.
         /// </summary>
         public override void Decode(byte[] rxBuffer)
         {
             base.Decode(rxBuffer);
+            CommandSequence.Clear();
             var dataIndex = 0;
             var commandData = new byte[8];
             // Assumes CommandData length is a multiple of 8; a shorter tail would make the copy

@@ -61,7 +61,7 @@ namespace MelmeTec.Profiles.Controls
             }
         }
 
-        private ushort timeRemaining;
+        private ushort timeRemaining = 0xFFFF;
         /// <summary>
         /// TimeRemaining represents the time to completion for the currently playing clip or song in seconds with a default value of 0xFFFF.
         /// This does not apply to streaming media.
