@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using MelmeTec.Profiles.BikePower;
 using Xunit;
 
@@ -24,6 +25,18 @@ namespace Tests
             Assert.True(Air.WaitFor(() => display.AveragePowerStandardPowerOnly == 283
                 && display.TotalEventCount > 0 && display.TotalAccumulatedPower == 283 * display.TotalEventCount));
             Assert.Equal(90, display.StandardPowerOnly.InstantaneousCadence);
+        }
+
+        [Fact]
+        public void PowerOnlySensor_WithoutPedalData_ReachesPageSubscribersAsNotUsed()
+        {
+            using var air = new Air();
+            var display = Start(air, new BikePowerOnlySensor(air.SensorChannel, air.Network));
+            BikePower.PedalDifferentiation? seen = null;
+            display.StandardPowerOnlyPageReceived += (page, key) => seen = page.PedalDifferentiation;
+
+            Assert.True(Air.WaitFor(() => seen != null));
+            Assert.Equal(BikePower.PedalDifferentiation.PedalPowerNotUsed, seen);
         }
 
         [Fact]
@@ -88,6 +101,34 @@ namespace Tests
             Assert.True(Air.WaitFor(() => display.CustomCalibrationParameterResponse != null));
             display.SendSetCustomCalibrationParameterPage(new SetCustomCalibrationParameterPage());
             Assert.True(Air.WaitFor(() => setCustom != null));
+        }
+
+        [Fact]
+        public void CalibrationResponse_DoesNotOutliveTheSession()
+        {
+            using var air = new Air();
+            var display = Start(air, new BikePowerOnlySensor(air.SensorChannel, air.Network) { AutoResponseEnabled = true });
+            Assert.True(Air.WaitFor(() => display.StandardPowerOnly != null));
+            display.SendGeneralCalibrationRequest(new GeneralCalibrationRequestPage());
+            Assert.True(Air.WaitFor(() => display.GeneralCalibrationResponseSuccess != null));
+
+            display.TurnOff();
+            display.TurnOn();
+            Assert.True(Air.WaitFor(() => display.StandardPowerOnly != null));
+            Assert.Null(display.GeneralCalibrationResponseSuccess);
+        }
+
+        [Fact]
+        public void MeasurementOutputPage_NotifiesItsDecodedTimestamp()
+        {
+            var packet = new byte[8];
+            new MeasurementOutputPage { Timestamp = 1024 }.Encode(packet);
+            var page = new MeasurementOutputPage();
+            var changed = new List<string>();
+            page.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+
+            page.Decode(packet);
+            Assert.Contains("Timestamp", changed);
         }
 
         [Fact]

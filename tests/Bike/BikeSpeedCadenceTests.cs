@@ -5,6 +5,7 @@ using MelmeTec.Profiles.BikeCadence;
 using MelmeTec.Profiles.BikeSpeed;
 using MelmeTec.Profiles.BikeSpeedCadence;
 using MelmeTec.Profiles.Common;
+using MelmeTec.Profiles.Components;
 using Xunit;
 
 namespace Tests
@@ -44,6 +45,20 @@ namespace Tests
             display.SendDataPageRequest(new RequestDataPage { RequestedPageNumber = 1 });
             display.SendDataPageRequest(new RequestDataPage { RequestedPageNumber = 4 });
             Assert.True(Air.WaitFor(() => display.BatteryStatus != null));
+        }
+
+        [Fact]
+        public void CadenceSensor_CountsALongIntervalWholeInItsOperatingTime()
+        {
+            using var air = new Air();
+            var sensor = new BikeCadenceSensor(air.SensorChannel, air.Network) { BackgroundPageInterval = 4 };
+            var display = new BikeCadenceDisplay(air.DisplayChannel, air.Network);
+            // 70 s between updates, as while the sensor answers a request: 35 units of 2 s.
+            sensor.UpdateDataPages(new EventSimulatorEngine.SimulatorResults { IntervalLength = 70000 });
+            sensor.TurnOn();
+            display.TurnOn();
+
+            Assert.True(Air.WaitFor(() => display.CumulativeOperatingTime?.CumulativeOperatingTime >= 35, 10000));
         }
 
         [Theory]

@@ -97,6 +97,20 @@ namespace Tests
         }
 
         [Fact]
+        public void EnvironmentSubPagesNotifyTheirDecodedValues()
+        {
+            foreach (var page in new SubPage[] { new TemperatureSubPage(), new BarometricPressureSubPage(), new HumiditySubPage(), new WindSpeedSubPage(), new WindDirectionSubPage() })
+            {
+                string changed = null;
+                page.PropertyChanged += (sender, e) => changed = e.PropertyName;
+                page.DataField = 7;
+                page.Decode();
+
+                Assert.Equal(page.GetType().Name.Replace("SubPage", ""), changed);
+            }
+        }
+
+        [Fact]
         public void CircularListKeepsCyclingAfterItsOnlyItemIsReplaced()
         {
             var list = new CircularList<int>();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using ANT_Managed_Library;
 using MelmeTec.Profiles.Common;
 using MelmeTec.Profiles.Components;
@@ -81,6 +82,27 @@ namespace Tests
             Assert.True(Air.WaitFor(() => !sender.IsBusy));
             lock (heard)
                 Assert.Equal(new byte[] { 0x46, 0x50 }, heard.Where(b => b != 0).Distinct());
+
+            slave.Close();
+            master.Close();
+        }
+
+        [Fact]
+        public void SensorReportsAReceivedBurstOnce()
+        {
+            using var air = new Air();
+            var master = OpenMaster(air);
+            var reports = new List<bool>();
+            master.ReceivedBurstTransfer += (data, full) => { lock (reports) reports.Add(full); };
+            var slave = OpenSlave(air);
+            Assert.True(Air.WaitFor(() => slave.ChannelState == ChannelStatus.Tracking));
+
+            slave.SendBurstTransfer(new byte[16]);
+            Assert.True(Air.WaitFor(() => { lock (reports) return reports.Count == 1; }));
+            // A later failed-transfer event from the radio finds no burst left to report.
+            typeof(BroadcastAntMaster<Period>).GetMethod("ProcessBurst", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(master, new object[] { null });
+            lock (reports)
+                Assert.Equal(new[] { true }, reports);
 
             slave.Close();
             master.Close();

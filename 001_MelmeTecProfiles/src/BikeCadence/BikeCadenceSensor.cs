@@ -272,9 +272,9 @@ namespace MelmeTec.Profiles.BikeCadence
 
 			if (this.CumulativeOperatingTimePageEnabled)
 			{
-				// The cast keeps only the low 16 bits of the interval, so a single interval of
-				// 65536 units or more wraps.
-				this.cumulativeOperatingTime += (ushort)results.IntervalLength;
+				// The whole interval is added, so a single interval of 65536 units or more counts
+				// in full.
+				this.cumulativeOperatingTime += (ulong)results.IntervalLength;
 				// Masked to 24 bits because the page holds 3 bytes and its setter rejects anything
 				// above 0xFFFFFF; e.g. 2,000,000 accumulated units gives 1000, and the count wraps
 				// to 0 after 0xFFFFFF.

@@ -771,8 +771,8 @@ namespace MelmeTec.Profiles.BikePower
             }
 
             this.StandardPowerOnly = receivedPage;
-            this.StandardPowerOnlyPageReceived(this.StandardPowerOnly, this.key);
             this.UpdatePowerCalculations(receivedPage);
+            this.StandardPowerOnlyPageReceived(this.StandardPowerOnly, this.key);
         }
 
         private void HandlePage(StandardWheelTorquePage receivedPage)
@@ -947,8 +947,8 @@ namespace MelmeTec.Profiles.BikePower
             // This is the right-pedal flag combined with a percentage of 127. It rewrites the
             // stored page as PedalPowerNotUsed. The stored page is the same object that HandlePage
             // assigned just before this call, so StandardPowerOnly is never null here.
-            // StandardPowerOnlyPageReceived has already fired, so its handlers saw the unmodified
-            // flag.
+            // StandardPowerOnlyPageReceived fires after this call, so its handlers see the
+            // rewritten flag.
             if (page.PedalDifferentiation == BikePower.PedalDifferentiation.RightPedal && page.PedalPowerPercent == 127)
             {
                 this.StandardPowerOnly.PedalDifferentiation = BikePower.PedalDifferentiation.PedalPowerNotUsed;
@@ -1106,8 +1106,8 @@ namespace MelmeTec.Profiles.BikePower
             this.Offset = 0;
 
             // Clearing the data pages makes each HandlePage log its "Sensor is using ..." line
-            // again on the first page of the new session. The calibration response pages are not
-            // cleared and keep their last values.
+            // again on the first page of the new session. The calibration response pages are
+            // cleared too, so no response from the previous session stands.
             this.ManufacturerIdentification = null;
             this.ProductInformation = null;
             this.BatteryStatus = null;
@@ -1117,6 +1117,12 @@ namespace MelmeTec.Profiles.BikePower
             this.TorqueEffectivenessAndPedalSmoothness = null;
             this.CrankTorqueFrequency = null;
             this.GetSetCrankParameters = null;
+            this.GeneralCalibrationResponseSuccess = null;
+            this.GeneralCalibrationResponseFail = null;
+            this.CustomCalibrationParameterResponse = null;
+            this.SetCustomParameterResponseSuccess = null;
+            this.CtfCalibrationResponse = null;
+            this.CtfCalibrationAcknowledgementResponse = null;
             
             // The parser's toggle state is reset along with the rest, so the new session starts
             // without the previous session's toggle.

@@ -44,8 +44,7 @@ namespace MelmeTec.Profiles.BikePower
         public ushort Timestamp
         {
             get { return timestamp; }
-            // This setter raises no change notification, unlike the other properties.
-            set { timestamp = value; }
+            set { Set(ref timestamp, value); }
         }
 
         [DisplayName("Scale Factor")]

@@ -303,9 +303,8 @@ namespace MelmeTec.Profiles.BikeSpeed
             base.UpdateDataPages(results);
             if(CumulativeOperatingTimePageEnabled)
             {
-                // Time is kept in milliseconds. The interval is cast to ushort, so an interval of
-                // 65536 ms or more wraps.
-                cumulativeOperatingTime += (ushort)results.IntervalLength;
+                // Time is kept in milliseconds. The whole interval is added, however long.
+                cumulativeOperatingTime += (ulong)results.IntervalLength;
                 // 2000 ms make one 2 s unit. The result is masked to 24 bits so that the page
                 // setter never throws; for example, 5000000 ms gives 2500.
                 CumulativeOperatingTime.CumulativeOperatingTime = 0xFFFFFF & (uint)(cumulativeOperatingTime / 2000);

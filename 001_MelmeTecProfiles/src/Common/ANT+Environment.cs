@@ -29,12 +29,12 @@ namespace MelmeTec.Profiles.Common
         }
 
         /// <summary>
-        /// Decode reads DataField directly into the backing field, bypassing Set, so no change
-        /// notification is raised for decoded values.
+        /// Decode reads DataField through the property, so decoded values raise a change
+        /// notification.
         /// </summary>
         public override void Decode()
         {
-            barometricPressure = DataField;
+            BarometricPressure = DataField;
         }
     }
 
@@ -59,7 +59,7 @@ namespace MelmeTec.Profiles.Common
 
         public override void Decode()
         {
-            windDirection = DataField;
+            WindDirection = DataField;
         }
     }
 
@@ -84,7 +84,7 @@ namespace MelmeTec.Profiles.Common
 
         public override void Decode()
         {
-            windSpeed = DataField;
+            WindSpeed = DataField;
         }
     }
 
@@ -109,7 +109,7 @@ namespace MelmeTec.Profiles.Common
 
         public override void Decode()
         {
-            humidity = DataField;
+            Humidity = DataField;
         }
     }
 
@@ -134,7 +134,7 @@ namespace MelmeTec.Profiles.Common
 
         public override void Decode()
         {
-            temperature = DataField;
+            Temperature = DataField;
         }
     }
 }

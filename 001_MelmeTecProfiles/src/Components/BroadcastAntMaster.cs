@@ -363,6 +363,7 @@ namespace MelmeTec.Profiles.Components
                     if (Utils.BitManipulation.GetBoolean(sequence, 2))
                     {
                         ReceivedBurstTransfer(transferBuffer.ToArray(), true);
+                        transferBuffer = null;
                     }
                 }
             }
@@ -370,9 +371,10 @@ namespace MelmeTec.Profiles.Components
             {
                 if (transferBuffer != null)
                 {
-                    // The buffer is not cleared after reporting, so a later failure event would
-                    // report the same data again unless a new burst starts.
+                    // The buffer is cleared once reported, so a later failure event does not
+                    // report the same data again.
                     ReceivedBurstTransfer(transferBuffer.ToArray(), false);
+                    transferBuffer = null;
                 }
             }
         }

@@ -219,8 +219,8 @@ namespace MelmeTec.Profiles.HeartRate
 
             if (CumulativeOperatingTimePageEnabled)
             {
-                // The interval is truncated to 16 bits before it is added.
-                cumulativeOperatingTime += (ushort)results.IntervalLength;
+                // The whole interval is added, not truncated to 16 bits.
+                cumulativeOperatingTime += (ulong)results.IntervalLength;
                 // Divides by 2000 and keeps only the low 24 bits, so the page value wraps.
                 // Example: 4,000,000 accumulated gives 2000.
                 CumulativeOperatingTime.CumulativeOperatingTime = 0x00FFFFFF & (uint)(cumulativeOperatingTime / 2000);
