@@ -128,6 +128,106 @@ namespace Tests
             trainer.TurnOff();
         }
 
+        [Fact]
+        public void RequestAnswersTheLatestCommand()
+        {
+            using var air = new Air();
+            var (trainer, display) = Start(air);
+            ControlTargetPowerPage answer = null;
+            display.ControlTargetPowerPageReceived += page => answer = page;
+            Assert.True(Air.WaitFor(() => display.GeneralFe != null));
+            display.SendTargetPower(new ControlTargetPowerPage { TargetPower = 800 });
+            Assert.True(Air.WaitFor(() => trainer.TargetPower == 200));
+            display.SendTargetPower(new ControlTargetPowerPage { TargetPower = 1000 });
+            Assert.True(Air.WaitFor(() => trainer.TargetPower == 250));
+            display.SendDataPageRequest(new RequestDataPage { RequestedPageNumber = 49 });
+            Assert.True(Air.WaitFor(() => answer != null));
+            Assert.Equal(1000, answer.TargetPower);
+            display.TurnOff();
+            trainer.TurnOff();
+        }
+
+        [Fact]
+        public void CommandStatusKeepsUnusedBytesReserved()
+        {
+            using var air = new Air();
+            var (trainer, display) = Start(air);
+            Assert.True(Air.WaitFor(() => display.GeneralFe != null));
+            display.SendBasicResistance(new ControlBasicResistancePage { TotalResistance = 100 });
+            Assert.True(Air.WaitFor(() => trainer.TotalResistance == 50));
+            display.SendDataPageRequest(new RequestDataPage { RequestedPageNumber = 71 });
+            Assert.True(Air.WaitFor(() => display.CommandStatus != null));
+            Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 100 }, display.CommandStatus.Data);
+            display.TurnOff();
+            trainer.TurnOff();
+        }
+
+        [Fact]
+        public void TrainerHandsOnTheUserConfiguration()
+        {
+            using var air = new Air();
+            var (trainer, display) = Start(air);
+            UserConfigurationPage received = null;
+            trainer.UserConfigurationPageReceived += page => received = page;
+            Assert.True(Air.WaitFor(() => display.GeneralFe != null));
+            display.SendUserConfiguration(new UserConfigurationPage { UserWeight = 8000, BikeWeight = 200, WheelDiameter = 70 });
+            Assert.True(Air.WaitFor(() => received != null && trainer.UserConfiguration?.UserWeight == 8000));
+            display.TurnOff();
+            trainer.TurnOff();
+        }
+
+        [Fact]
+        public void RollingResistanceUsesStandardGravity()
+        {
+            using var air = new Air();
+            var (trainer, display) = Start(air);
+            Assert.True(Air.WaitFor(() => display.GeneralFe != null));
+            display.SendTrackResistance(new ControlTrackResistancePage { Grade = 20000, RollingResistanceCoefficient = 80 });
+            // 85 kg x 0.004 x 9.81 m/s^2
+            Assert.True(Air.WaitFor(() => Math.Abs(trainer.RollingResistance - 3.3354) < 1e-9));
+            display.TurnOff();
+            trainer.TurnOff();
+        }
+
+        [Fact]
+        public void PreEncodeChangesGoOutInTheSamePage()
+        {
+            using var air = new Air();
+            var (trainer, display) = Start(air);
+            trainer.PreEncode += () => trainer.GeneralFe.Speed = 5000;
+            Assert.True(Air.WaitFor(() => display.Speed == 5));
+            display.TurnOff();
+            trainer.TurnOff();
+        }
+
+        [Fact]
+        public void PageEventsSeeThePageCalculations()
+        {
+            using var air = new Air();
+            var (trainer, display) = Start(air, t =>
+            {
+                t.SpecificTrainerTorquePageInterval = 4;
+                t.SpecificTrainerTorquePageEnabled = true;
+                t.GeneralFeMetabolic.MetabolicEquivalents = 1000;
+            });
+            int stale = 0;
+            display.GeneralFeMetabolicPageReceived += (page, key) => stale += display.InstantaneousMets == page.MetabolicEquivalents * 0.01 ? 0 : 1;
+            display.SpecificTrainerPageReceived += (page, key) => stale += (byte)display.TotalEventCountSpecificTrainer == page.EventCount ? 0 : 1;
+            display.SpecificTrainerTorquePageReceived += (page, key) => stale += (byte)display.TotalWheelTicks == page.WheelTicks ? 0 : 1;
+            Assert.True(Air.WaitFor(() => display.GeneralFeMetabolic != null && display.TotalWheelTicks > 20, 8000));
+            Assert.Equal(0, stale);
+            display.TurnOff();
+            trainer.TurnOff();
+        }
+
+        [Fact]
+        public void BasicResistanceSendsItsReservedBytesAsOnes()
+        {
+            var sent = new byte[8];
+            new ControlBasicResistancePage { TotalResistance = 100 }.Encode(sent);
+            Assert.Equal(new byte[] { 48, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 100 }, sent);
+        }
+
         public static TheoryData<DataPage> EquipmentPages => new TheoryData<DataPage>
         {
             new SpecificEllipticalPage { Capabilities = { StrideCount = true } },

@@ -427,10 +427,10 @@ namespace MelmeTec.Profiles.FitnessEquipment
             // UpdateCommandStatus.
             CommandStatus.Data[3] = receivedPage.TotalResistance;
             TrainingMode = TrainingMode.BasicResistance;
-            // Re-adding the status page and the command page makes both answerable through data
-            // page requests from now on.
+            // Re-adding the status page and registering the command page makes both answerable
+            // through data page requests from now on; a request answers the latest command.
             requestee.AddPage(CommandStatus);
-            requestee.AddPage(ControlBasicResistance);
+            requestee.AddProfileSpecificRequest(receivedPage.DataPageNumber, (d1, d2) => ControlBasicResistance);
         }
 
         internal virtual void HandlePage(ControlTargetPowerPage receivedPage)
@@ -443,7 +443,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
             CommandStatus.Data[2] = BitManipulation.GetByte0((uint)receivedPage.TargetPower);
             CommandStatus.Data[3] = BitManipulation.GetByte1((uint)receivedPage.TargetPower);
             TrainingMode = TrainingMode.TargetPower;
-            requestee.AddPage(ControlTargetPower);
+            requestee.AddProfileSpecificRequest(receivedPage.DataPageNumber, (d1, d2) => ControlTargetPower);
         }
 
         internal virtual void HandlePage(ControlWindResistancePage receivedPage)
@@ -457,7 +457,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
             // Wind and track commands both switch to simulation mode, so the last of the two
             // received decides the status bytes but not the mode.
             TrainingMode = TrainingMode.Simulation;
-            requestee.AddPage(ControlWindResistance);
+            requestee.AddProfileSpecificRequest(receivedPage.DataPageNumber, (d1, d2) => ControlWindResistance);
         }
 
         internal virtual void HandlePage(ControlTrackResistancePage receivedPage)
@@ -471,7 +471,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
             CommandStatus.Data[2] = BitManipulation.GetByte1((uint)receivedPage.Grade);
             CommandStatus.Data[3] = receivedPage.RollingResistanceCoefficient;
             TrainingMode = TrainingMode.Simulation;
-            requestee.AddPage(ControlTrackResistance);
+            requestee.AddProfileSpecificRequest(receivedPage.DataPageNumber, (d1, d2) => ControlTrackResistance);
         }
 
         /// <summary>
@@ -498,10 +498,10 @@ namespace MelmeTec.Profiles.FitnessEquipment
             // All four data bytes are reset to the reserved value first, so each HandlePage
             // overload only writes the bytes its command uses. The overload must therefore write
             // them after this call, not before.
-            CommandStatus.Data[0] = DataPage.ReservedZeroes;
-            CommandStatus.Data[1] = DataPage.ReservedZeroes;
-            CommandStatus.Data[2] = DataPage.ReservedZeroes;
-            CommandStatus.Data[3] = DataPage.ReservedZeroes;
+            CommandStatus.Data[0] = DataPage.ReservedOnes;
+            CommandStatus.Data[1] = DataPage.ReservedOnes;
+            CommandStatus.Data[2] = DataPage.ReservedOnes;
+            CommandStatus.Data[3] = DataPage.ReservedOnes;
         }
 
         #endregion Transmitter Methods

@@ -28,11 +28,13 @@ namespace MelmeTec.Profiles.FitnessEquipment
         public override void Encode(byte[] txBuffer)
         {
             txBuffer[0] = DataPageNumber;
-            // Bytes 1 to 4 carry no data and are sent as reserved ones.
+            // Bytes 1 to 6 carry no data and are sent as reserved ones.
             txBuffer[1] = DataPage.ReservedOnes;
             txBuffer[2] = DataPage.ReservedOnes;
             txBuffer[3] = DataPage.ReservedOnes;
             txBuffer[4] = DataPage.ReservedOnes;
+            txBuffer[5] = DataPage.ReservedOnes;
+            txBuffer[6] = DataPage.ReservedOnes;
             txBuffer[7] = TotalResistance;
 
         }

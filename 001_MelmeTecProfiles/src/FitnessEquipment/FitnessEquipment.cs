@@ -360,7 +360,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
         public enum SlaveChannelPeriod : ushort
         {
             FourHz = 0x2000,
-            TwoHz = 0x3f6c
+            TwoHz = 0x4000
         }
 
         public enum TrainingMode : byte

@@ -849,8 +849,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
                 LogEvent("FE is using the General FE page");  
             }
             GeneralFe = receivedPage;
-            // Here the calculations run before the event, unlike the metabolic and trainer
-            // handlers.
+            // The calculations run before the event, so subscribers read this page's values.
             UpdateGeneralFeCalculations(GeneralFe);
             GeneralFePageReceived(GeneralFe, key);
         }
@@ -870,10 +869,8 @@ namespace MelmeTec.Profiles.FitnessEquipment
                 LogEvent("FE is using the General FE Metabolic page");
             }
             GeneralFeMetabolic = receivedPage;
-            // Subscribers are raised before the calculations, so during the event the metabolic
-            // properties still hold the previous page's values.
-            GeneralFeMetabolicPageReceived(GeneralFeMetabolic, key);
             UpdateGeneralFeMetabolicCalculations(receivedPage);
+            GeneralFeMetabolicPageReceived(GeneralFeMetabolic, key);
         }
 
         void HandlePage(SpecificTrainerPage receivedPage)
@@ -883,10 +880,8 @@ namespace MelmeTec.Profiles.FitnessEquipment
                 LogEvent("FE is using the Specific Trainer page");
             }
             SpecificTrainer = receivedPage;
-            // As with the metabolic page, the derived power values are updated only after
-            // subscribers have run.
-            SpecificTrainerPageReceived(SpecificTrainer, key);
             UpdateSpecificTrainerCalculations(receivedPage);
+            SpecificTrainerPageReceived(SpecificTrainer, key);
         }
 
         void HandlePage(SpecificTrainerTorquePage receivedPage)
@@ -896,10 +891,8 @@ namespace MelmeTec.Profiles.FitnessEquipment
                 LogEvent("FE is using the Specific Trainer Torque page");
             }
             SpecificTrainerTorque = receivedPage;
-            // Subscribers see the torque page before the averages and totals are recomputed from
-            // it.
-            SpecificTrainerTorquePageReceived(SpecificTrainerTorque, key);
             UpdateSpecificTrainerTorqueCalculations(receivedPage);
+            SpecificTrainerTorquePageReceived(SpecificTrainerTorque, key);
         }
 
         void HandlePage(SpecificStationaryBikePage receivedPage)

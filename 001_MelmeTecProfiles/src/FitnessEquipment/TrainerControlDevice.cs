@@ -357,6 +357,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
 
         internal override void HandlePage(UserConfigurationPage receivedPage)
         {
+            UserConfiguration = receivedPage;
             WheelDiameter = receivedPage.WheelDiameter;
             // Raw bike weight is in 0.05 kg steps, so 200 becomes 10 kg; the page setter keeps the
             // raw value at or below 4095.
@@ -396,6 +397,7 @@ namespace MelmeTec.Profiles.FitnessEquipment
             {
                 UpdateResistanceCalculations();
             }
+            OnUserConfigurationPageReceived(receivedPage);
         }
 
         internal override void HandlePage(CalibrationPage receivedPage)
@@ -538,10 +540,10 @@ namespace MelmeTec.Profiles.FitnessEquipment
                 {
                     var txPage = txScheduler.NextPage();
                     var txBuff = new byte[8];
+                    OnPreEncode();
                     txPage.Encode(txBuff);
 
                     OnPreSendBroadcast(txBuff);
-                    OnPreEncode();
                     masterChannel.SendBroadcastData(txBuff);   //Broadcast message 
                 }
             }
@@ -606,9 +608,8 @@ namespace MelmeTec.Profiles.FitnessEquipment
         {
             // Uses g = 9.81 and grade as a percent: 85 kg on a 5% slope gives about 41.7 N.
             GravitationalResistance = ((BikeWeight + UserWeight) * Grade / 100 * 9.81);
-            // This step uses 9.8 instead of 9.81: 85 kg with a coefficient of 0.004 gives about
-            // 3.33 N.
-            RollingResistance = ((BikeWeight + UserWeight) * RollingResistanceCoefficient * 9.8);
+            // Also with g = 9.81: 85 kg with a coefficient of 0.004 gives about 3.34 N.
+            RollingResistance = ((BikeWeight + UserWeight) * RollingResistanceCoefficient * 9.81);
             // Speeds are converted from km/h to m/s before squaring, so a head wind adds to the
             // air speed and a tail wind takes away from it.
             WindResistance = DraftingFactor * (0.5 * WindResistanceCoefficient * Math.Pow(((BikeSpeed + WindSpeed) / 3.6),2));
