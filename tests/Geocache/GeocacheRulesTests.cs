@@ -12,6 +12,7 @@ namespace Tests
         /// </summary>
         [Theory]
         [InlineData(new byte[] { 5, 6, 7, 8 }, "success: Under the old oak tree")]
+        [InlineData(new byte[] { 5, 5, 6, 7, 8 }, "success: Under the old oak tree")]
         [InlineData(new byte[] { 5, 7, 8 }, "partial: Under d oak tree, missed 6")]
         [InlineData(new byte[] { 5, 6, 80 }, "failure: Under the ol")]
         public void HintIsRebuiltFromItsPages(byte[] received, string outcome)
@@ -36,12 +37,13 @@ namespace Tests
         }
 
         /// <summary>
-        /// Hint pages start after the trackable ID and PIN pages, and a hint that fills its last
-        /// page gets one more so that it ends in a zero byte.
+        /// Hint pages start after the trackable ID and PIN pages, and a hint whose UTF-8 bytes fill
+        /// its last page gets one more so that it ends in a zero byte.
         /// </summary>
         [Theory]
         [InlineData("", new byte[] { 2 })]
         [InlineData("Six ch", new byte[] { 2, 3 })]
+        [InlineData("ééééé", new byte[] { 2, 3 })]
         public void HintPagesAreNumberedFromTheFirstProgrammablePage(string text, byte[] pageNumbers)
         {
             var hint = new HintData { Hint = text };
@@ -68,6 +70,21 @@ namespace Tests
             Assert.Equal(6, cache.Hint.FirstPageNumber);
             Assert.Equal(2, cache.Latitude.DataPageNumber);
             Assert.Equal(4, cache.LoggedVisits.DataPageNumber);
+        }
+
+        /// <summary>
+        /// Pages 2 and 3 are taken, which leaves 28 pages: too few for a 29-page hint.
+        /// </summary>
+        [Fact]
+        public void HintWithNoRoomCanStillBeEnabled()
+        {
+            using var air = new Air();
+            var cache = new GeocacheDevice(air.SensorChannel, air.Network);
+            cache.DataConfiguration.LatitudeDataEnabled = true;
+            cache.DataConfiguration.LongitudeDataEnabled = true;
+            cache.Hint.Hint = new string('x', 170);
+
+            Assert.Null(Record.Exception(() => cache.DataConfiguration.HintDataEnabled = true));
         }
 
         [Fact]

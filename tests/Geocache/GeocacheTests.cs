@@ -120,6 +120,56 @@ namespace Tests
         }
 
         [Fact]
+        public void PartialHintLeavesTheCompleteOne()
+        {
+            using var air = new Air();
+            var (cache, display) = Start(air);
+            Assert.True(Air.WaitFor(() => display.Hint != null));
+            string held = null;
+            display.PartialHintDataReceived += (hint, missed) => held = display.Hint.Hint;
+            // The PIN page, asked for on the hint's first page 4, breaks into the hint's pages.
+            display.DataPageReceived += page =>
+            {
+                if (page.DataPageNumber == 4 && held == null)
+                    display.SendDataPageRequest(new RequestDataPage { RequestedPageNumber = 1 });
+            };
+
+            Assert.True(Air.WaitFor(() => held != null));
+            Assert.Equal("Under the oak", held);
+            Stop(cache, display);
+        }
+
+        /// <summary>
+        /// Longitude moves from page 3 to 9, so page 7 goes missing and, unanswered, stays missing;
+        /// then another cache with no gap.
+        /// </summary>
+        [Fact]
+        public void AnotherCacheDropsTheMissingPages()
+        {
+            using var air = new Air();
+            var (cache, display) = Start(air);
+            display.RequestMissingPagesEnabled = true;
+            cache.DataPageRequestsEnabled = false;
+            byte? asked = null;
+            cache.RequestDataPageReceived += request => asked = request.RequestedPageNumber;
+            var allPages = false;
+            display.AllGeocachePagesReceived += () => allPages = true;
+            Assert.True(Air.WaitFor(() => display.Longitude != null));
+            cache.Longitude.DataPageNumber = 9;
+            Assert.True(Air.WaitFor(() => asked == 7));
+
+            cache.Longitude.DataPageNumber = 3;
+            cache.TrackableID.TrackableID = "OTHER";
+            Assert.True(Air.WaitFor(() => display.TrackableID.TrackableID.Trim() == "OTHER"));
+            asked = null;
+            allPages = false;
+
+            Assert.True(Air.WaitFor(() => allPages));
+            Assert.Null(asked);
+            Stop(cache, display);
+        }
+
+        [Fact]
         public void CacheAnswersAnAuthenticationRequest()
         {
             using var air = new Air();

@@ -997,8 +997,7 @@ namespace MelmeTec.Profiles.Geocache
         {
             this.receivedPages.Clear();
             this.trackableIdPageReceivedCounter = 0;
-            // The missing page list is left as it is. Its entries are only removed when the page
-            // itself arrives.
+            this.missingPages.Clear();
             this.hasAllPagesReceivedEventFired = false; // Reset this so we can return more events if new pages come in
         }
 
@@ -1074,15 +1073,14 @@ namespace MelmeTec.Profiles.Geocache
 
         private void HintBuilderPartialSuccess(string partialHint, byte[] missedPages)
         {
-            // save the current buffer
-            if (this.Hint == null) { this.Hint = new HintData(); }
-            // The partial text overwrites any complete hint held earlier.
-            this.Hint.Hint = partialHint;
+            // The partial text goes out in its own HintData, so a complete hint held earlier
+            // stays.
+            var partialHintData = new HintData { Hint = partialHint };
 
-            this.LogEvent(String.Format("Received partial Hint: {0}.", this.Hint.Hint));
+            this.LogEvent(String.Format("Received partial Hint: {0}.", partialHintData.Hint));
 
             // raise the event for the partial hint
-            this.PartialHintDataReceived(this.Hint, missedPages);
+            this.PartialHintDataReceived(partialHintData, missedPages);
         }
 
         private void HintBuilderFailure(string partialHint)

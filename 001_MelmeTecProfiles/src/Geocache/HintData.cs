@@ -87,9 +87,9 @@ namespace MelmeTec.Profiles.Geocache
             var hintStr = "";
             if (NumberOfRequiredPages > 1)
             {
-                // The summary takes the page range from Pages, so it is only right after
-                // ProgramData has run for the current hint.
-                byte lastPageNumber = Pages[Pages.Count - 1].DataPageNumber;
+                // The range comes from FirstPageNumber and the page count, so it holds before
+                // ProgramData has run as well.
+                int lastPageNumber = FirstPageNumber + NumberOfRequiredPages - 1;
                 hintStr = $"{DataID} data. {DataID}: {Hint}. " +
                          $"Transmitted on pages: {FirstPageNumber} to {lastPageNumber}.";
             }
@@ -108,9 +108,8 @@ namespace MelmeTec.Profiles.Geocache
             var requiredPages = CalculateNumberOfRequiredPages(str);
             if (requiredPages > Geocache.MaximumTotalProgrammablePages)
             {
-                // A hint shorter than 6 characters needs 1 page, and each further 6 characters
-                // adds a page; an exact multiple of 6 still adds a page so the hint ends in a zero
-                // byte.
+                // A hint shorter than 6 bytes needs 1 page, and each further 6 bytes adds a
+                // page; an exact multiple of 6 still adds a page so the hint ends in a zero byte.
                 throw new Exception($"Geocache Hint is too long. Hints can be up to {(Geocache.MaximumTotalProgrammablePages * 6) - 1} characters long.");
             }
 
@@ -119,8 +118,9 @@ namespace MelmeTec.Profiles.Geocache
 
         private byte CalculateNumberOfRequiredPages(string str)
         {
-            // 6 characters => 2 pages; 5 => 1; an empty string => 1 page of zeros.
-            return (byte)((str.Length / 6) + 1);
+            // The pages carry UTF-8 bytes: 6 bytes => 2 pages; 5 => 1; an empty string => 1 page
+            // of zeros.
+            return (byte)((Encoding.UTF8.GetByteCount(str) / 6) + 1);
         }
 
         // assumes NumberOfRequiredPages has been set based on provided string
@@ -131,9 +131,8 @@ namespace MelmeTec.Profiles.Geocache
 
             // convert the string to UTF-8 bytes
             byte[] stringBytes = Encoding.Default.GetBytes(data);
-            // The page is filled from the UTF-8 bytes, but the page count comes from the character
-            // count, so multi-byte characters can run past the pages that were counted and be cut
-            // off.
+            // The page is filled from the UTF-8 bytes, and the page count comes from the same
+            // bytes.
             byte[] targetBytes = Encoding.Convert(Encoding.Default, Encoding.UTF8, stringBytes);
 
             if (targetBytes.Length == 0)

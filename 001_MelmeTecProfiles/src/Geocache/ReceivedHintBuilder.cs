@@ -71,8 +71,13 @@ namespace MelmeTec.Profiles.Geocache
 
             if (inProgress)
             {
-                // If the new number is lower than or equal to the last one, the difference is not
-                // 1 either, so the loop adds nothing but the build is still marked partial.
+                // A repeat of the page just received adds nothing.
+                if (rxBuffer[0] == lastReceivedPageNumber)
+                {
+                    return;
+                }
+                // If the new number is lower than the last one, the difference is not 1 either, so
+                // the loop adds nothing but the build is still marked partial.
                 if (rxBuffer[0] - lastReceivedPageNumber != 1)
                 {
                     // Example: last page 3 followed by page 6 records 5 and 4 as missed.
