@@ -29,6 +29,44 @@ namespace Tests
             sensor.TurnOff();
         }
 
+        [Fact]
+        public void SpeedCapabilityOffClearsSpeedOnTheBasePage()
+        {
+            using var air = new Air();
+            var sensor = new StrideBasedSpeedDistanceSensor(air.SensorChannel, air.Network) { SupplementaryPagesEnabled = true };
+            var display = new StrideBasedSpeedDistanceDisplay(air.DisplayChannel, air.Network);
+            sensor.TurnOn();
+            display.TurnOn();
+            Assert.True(Air.WaitFor(() => display.BaseData?.InstantaneousSpeed > 0));
+
+            sensor.Capabilities.SpeedCapability = false;
+
+            Assert.True(Air.WaitFor(() => display.BaseData.InstantaneousSpeed == 0));
+            display.TurnOff();
+            sensor.TurnOff();
+        }
+
+        /// <summary>300000 ticks of 16 s are 4.8e9 ms, past what a uint holds.</summary>
+        [Fact]
+        public void BatteryPageKeepsLongOperatingTimesUntilTurnOn()
+        {
+            using var air = new Air();
+            var sensor = new StrideBasedSpeedDistanceSensor(air.SensorChannel, air.Network) { BatteryStatusPageEnabled = true, BackgroundPageInterval = 2 };
+            sensor.BatteryStatus.CumulativeOperatingTimeResolution = Common.Resolution.SixteenSeconds;
+            sensor.BatteryStatus.CumulativeOperatingTime = 300000;
+            var display = new StrideBasedSpeedDistanceDisplay(air.DisplayChannel, air.Network);
+            sensor.TurnOn();
+            display.TurnOn();
+
+            Assert.True(Air.WaitFor(() => display.BatteryStatus != null));
+            Assert.Equal(300000u, display.BatteryStatus.CumulativeOperatingTime);
+            sensor.TurnOff();
+            display.TurnOff();
+            display.TurnOn();
+            Assert.Null(display.BatteryStatus);
+            display.TurnOff();
+        }
+
         /// <summary>Time wraps after 51199/200 s, distance after 4095/16 m and strides after 255, each 2 s in.</summary>
         [Fact]
         public void TotalsRunOnPastEachFieldsWrap()

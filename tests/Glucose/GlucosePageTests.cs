@@ -43,5 +43,15 @@ namespace Tests
         [Theory]
         [MemberData(nameof(Rules))]
         public void PagesValidateTheirFields(DataPage page, bool valid) => PageAssert.Validates(page, valid);
+
+        [Fact]
+        public void DecodedConcentrationIsAnnounced()
+        {
+            var sent = new byte[8];
+            new GlucoseDataPage { Concentration = 120 }.Encode(sent);
+            var page = new GlucoseDataPage();
+
+            Assert.PropertyChanged(page, "Concentration", () => page.Decode(sent));
+        }
     }
 }

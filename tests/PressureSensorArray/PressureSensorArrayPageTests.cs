@@ -44,6 +44,21 @@ namespace Tests
         [MemberData(nameof(Rules))]
         public void PagesValidateTheirFields(DataPage page, bool valid) => PageAssert.Validates(page, valid);
 
+        [Fact]
+        public void NormalBeaconEndsConstantTransmission()
+        {
+            var constant = new byte[8];
+            new PressureSensorArrayBeaconPage { IsConstantTransmission = true }.Encode(constant);
+            var normal = new byte[8];
+            new PressureSensorArrayBeaconPage().Encode(normal);
+            var page = new PressureSensorArrayBeaconPage();
+
+            page.Decode(constant);
+            page.Decode(normal);
+
+            Assert.False(page.IsConstantTransmission);
+        }
+
         /// <summary>
         /// 0.5 Hz would be 65536 counts, one more than the channel period holds.
         /// </summary>

@@ -65,7 +65,7 @@ namespace MelmeTec.Profiles.Glucose
             get { return concentration; }
             set
             {
-                concentration = value;
+                Set(ref concentration, value);
             }
         }
 

@@ -113,8 +113,7 @@ namespace MelmeTec.Profiles.PressureSensorArray
         public ScalableField<byte, TransmitIntervalResolution, double> MaxTransmitInterval
         {
             get { return maxTransmitInterval; }
-            // Replacing the whole field raises no property change, unlike the other setters.
-            set { maxTransmitInterval = value; }
+            set { Set(ref maxTransmitInterval, value, "MaxTransmitInterval"); }
         }
 
         [DisplayName("Update Interval")]
@@ -122,7 +121,7 @@ namespace MelmeTec.Profiles.PressureSensorArray
         public ScalableField<byte, UpdateIntervalResolution, double> UpdateInterval
         {
             get { return updateInterval; }
-            set { updateInterval = value; }
+            set { Set(ref updateInterval, value, "UpdateInterval"); }
         }
 
         [DisplayName("Constant Transmission")]
@@ -221,7 +220,7 @@ namespace MelmeTec.Profiles.PressureSensorArray
 
             // Any one of the five constant-transmission markers switches the page to constant
             // mode, and the setter then rewrites all five fields, overwriting decoded values that
-            // disagreed.
+            // disagreed. A page with no marker sets the flag back to false.
             if (currentTransmissionTime == CurrentTimeConstantTransmission ||
                     maxTransmitInterval.Resolution == TransmitIntervalResolution.Continuous ||
                     updateInterval.Resolution == UpdateIntervalResolution.Continuous ||
@@ -229,6 +228,10 @@ namespace MelmeTec.Profiles.PressureSensorArray
                     updateInterval.Value == IntervalConstantTransmission)
             {
                 IsConstantTransmission = true;
+            }
+            else
+            {
+                IsConstantTransmission = false;
             }
         }
 

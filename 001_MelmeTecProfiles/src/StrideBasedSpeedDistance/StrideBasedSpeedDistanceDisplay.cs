@@ -329,8 +329,7 @@ namespace MelmeTec.Profiles.StrideBasedSpeedDistance
             Capabilities = null;
             SummaryDistanceStrides = null;
             ManufacturerID = null;
-            // BatteryStatus is not cleared here, so the last battery page survives a TurnOff and
-            // TurnOn.
+            BatteryStatus = null;
             ProductInformation = null;
 
             // This resets the parser's page toggle state along with the cached pages.

@@ -641,6 +641,8 @@ namespace MelmeTec.Profiles.StrideBasedSpeedDistance
                     if (!this.Capabilities.SpeedCapability)
                     {
                         this.DefaultData.InstantaneousSpeed = StrideBasedSpeedDistance.InvalidSpeed;
+                        this.BaseData.InstantaneousSpeed = StrideBasedSpeedDistance.InvalidSpeed;
+                        this.Calories.InstantaneousSpeed = StrideBasedSpeedDistance.InvalidSpeed;
                     }
 
                     break;
@@ -746,11 +748,11 @@ namespace MelmeTec.Profiles.StrideBasedSpeedDistance
                         {
                             // Turns ticks back into milliseconds in the same units
                             // UpdateDataContent uses, so the shown value stays the same.
-                            this.cumulativeOperatingTime = this.BatteryStatus.CumulativeOperatingTime * 2000;
+                            this.cumulativeOperatingTime = this.BatteryStatus.CumulativeOperatingTime * 2000.0;
                         }
                         else
                         {
-                            this.cumulativeOperatingTime = this.BatteryStatus.CumulativeOperatingTime * 16000;
+                            this.cumulativeOperatingTime = this.BatteryStatus.CumulativeOperatingTime * 16000.0;
                         }
 
                         break;
