@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using MelmeTec.Profiles.BikePower;
 using Xunit;
 
@@ -124,11 +123,8 @@ namespace Tests
             var packet = new byte[8];
             new MeasurementOutputPage { Timestamp = 1024 }.Encode(packet);
             var page = new MeasurementOutputPage();
-            var changed = new List<string>();
-            page.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
 
-            page.Decode(packet);
-            Assert.Contains("Timestamp", changed);
+            Assert.PropertyChanged(page, "Timestamp", () => page.Decode(packet));
         }
 
         [Fact]
