@@ -138,14 +138,14 @@ namespace MelmeTec.Profiles.Components
           // No need to send this time. HandleTransmit() will be continuously called until all the messages are sent.
           return;
         }
-      }
 
-      if (WaitToSendResponse)
-      {
-        resendCount++;
+        if (WaitToSendResponse)
+        {
+          resendCount++;
+        }
+        else
+          AttemptSend();
       }
-      else
-        AttemptSend();
     }
 
     /// <summary>
@@ -159,10 +159,10 @@ namespace MelmeTec.Profiles.Components
       {
         if (state == PageSenderState.Idle)
           return;
-      }
 
-      //Assuming the messenger must have completed
-      AttemptSend();
+        //Assuming the messenger must have completed
+        AttemptSend();
+      }
     }
 
     /// <summary>

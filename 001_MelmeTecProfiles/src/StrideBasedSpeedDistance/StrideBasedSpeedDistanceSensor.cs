@@ -591,7 +591,7 @@ namespace MelmeTec.Profiles.StrideBasedSpeedDistance
                 // The default page carries distance in 1/16 m modulo 4096, which wraps every 256
                 // m. The double total is kept unrounded so that the wrap and the rounding do not
                 // add up error.
-                this.DefaultData.Distance = (ushort)((ushort)Math.Round(this.cumulativeSessionDistance * 16) % 4096);
+                this.DefaultData.Distance = (ushort)((long)Math.Round(this.cumulativeSessionDistance * 16) % 4096);
             }
 
             // Update Latency
